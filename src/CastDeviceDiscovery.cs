@@ -1,0 +1,3 @@
+namespace FendeVio;
+
+public sealed record CastDeviceIllustration(string Id, string Name, string Type, int Tile, string[] Aliases);

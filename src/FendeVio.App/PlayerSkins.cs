@@ -1,0 +1,85 @@
+namespace FendeVio;
+
+public sealed record PlayerSkin(
+    string Id,
+    string Name,
+    string Category,
+    string Description,
+    string Background,
+    string Surface,
+    string Accent,
+    string Secondary,
+    string DisplayFont,
+    string BodyFont,
+    string Motif,
+    string Layout,
+    double Radius)
+{
+    public static PlayerSkin Find(string? id) =>
+        All.FirstOrDefault(s => s.Id == id) ?? All[0];
+
+    public static IReadOnlyList<PlayerSkin> All { get; } =
+    [
+        new("airwave", "Wired West / Signature", "ESSENTIAL", "Engraved copper, blue glass and the original Airwave character.", "#0C1422", "#17283B", "#E7BE8D", "#80D7F8", "Rockwell", "Segoe UI", "signal", "Studio", 10),
+        new("stern", "Howard Stern / After Hours", "TALK", "A midnight studio: ultraviolet beams, smoked glass and bold condensed type.", "#100D1B", "#21192F", "#C4AAFF", "#FFACD9", "Franklin Gothic Medium", "Segoe UI", "studio", "Focus", 5),
+        new("cohen", "Andy Cohen / Velvet Lounge", "TALK", "Jewel-tone velvet, champagne light and a late-night Manhattan skyline.", "#190F23", "#2E1D38", "#F5B5DE", "#7DE0DC", "Georgia", "Trebuchet MS", "skyline", "Lounge", 18),
+        new("laura", "Dr. Laura / Sage & Linen", "TALK", "Quiet botanical forms, sage green, warm linen and unhurried editorial type.", "#131C19", "#22332C", "#C4D8AA", "#E7C9A7", "Cambria", "Segoe UI", "botanical", "Editorial", 13),
+        new("news", "News / The Wire", "INFORMATION", "Precise broadcast grids, a crimson signal and disciplined newsroom typography.", "#0C1523", "#192B40", "#FFB7B7", "#90C7FF", "Bahnschrift", "Segoe UI", "grid", "Editorial", 3),
+        new("sports", "Sports / Stadium", "SPORT", "Floodlit field geometry, electric green and a scoreboard-inspired frame.", "#0B1916", "#15342A", "#B4F487", "#7AE1DB", "Bahnschrift", "Trebuchet MS", "field", "Studio", 6),
+        new("alternative", "Alternative / Feedback", "MUSIC", "Acid yellow over charcoal and burgundy, with fractured sound-wave graphics.", "#1A1118", "#30202C", "#E7F58B", "#FF9EA7", "Franklin Gothic Medium", "Consolas", "wave", "Focus", 2),
+        new("country", "Country / Golden Hour", "MUSIC", "Layered western horizons, saddle leather and the glow of an amber sunset.", "#211711", "#3A2A20", "#F3CB8B", "#B4D8D1", "Rockwell", "Georgia", "horizon", "Lounge", 10),
+        new("classical", "Classical / Nocturne", "MUSIC", "Concert-hall midnight, fine gold staves and elegant serif headings.", "#121623", "#22283B", "#E4D4A3", "#B9C9F5", "Palatino Linotype", "Cambria", "staff", "Editorial", 4),
+        new("pop", "Pop / Prism", "MUSIC", "Luminous pink, periwinkle and glossy layered orbs with playful rounded forms.", "#1B102C", "#322045", "#FFC0E9", "#A8CDFF", "Trebuchet MS", "Segoe UI", "orbs", "Lounge", 20),
+        new("rap", "Hip-Hop / Platinum", "MUSIC", "Brushed graphite, platinum rings and a sharp lime highlight.", "#151718", "#282C2E", "#D8F58C", "#C9D3DD", "Bahnschrift", "Segoe UI", "vinyl", "Focus", 3),
+        new("aurora", "Aurora / Northern Light", "ATMOSPHERE", "Emerald aurora ribbons across a deep indigo sky.", "#0B1721", "#182D3B", "#8CEBD5", "#B8ADFF", "Segoe UI Light", "Segoe UI", "aurora", "Studio", 15),
+        new("ember", "Ember / Observatory", "ATMOSPHERE", "A warm solar halo, bronze orbits and dark volcanic glass.", "#201411", "#38231D", "#FFC397", "#E4ADCA", "Georgia", "Segoe UI", "orbit", "Lounge", 16),
+        new("glacier", "Glacier / Precision", "ATMOSPHERE", "Faceted ice, crisp silver lines and cool architectural typography.", "#101C27", "#213343", "#ACDFFA", "#CCD9EB", "Bahnschrift", "Segoe UI", "facets", "Editorial", 4),
+        new("dolly", "Dolly Parton / Rhinestone Rose", "ARTIST", "Rose velvet, crystal stage lights and champagne country glamour.", "#21151C", "#3D2631", "#FFD2A8", "#F4ABC7", "Georgia", "Segoe UI", "studio", "Lounge", 16),
+        new("willie", "Willie Nelson / Roadhouse", "ARTIST", "Weathered Texas timber, turquoise and amber acoustic warmth.", "#151F1D", "#283730", "#F0C18B", "#93D7C9", "Rockwell", "Georgia", "studio", "Lounge", 10),
+        new("petty", "Tom Petty / Analog Heart", "ARTIST", "Cherry velvet, petrol blue and vintage recording-room detail.", "#18151E", "#302638", "#EFBA99", "#99D6E2", "Franklin Gothic Medium", "Segoe UI", "studio", "Studio", 6),
+        new("beatles", "The Beatles / Abbey Room", "ARTIST", "Walnut tape machines, sage glass and timeless studio elegance.", "#161D18", "#29372D", "#E6D8AF", "#ACCFB1", "Georgia", "Cambria", "studio", "Editorial", 5),
+        new("janes", "Jane's Addiction / Velvet Ritual", "ARTIST", "Artful Los Angeles atmosphere in black cherry and electric teal.", "#1C101B", "#382039", "#F0A7CB", "#7CE3DF", "Rockwell", "Trebuchet MS", "studio", "Focus", 4),
+        new("miley", "Miley Cyrus / Midnight Chrome", "ARTIST", "Disco-rock mirrorball reflections in silver, peach and black chrome.", "#1D1721", "#352C3B", "#FFD0BB", "#D9C8FF", "Trebuchet MS", "Segoe UI", "studio", "Lounge", 20),
+        new("conan", "Conan O'Brien / After the Mic", "TALK", "Copper microphones, orange velvet and a midnight podcast room.", "#101B2B", "#22334A", "#FFBA82", "#7ED7E9", "Georgia", "Trebuchet MS", "studio", "Studio", 14),
+        new("kelly", "Kelly Clarkson / Emerald Hour", "TALK", "Fresh botanical studio details with emerald, pearl and brass.", "#10221D", "#213B31", "#D4E6AE", "#FFCDB1", "Cambria", "Segoe UI", "studio", "Lounge", 18),
+        new("stephena", "Stephen A. Smith / Courtside", "SPORT", "Burgundy broadcast glass, brushed silver and stadium perspective.", "#221117", "#3D232B", "#FFB4A2", "#CFD9E6", "Bahnschrift", "Segoe UI", "studio", "Studio", 5),
+        new("megyn", "Megyn Kelly / Blue Hour", "TALK", "Sculptural broadcast hardware, indigo glass and crisp silver light.", "#101A2C", "#23324C", "#B8DDFF", "#E5CDAC", "Cambria", "Segoe UI", "studio", "Editorial", 4),
+        new("stephanie", "Stephanie Miller / Morning Spark", "TALK", "Berry violet, cyan and apricot in a lively morning studio.", "#211129", "#3C2444", "#FFD0B0", "#8BE5EF", "Trebuchet MS", "Segoe UI", "studio", "Lounge", 17),
+        new("norton", "Jim Norton / Late Set", "COMEDY", "Red leather, smoked graphite and a warm New York comedy booth.", "#211719", "#3C282C", "#FFC29C", "#D7BECF", "Franklin Gothic Medium", "Segoe UI", "studio", "Focus", 6),
+        new("jazz", "Jazz / Blue Note Room", "MUSIC", "Candlelit brass, blue velvet and a grand piano after midnight.", "#0D192B", "#1F3046", "#ECD399", "#9ACDEB", "Palatino Linotype", "Cambria", "studio", "Editorial", 8),
+        new("blues", "Blues / Delta Electric", "MUSIC", "Weathered resonator steel, whiskey amber and deep cobalt.", "#101C29", "#223446", "#F5C28B", "#8EBFEA", "Rockwell", "Georgia", "studio", "Studio", 7),
+        new("metal", "Metal / Furnace", "MUSIC", "Blackened steel, crimson beams and a monumental concert stage.", "#1C1015", "#332028", "#FFB7AA", "#D0D4DF", "Impact", "Segoe UI", "studio", "Focus", 2),
+        new("electronic", "Electronic / Glass Circuit", "MUSIC", "Illuminated sequencers, neon architecture and black chrome.", "#111329", "#222640", "#8DEEF1", "#CFB4FF", "Bahnschrift", "Segoe UI", "studio", "Console", 4),
+        new("reggae", "Reggae / Island Session", "MUSIC", "Tropical recording veranda, forest green and warm sunset gold.", "#132117", "#283D2A", "#F5D483", "#EAAF9C", "Georgia", "Trebuchet MS", "studio", "Lounge", 16),
+        new("soul", "Soul / Honey Vinyl", "MUSIC", "Oxblood leather, walnut and a golden vintage microphone.", "#25151A", "#40272C", "#F6D29A", "#E5B6C4", "Cambria", "Segoe UI", "studio", "Lounge", 14),
+        new("latin", "Latin / Rooftop Rhythm", "MUSIC", "Havana rooftops, terracotta sunset and ocean turquoise.", "#241814", "#403029", "#FFD1A2", "#8AE0D6", "Georgia", "Trebuchet MS", "studio", "Studio", 12),
+        new("chill", "Chill / Stillwater", "ATMOSPHERE", "An alpine listening room in jade mist, slate and soft ivory.", "#142025", "#283A40", "#B2DFD7", "#D5DCE7", "Segoe UI Light", "Segoe UI", "studio", "Focus", 20),
+        new("gwar", "GWAR / Alien Theater", "METAL", "Sculptural monster armor, theatrical fog and acid-green stage light.", "#171222", "#2C2440", "#D0F88D", "#D5A8FF", "Impact", "Segoe UI", "studio", "Console", 3),
+        new("slayer", "Slayer / Redline", "METAL", "A stark thrash-metal stage in ember red and blackened steel.", "#220F13", "#3A2028", "#FFAE9C", "#DAD5DE", "Impact", "Segoe UI", "studio", "Focus", 1),
+        new("anthrax", "Anthrax / Concrete Voltage", "METAL", "New York rehearsal concrete, electric yellow and blue steel.", "#1C1D11", "#343525", "#F3EB86", "#A3CFFF", "Bahnschrift", "Trebuchet MS", "studio", "Studio", 4),
+        new("megadeth", "Megadeth / Precision Rust", "METAL", "Intricate guitar engineering, oxidized copper and electric blue.", "#101D26", "#243543", "#A7DFFF", "#EBC09A", "Bahnschrift", "Segoe UI", "studio", "Console", 3),
+        new("metallica", "Metallica / Stadium Silver", "METAL", "Monumental stadium geometry, white beams and black marble.", "#141B25", "#283344", "#D9E5FA", "#A4D7F5", "Franklin Gothic Medium", "Segoe UI", "studio", "Studio", 4),
+        new("alice", "Alice in Chains / Rain & Amber", "ROCK", "Rainy Seattle studio glass, moss velvet and sepia-gold tube amps.", "#1D2117", "#343B29", "#DBD49C", "#D1B188", "Rockwell", "Georgia", "studio", "Editorial", 6),
+        new("nirvana", "Nirvana / Rain Room", "ROCK", "Faded denim, parchment and mustard light in a Seattle studio.", "#1C2026", "#303A43", "#ECE08F", "#AACCE5", "Franklin Gothic Medium", "Segoe UI", "studio", "Focus", 3),
+        new("qotsa", "Queens of the Stone Age / Desert Noir", "ROCK", "Joshua Tree dusk, terracotta, copper and sun-bleached bone.", "#251A16", "#42302A", "#F3C4A0", "#DDD1B8", "Rockwell", "Segoe UI", "studio", "Lounge", 7),
+        new("sap", "SAP / Underground Green", "ROCK", "Rainy garage glass, weathered amps and olive velvet texture.", "#162119", "#2D3B2C", "#D4DBA5", "#B0CEC0", "Franklin Gothic Medium", "Segoe UI", "studio", "Focus", 4),
+        new("muse", "Muse / Light Towers", "ROCK", "Cobalt stadium architecture and luminous white futuristic light.", "#10182C", "#23314B", "#A6D8FF", "#D7C2FF", "Bahnschrift", "Segoe UI", "studio", "Studio", 6),
+        new("pilots", "Twenty One Pilots / Night Signal", "ARTIST", "Deep red theatrical fabric, warm yellow beams and black steel.", "#211418", "#3B252B", "#F1D98B", "#F3A8B8", "Bahnschrift", "Trebuchet MS", "studio", "Focus", 6),
+        new("eminem", "Eminem / Detroit Platinum", "HIP-HOP", "Graphite recording glass, icy blue and brushed platinum.", "#141B22", "#28353F", "#D0E7F4", "#A9CFE6", "Bahnschrift", "Segoe UI", "studio", "Focus", 3),
+        new("soad", "System of a Down / Bronze Pulse", "METAL", "Patterned acoustic textiles, jade black and burnt-orange stage light.", "#1E2117", "#343A2A", "#F3BF8B", "#C4DAA7", "Rockwell", "Segoe UI", "studio", "Studio", 5),
+        new("stryper", "Stryper / Yellow & Black", "METAL", "Striped guitar detail, polished black and golden stadium light.", "#1D1C12", "#353225", "#F8E986", "#E4D8B9", "Impact", "Segoe UI", "studio", "Studio", 4),
+        new("getoboys", "Geto Boys / Houston Nights", "HIP-HOP", "Houston skyline, oxblood studio leather and antique gold.", "#171B27", "#303144", "#E9CB91", "#B4C4EA", "Bahnschrift", "Segoe UI", "studio", "Lounge", 9),
+        new("biggie", "Biggie / Brooklyn Gold", "HIP-HOP", "Cognac leather, dark walnut and champagne broadcast gold.", "#25191A", "#412D2C", "#F5D6A1", "#DAB6C6", "Georgia", "Segoe UI", "studio", "Lounge", 16),
+        new("tupac", "Tupac / West Coast Dusk", "HIP-HOP", "Los Angeles twilight, copper microphones and midnight blue.", "#111E2C", "#26364B", "#EDC29E", "#A6D4EA", "Franklin Gothic Medium", "Segoe UI", "studio", "Studio", 7),
+        new("nin", "Nine Inch Nails / Signal Decay", "INDUSTRIAL", "Intricate modular cables, distressed metal and cold white light.", "#16191B", "#2C3235", "#DCE5DF", "#D3AAA5", "Bahnschrift", "Consolas", "studio", "Console", 2),
+        new("manson", "Marilyn Manson / Velvet Shadow", "ROCK", "Gothic velvet, silver theatrical light and deep crimson glass.", "#211119", "#3C2431", "#E4B9CB", "#D7CDD9", "Palatino Linotype", "Segoe UI", "studio", "Editorial", 7),
+        new("retro", "Retro / Winamp '99", "CLASSIC", "Charcoal bevels, lime phosphor, orange meters and a compact old-school console. An independent tribute.", "#101012", "#292A35", "#A8FF38", "#FFB332", "Consolas", "Consolas", "equalizer", "Console", 0)
+    ];
+}
+
+public sealed record SkinOptions(
+    string Accent = "",
+    string Font = "",
+    string Layout = "",
+    string Density = "Compact",
+    double Artwork = .75);

@@ -1,0 +1,748 @@
+using System.Globalization;
+using System.IO;
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using System.Windows.Controls.Primitives;
+using System.Windows.Interop;
+using System.Runtime.InteropServices;
+using System.Windows.Documents;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+
+namespace FendeVio;
+
+public partial class MainWindow : Window
+{
+    private object RunIntegrationCommand(JsonElement request)
+    {
+        string Arg(string name) => request.TryGetProperty(name, out JsonElement value) &&
+                                   value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
+        Episode? EpisodeArg() => Guid.TryParse(Arg("url"), out Guid id)
+            ? FindEpisodeChannel(id, Arg("page"))
+            : null;
+        string command = Arg("command");
+        if (command == "closeCastPicker" && App.IsTestProfile)
+            castWindow?.Close();
+        if (command == "quickTuneAudit" && App.IsTestProfile)
+        {
+            LibraryCategory category = listening.Categories.First(candidate =>
+                candidate.Id == ListeningCard.QuickTuneId);
+            return new
+            {
+                commands = CategoryBrowseItem(category).Items.OfType<MenuItem>()
+                    .Select(menu => menu.Header as string).ToArray()
+            };
+        }
+        if (command == "watchHeadings" && App.IsTestProfile)
+            observedHeadings.Clear();
+        if (command == "deviceWheel" && App.IsTestProfile)
+            castWindow?.TestWheel(Arg("up") == "true");
+        if (command == "categoryBack")
+            CategoryBackButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "uiWheel" && App.IsTestProfile)
+            (Arg("target") == "devices" ? null : EpisodeList)?.RaiseEvent(new MouseWheelEventArgs(
+                Mouse.PrimaryDevice, Environment.TickCount, Arg("up") == "true" ? 120 : -120)
+                { RoutedEvent = Mouse.PreviewMouseWheelEvent });
+        if (command == "uiSkin" && App.IsTestProfile)
+        {
+            PlayerSkin skin = PlayerSkin.Find(Arg("id"));
+            ApplyAppearance(skin, skinPreferences.Get(skin));
+        }
+        if (command == "autoTuneForTest" && App.IsTestProfile && Guid.TryParse(Arg("id"), out _) &&
+            double.TryParse(Arg("start"), out double tuneStart))
+            TuneListeningAlert(new ListeningAlert("test", "test", Arg("name"), "", Arg("id"), true, "music")
+            { AiringStart = tuneStart });
+        if (command == "compactForTest" && App.IsTestProfile)
+            CompactClick(this, new RoutedEventArgs());
+        if (command == "previous")
+            PreviousPlaybackButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "footerPlay" && App.IsTestProfile)
+            ClickFooterPlayForTestAsync();
+        if (command == "castOutput" && App.IsTestProfile)
+            (Arg("target") == "device" ? (UIElement)NowDevicePanel : NowCastBadge).RaiseEvent(new MouseButtonEventArgs(
+                Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left)
+                { RoutedEvent = MouseLeftButtonUpEvent });
+        if (command == "uiTrackBlank" && App.IsTestProfile)
+        {
+            RenderTrackIdentity(new PlaybackSnapshot
+            {
+                Live = true,
+                Title = "Talk station",
+                DisplayTitle = "Talk station",
+                EntityId = "test"
+            });
+            UpdateLayout();
+            return new
+            {
+                trackText = NowSongName.Text,
+                artistText = NowArtistName.Text,
+                trackHeight = NowSongName.ActualHeight,
+                artistHeight = NowArtistName.ActualHeight
+            };
+        }
+        if (command == "uiNav" && App.IsTestProfile)
+            (Arg("target") == "categories" ? CategoriesNav : AllChannelsNav)
+                .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "uiLayout" && App.IsTestProfile)
+        {
+            UpdateLayout();
+            ScrollViewer? workspace = FindScrollViewer(ClassicView);
+            bool visible = ClassicView.IsVisible;
+            double viewWidth = ClassicView.ActualWidth;
+            double? viewport = workspace?.ViewportWidth;
+            double? extent = workspace?.ExtentWidth;
+            double bodyWidth = ClassicView.ConsoleBody.ActualWidth;
+            Rect bodyInWorkspace = ClassicView.ConsoleBody.TransformToAncestor(ClassicView)
+                .TransformBounds(new Rect(ClassicView.ConsoleBody.RenderSize));
+            double catalogWidth = bodyInWorkspace.Width;
+            double cardH = EpisodeList.ActualHeight;
+            var itemHeights = EpisodeList.Items.Cast<object>().Select(EpisodeList.ItemContainerGenerator.ContainerFromItem)
+                .OfType<ListBoxItem>().Select(item => item.ActualHeight).ToArray();
+            bool categoryNav = CategoriesNav.IsVisible;
+            bool channelsNav = AllChannelsNav.IsVisible;
+            int columns = EpisodeList.ItemsPanel.LoadContent() is UniformGrid grid ? grid.Columns : 1;
+            return new
+            {
+                visible,
+                viewWidth,
+                viewport,
+                extent,
+                bodyWidth,
+                catalogWidth,
+                cardH,
+                itemHeights,
+                categoryNav,
+                channelsNav,
+                columns
+            };
+        }
+        if (command == "uiSize" && App.IsTestProfile)
+        {
+            if (double.TryParse(Arg("width"), out double requestedWidth)) Width = requestedWidth;
+            if (double.TryParse(Arg("height"), out double requestedHeight)) Height = requestedHeight;
+        }
+        if (command == "openRow" && EpisodeArg() is { } rowEpisode)
+            OpenEpisode(rowEpisode);
+        if (command == "navigateForTest" && App.IsTestProfile &&
+            FavoriteCatalog.IsPlayerUrl(Arg("url")))
+            Navigate(Arg("url"));
+        if (command == "playOnNowForTest")
+            PlayOnNowForTestAsync();
+        if (command == "addAlertRule" && App.IsTestProfile)
+        {
+            Guid id = Guid.NewGuid();
+            var rule = new ListeningAlertRule(id.ToString(), Arg("kind"), Arg("match"), true,
+                Arg("autoTune") == "true", true);
+            if (AlertRules.Valid(rule) && !listening.Alerts.Any(existing =>
+                    existing.Kind == rule.Kind && existing.Match.Equals(
+                        rule.Match, StringComparison.OrdinalIgnoreCase)))
+            {
+                listening.Alerts.Add(rule);
+                WriteLibrary();
+            }
+        }
+        if (command == "pollAlerts")
+            PollListeningAlertsAsync(true);
+        if (command == "alertFeedProbe")
+        {
+            AlertFeedProbeAsync();
+        }
+        if (command == "categoryRow" && EpisodeArg() is { } categoryEpisode)
+            ToggleCategory(categoryEpisode, Arg("category"));
+        if (command == "categoryView")
+            SetCategory(Arg("category"));
+        if (command == "favoriteRow" && EpisodeArg() is { } favoriteEpisode)
+            FavoriteRowClick(new Button { Tag = favoriteEpisode }, new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "playlistRow" && EpisodeArg() is { } playlistEpisode)
+            PlaylistRowClick(new Button { Tag = playlistEpisode }, new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "libraryView")
+            SetLibraryView(Arg("view"));
+        if (command == "searchSirius")
+        {
+            SearchBubbleInput.Text = Arg("text");
+            SearchBubbleButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        }
+        if (command == "clearServiceSearch")
+            ClearServiceSearchClick(this, new RoutedEventArgs());
+        if (command == "nextSection")
+            NextSection.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "previousSection")
+            PreviousSection.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "section" && int.TryParse(Arg("index"), out int sectionIndex) &&
+            sectionIndex >= 0 && sectionIndex < SectionPicker.Items.Count)
+            SectionPicker.SelectedIndex = sectionIndex;
+        if (command == "clearSearchForTest")
+            EvaluatePlaybackAsync("(()=>{const input=document.querySelector('[data-qa=search-bar-input]');" +
+                "if(!input)return;Object.getOwnPropertyDescriptor(HTMLInputElement.prototype,'value').set.call(input,'');" +
+                "input.dispatchEvent(new Event('input',{bubbles:true}));})()", false);
+        if (command == "clearHost")
+            ClearHostClick(this, new RoutedEventArgs());
+        if (command == "hostStationForTest")
+            HostStationClick(this, new RoutedEventArgs());
+        if (command == "sdkProbeForTest")
+            ProbeSdkForTestAsync();
+        if (command == "jumpLiveShow" && int.TryParse(Arg("index"), out int jumpShow) &&
+            jumpShow >= 0 && jumpShow < LiveShowPicker.Items.Count)
+        {
+            updatingLiveShows = true;
+            LiveShowPicker.SelectedIndex = jumpShow;
+            updatingLiveShows = false;
+            RestartLiveShowClick(this, new RoutedEventArgs());
+        }
+        if (command == "openHostForTest")
+            OpenHostAsync(new Episode { Kind = "host", Title = Arg("name"), Url = Arg("url") });
+        if (command == "playEntityForTest" && Guid.TryParse(Arg("id"), out Guid entityForTest) &&
+            (Arg("type") is "episode-audio" or "episode-podcast" or "channel-linear"))
+            OpenEpisode(new Episode { Url = $"https://www.siriusxm.com/player/{Arg("type")}/entity/{entityForTest}",
+                Title = Arg("name"), SourcePage = StartUrl });
+        if (command == "pageInfoForTest")
+            ReadPageInfoForTestAsync();
+        if (command == "searchPageForTest")
+            Navigate("https://www.siriusxm.com/player/search");
+        if (command == "authProbe")
+            ReadAuthProbeForTestAsync();
+        if (command == "mediaHealth")
+            ReadMediaHealthForTestAsync();
+        if (command == "nativeSource")
+            ReadNativeSourceForTestAsync();
+        if (command == "castLiveForTest")
+            CastLiveForTestAsync(Arg("id"));
+        if (command == "goLive")
+            GoLiveClick(this, new RoutedEventArgs());
+        if (command == "update")
+            CheckUpdatesClick(this, new RoutedEventArgs());
+        if (command == "playerSnapshot")
+            CapturePlayerForTestAsync();
+        if (command == "navigateLiveForTest" && Guid.TryParse(Arg("id"), out Guid channelForTest))
+            Navigate($"https://www.siriusxm.com/player/channel-linear/entity/{channelForTest}");
+        if (command == "navigateEpisodeForTest" && Guid.TryParse(Arg("id"), out Guid episodeForTest))
+            Navigate($"https://www.siriusxm.com/player/episode-audio/entity/{episodeForTest}");
+        if (command == "playPageForTest")
+            EvaluatePlaybackAsync("(()=>{const buttons=[...document.querySelectorAll('main button')];" +
+                "const b=buttons.find(b=>/^Play( |$)/i.test((b.getAttribute('aria-label')||b.textContent||'').trim()));" +
+                "b?.click();return !!b;})()", true);
+        if (command == "tuneEpisodeForTest")
+            TuneEpisodeForTestAsync(Arg("id"));
+        if (command == "tuneLiveForTest")
+            TuneLiveForTestAsync(Arg("id"));
+        if (command == "nativeCastProbe")
+            TestNativeCastAsync();
+        if (command == "select")
+            EpisodeList.SelectedItem = EpisodeList.Items.Cast<Episode>().FirstOrDefault(candidate =>
+                candidate.Url == Arg("url"));
+        if (command == "search")
+            EpisodeSearch.Text = Arg("text");
+        if (command == "play" && EpisodeList.SelectedItem is Episode selected)
+            OpenEpisode(selected);
+        if (command == "queueContextOpen" && UpNextList.Items.Cast<QueueRow>()
+            .FirstOrDefault(row => row.Url == Arg("url")) is { } queueRow)
+        {
+            queueMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
+            queueMenu = CreateQueueMenu(queueRow, UpNextName);
+            queueMenu.PlacementTarget = UpNextList;
+            queueMenu.Placement = PlacementMode.MousePoint;
+            if (Arg("show") == "true") queueMenu.IsOpen = true;
+        }
+        if (command == "queueContextAction" && queueMenu is { } selectedQueueMenu)
+        {
+            MenuItem? action = Arg("action") switch
+            {
+                "play" => selectedQueueMenu.Items[0] as MenuItem,
+                "top" => selectedQueueMenu.Items[1] as MenuItem,
+                "remove" => selectedQueueMenu.Items[3] as MenuItem,
+                _ => null
+            };
+            if (action?.IsEnabled == true) action.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent, action));
+            selectedQueueMenu.IsOpen = false;
+        }
+        if (command == "contextOpen" && listening.Episodes.Values.FirstOrDefault(candidate =>
+            candidate.Url == Arg("url")) is { } menuEpisode)
+        {
+            try
+            {
+                episodeMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
+                episodeMenu = CreateEpisodeMenu(menuEpisode);
+                episodeMenu.PlacementTarget = EpisodeList;
+                episodeMenu.Placement = PlacementMode.MousePoint;
+                if (Arg("show") == "true") episodeMenu.IsOpen = true;
+            }
+            catch (Exception menuException)
+            {
+                return new { error = menuException.ToString() };
+            }
+        }
+        if (command == "contextAction" && episodeMenu is { } selectedMenu)
+        {
+            MenuItem? action = Arg("action") switch
+            {
+                "next" => selectedMenu.Items[0] as MenuItem,
+                "add" => (selectedMenu.Items[1] as MenuItem)?.Items.OfType<MenuItem>()
+                    .FirstOrDefault(item => item.Header as string == Arg("name")),
+                "mark" => selectedMenu.Items[3] as MenuItem,
+                _ => null
+            };
+            if (action?.IsEnabled == true) action.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent, action));
+            selectedMenu.IsOpen = false;
+        }
+        if (command == "queuePlaylist")
+        {
+            UpNextPlaylist.SelectedItem = Arg("name");
+            SetUpNextVisible(true);
+        }
+        if (command == "queueSelect")
+            UpNextList.SelectedItem = UpNextList.Items.Cast<QueueRow>()
+                .FirstOrDefault(row => row.Url == Arg("url"));
+        if (command == "queueAdd")
+            AddSelectedUpNextClick(this, new RoutedEventArgs());
+        if (command == "queueDrop" && int.TryParse(Arg("index"), out int drop) &&
+            listening.Episodes.Values.FirstOrDefault(candidate => candidate.Url == Arg("url")) is { } dropped)
+            ReorderUpNext(UpNextName, dropped.Url, drop);
+        if (command == "queueRemove" && UpNextList.SelectedItem is QueueRow selectedQueueRow)
+            RemoveQueueItem(UpNextName, selectedQueueRow.Key);
+        if (command == "queueUp") MoveQueueSelection(-1);
+        if (command == "queueDown") MoveQueueSelection(1);
+        if (command == "queueFinishTest" && App.IsTestProfile &&
+            listening.Episodes.GetValueOrDefault(listening.PlayingEpisode) is { } finished)
+            OnEpisodeFinished(finished);
+        if (command == "currentPlaylist")
+            CurrentPlaylistClick(this, new RoutedEventArgs());
+        if (command == "seekTo" && double.TryParse(Arg("seconds"), NumberStyles.Float,
+            CultureInfo.InvariantCulture, out double seconds) && SeekSlider.IsEnabled)
+            SeekSlider.Value = Math.Clamp(seconds, SeekSlider.Minimum, SeekSlider.Maximum);
+        if (command == "classic")
+            ApplyAppearance(PlayerSkin.Find("retro"),
+                new SkinOptions("", "", "", "Compact", 0.75));
+        if (command == "eqProbe")
+            ReadClassicEqProbeAsync();
+        if (command == "classicClick")
+            (Arg("action") switch
+            {
+                "play" => ClassicView.Play,
+                "back" => ClassicView.Back,
+                "forward" => ClassicView.Forward,
+                "next" => ClassicView.Next,
+                "live" => ClassicView.Live,
+                _ => null
+            })?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        if (command == "eqOn")
+        {
+            if (eqWanted != (Arg("value") == "true"))
+                ClassicView.EqOn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ApplyClassicEqAsync();
+        }
+        if (command == "eqBand" && int.TryParse(Arg("index"), out int band) && band >= 0 &&
+            band < eqBands.Count && double.TryParse(Arg("db"), out double gain))
+        {
+            eqBands[band].Value = Math.Clamp(gain, -12, 12);
+            ApplyClassicEqAsync();
+        }
+        if (command == "playPause")
+            PlayPauseClick(this, new RoutedEventArgs());
+        if (command == "seekBack")
+            SeekBackClick(this, new RoutedEventArgs());
+        if (command == "seekForward")
+            SeekForwardClick(this, new RoutedEventArgs());
+        if (command == "resume")
+            ResumeClick(this, new RoutedEventArgs());
+        if (command == "cast")
+            CastClick(this, new RoutedEventArgs());
+        if (command == "castPickerClick")
+            castWindow?.TestDeviceClick(Arg("name"));
+        if (command == "connectCast")
+            TestConnectCastAsync(Arg("name"));
+        if (command == "disconnectCast" && castBridge is not null)
+            DisconnectCastAsync();
+        if (command == "compact")
+            CompactClick(new Button(), new RoutedEventArgs());
+        if (command == "library")
+            Views.SelectedItem = LibraryTab;
+        if (command == "player")
+            Views.SelectedItem = PlayerTab;
+        if (command == "playlist")
+            PlaylistFilter.SelectedItem = Arg("name");
+        if (command == "target")
+            PlaylistTarget.SelectedItem = Arg("name");
+        if (command == "add")
+            AddPlaylistClick(this, new RoutedEventArgs());
+        if (command == "createPlaylist")
+        {
+            NewPlaylistName.Text = Arg("name");
+            CreatePlaylistClick(this, new RoutedEventArgs());
+        }
+        if (command == "armQueueTest" && App.IsTestProfile)
+        {
+            var fixtures = EpisodeList.Items.Cast<Episode>()
+                .Where(episode => episode.Url.Contains("/episode-audio/")).Take(2).ToList();
+            if (fixtures.Count == 2)
+            {
+                listening.Playlists["Queue integration"] = fixtures.Select(episode => episode.Url).ToList();
+                listening.PlayingPlaylist = "Queue integration";
+                listening.PlayingEpisode = fixtures[0].Url;
+                RefreshPlaylistChoices();
+                WriteLibrary();
+            }
+        }
+        if (command == "playNext") OpenNextClick(this, new RoutedEventArgs());
+        if (command == "moveUp") MoveUpClick(this, new RoutedEventArgs());
+        if (command == "moveDown") MoveDownClick(this, new RoutedEventArgs());
+        if (command == "save") SaveEpisodeClick(this, new RoutedEventArgs());
+        if (command == "mark") ListenedClick(this, new RoutedEventArgs());
+        if (command == "close")
+        {
+            var timer = new System.Windows.Threading.DispatcherTimer
+            { Interval = TimeSpan.FromMilliseconds(300) };
+            timer.Tick += (_, _) =>
+            {
+                timer.Stop();
+                Close();
+            };
+            timer.Start();
+        }
+        if (command == "snapshot")
+        {
+            Views.SelectedItem = LibraryTab;
+            UpdateLayout();
+            var image = new RenderTargetBitmap((int)ActualWidth, (int)ActualHeight,
+                96, 96, PixelFormats.Pbgra32);
+            image.Render(this);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(image));
+            string directory = Path.Combine(data, "TestArtifacts");
+            Directory.CreateDirectory(directory);
+            string path = Path.Combine(directory, $"library-{DateTime.UtcNow:yyyyMMdd-HHmmss}.png");
+            using var stream = File.Create(path);
+            encoder.Save(stream);
+            return new { path, width = ActualWidth, height = ActualHeight };
+        }
+        PlaybackReturnPoint previousReturn = playbackHistory.Previous;
+        PlaybackReturnPoint currentReturn = playbackHistory.Current;
+        bool playbackReturning = playbackHistory.Returning;
+        bool previousReady = PreviousPlaybackButton.IsEnabled;
+        double library = WorkspaceScroll.VerticalOffset;
+        double librarySpace = WorkspaceScroll.ScrollableHeight;
+        JsonElement? footer = footerForTest;
+        object artwork = CachedArtwork.Store.Diagnostics;
+        bool categoryBusy = categoryCatalogBusy;
+        bool categoryComplete = categoryCatalogComplete;
+        int categoryAnchors = categoryCatalogAnchors.Count;
+        int categoryPending = categoryCatalogPending.Count;
+        int visibleChannels = CategoryEntries().Count(candidate => candidate.Kind == "channel");
+        var headings = observedHeadings;
+        double? deviceViewport = castWindow?.DiagnosticOffset;
+        object?[]? deviceRows = castWindow?.DiagnosticRows;
+        string trackStatus = trackMetadataStatus;
+        TrackIdentity? track = liveTrack;
+        bool sidebarVisible = Sidebar.IsVisible;
+        double sidebarWidth = SidebarColumn.ActualWidth;
+        bool categoryBack = CategoryBackButton.IsVisible;
+        double? episodeScroll = FindScrollViewer(EpisodeList)?.VerticalOffset;
+        string nowAlignment = NowTitle.TextAlignment.ToString();
+        double deviceFont = NowDeviceModel.FontSize;
+        string? station = CachedArtwork.GetUrl(NowChannelArtwork);
+        bool faceVisible = NowChannelArtwork.Source is not null;
+        double stationFont = NowStationName.FontSize;
+        double trackFont = NowSongName.FontSize;
+        double artistFont = NowArtistName.FontSize;
+        double seekHeight = SeekSlider.ActualHeight;
+        string nowStation = NowStationName.Text;
+        string nowSong = NowSongName.Text;
+        string nowArtist = NowArtistName.Text;
+        string catalogTitle = CatalogTitle.Text;
+        string catalogDescription = CatalogDescription.Text;
+        bool catalogPending = catalogLoadPending;
+        bool scopedPage = browsePageScoped;
+        string destination = browseDestination;
+        JsonElement? nowPlaying = onNowForTest;
+        List<ListeningAlertRule> alertRules = listening.Alerts;
+        List<MusicAiring> airings = lastAlertMusic;
+        var sinks = castBridge?.Sinks.Select(sink => new { sink.Name, sink.Model });
+        string coverage = alertCoverage;
+        bool catalogComplete = alertCatalogComplete;
+        int alertChannels = this.alertChannels.Count;
+        bool alertsBusy = alertBusy;
+        List<ListeningAlert> recent = recentAlerts;
+        string nowOutput = NowOutputLabel.Text;
+        string? deviceStatus = castBridge?.ReceiverModel;
+        bool deviceVisible = NowDevicePanel.Visibility == Visibility.Visible;
+        bool deviceImageVisible = NowDeviceImage.Source is not null;
+        string deviceName = NowDeviceModel.Text;
+        bool castVisible = NowCastBadge.Visibility == Visibility.Visible;
+        double rulerDuration = TimelineRuler.Duration;
+        IReadOnlyList<TimelineTick> rulerTicks = TimelineTicks.Build(TimelineRuler.Duration,
+            TimelineRuler.ActualWidth);
+        JsonElement? alertFeed = alertFeedProbe;
+        string active = activeCategoryId;
+        List<LibraryCategory> categories = listening.Categories;
+        Dictionary<string, List<string>> assignments = listening.CategoryAssignments;
+        string view = libraryView;
+        string searchQuery = serviceSearchQuery;
+        bool searchLoading = serviceSearchLoading;
+        bool searchSubmitted = serviceSearchSubmitted;
+        int serviceHits = serviceSearchResults.Count;
+        List<FavoriteCard> favorites = listening.Favorites;
+        RecordedSectionMap sections = currentSections;
+        string section = NowSection.Text;
+        bool sectionVisible = SectionNavigation.Visibility == Visibility.Visible;
+        bool previousSectionEnabled = PreviousSection.IsEnabled;
+        bool nextSectionEnabled = NextSection.IsEnabled;
+        JsonElement? auth = authProbeForTest;
+        string authState = signInGate.State;
+        bool authVisible = authScreenActive;
+        JsonElement? media = mediaHealthForTest;
+        double playerWidth = ClassicView.ActualWidth;
+        double rms = ClassicView.Spectrum.LastRms;
+        bool spectrum = ClassicView.Spectrum.Available;
+        double? nativePosition = nowMedia?.Position;
+        int bootstrap = localBootstrapCount;
+        long documents = documentNavigationCount;
+        long switches = viewSwitchCount;
+        string hostContext = HostContext.Text;
+        bool hostLive = HostLiveButton.Visibility == Visibility.Visible;
+        bool playerBusy = playbackTransitions.Busy;
+        long revision = playbackTransitions.Revision;
+        string? url = Player.Source?.GetLeftPart(UriPartial.Path);
+        string name = hostName;
+        bool hostSearchBusy = hostSearchPending;
+        string hostUrl = hostStationUrl;
+        JsonElement? pageInfo = pageInfoForTest;
+        JsonElement? sdk = sdkProbeForTest;
+        string? nativeReady = castBridge?.StatusIdentity;
+        JsonElement? eqProbe = classicEqProbe;
+        string classicTrack = ClassicView.Track.Text, classicArtist = ClassicView.Details.Text,
+            classicEq = ClassicView.EqStatus.Text;
+        bool eqDesired = eqWanted;
+        var gains = eqBands.Select(slider => slider.Value).ToArray();
+        CastTarget? restored = lastCastTarget;
+        bool fixtureReady = nativeCastSdkUrl.Length > 0;
+        string? adapterStatus = nativeAdapterStatus;
+        NativeCastSource? source = testNativeSource;
+        object playState = PlayPauseButton.Content;
+        string title = NowTitle.Text, elapsed = ElapsedTime.Text, remaining = RemainingTime.Text;
+        bool seekable = SeekSlider.IsEnabled;
+        double seek = SeekSlider.Value, max = SeekSlider.Maximum;
+        object playlistLabel = CurrentPlaylistButton.Content;
+        object? queuePlaylist = queueMenu?.Tag;
+        string? queueMenuPlaylist = this.queueMenuPlaylist;
+        var queueItems = queueMenu?.Items.OfType<MenuItem>()
+            .Select(menu => new { label = menu.Header as string, enabled = menu.IsEnabled }).ToArray();
+        object? contextEpisode = episodeMenu?.Tag;
+        var contextItems = episodeMenu?.Items.OfType<MenuItem>().Select(menu => new
+        {
+            label = menu.Header as string, enabled = menu.IsEnabled,
+            children = menu.Items.OfType<MenuItem>().Select(child => new
+            { label = child.Header as string, enabled = child.IsEnabled }).ToArray()
+        }).ToArray();
+        var queued = listening.QueueReplay.GetValueOrDefault(UpNextName) ?? [];
+        string queueSearch = EpisodeSearch.Text, queueName = UpNextName;
+        bool visibleQueue = UpNextPanel.Visibility == Visibility.Visible;
+        double queueWidth = UpNextPanel.ActualWidth;
+        var queueRows = UpNextList.Items.Cast<QueueRow>()
+            .Select(row => new { row.Key, row.Title, row.State });
+        int episodes = listening.Episodes.Count;
+        string status = Status.Text, libraryStatus = LibraryStatus.Text;
+        string currentView = Views.SelectedItem == LibraryTab ? "library" : "player";
+        double width = ActualWidth, height = ActualHeight;
+        string playlist = listening.PlayingPlaylist, songUrl = listening.PlayingEpisode;
+        bool autoAdvance = listening.AutoAdvance;
+        string liveStatus = liveShowsMetadataStatus;
+        bool liveFixtureReady = liveShowsSdkUrl.Length > 0;
+        var liveShows = LiveShowPicker.Items.OfType<LiveBufferShow>().ToArray();
+        string liveHint = LiveShowsHint.Text;
+        bool liveVisible = LiveShowsPanel.Visibility == Visibility.Visible;
+        bool goLiveVisible = GoLiveButton.Visibility == Visibility.Visible;
+        bool goLiveEnabled = GoLiveButton.IsEnabled;
+        NativeCastBridge.LiveProgress? bridgeProgress = castBridge?.Progress;
+        bool castReady = castBridge?.Connected == true;
+        bool castConnecting = connectingCast;
+        string? castDeviceName = castBridge?.Receiver;
+        var mediaState = castBridge?.Media;
+        string? castStage = castBridge?.DiagnosticStage, castError = castBridge?.DiagnosticError;
+        string[]? castEvents = castBridge?.DiagnosticEvents;
+        string? lastCastError = this.lastCastError;
+        bool? receiverAlive = castBridge?.IsAlive;
+        string? castDiagnostics = castWindow?.DiagnosticStatus;
+        var discovered = castBridge?.Sinks.Select(sink => sink.Name);
+        return new
+        {
+            previousReturn,
+            currentReturn,
+            returning = playbackReturning,
+            previousReady,
+            library,
+            librarySpace,
+            footer,
+            artwork,
+            categoryBusy,
+            categoryComplete,
+            categoryAnchors,
+            categoryPending,
+            visibleChannels,
+            headings,
+            deviceViewport,
+            deviceRows,
+            trackStatus,
+            track,
+            sidebarVisible,
+            sidebarWidth,
+            categoryBack,
+            episodeScroll,
+            nowAlignment,
+            deviceFont,
+            station,
+            faceVisible,
+            stationFont,
+            trackFont,
+            artistFont,
+            seekHeight,
+            station_text = nowStation,
+            song_text = nowSong,
+            artist_text = nowArtist,
+            catalogTitle,
+            catalogDescription,
+            catalogPending,
+            scopedPage,
+            destination,
+            nowPlaying,
+            alerts = alertRules,
+            airing = airings,
+            sinks,
+            coverage,
+            catalogComplete,
+            alertChannels,
+            alertsBusy,
+            recent,
+            nowOutput,
+            deviceStatus,
+            deviceVisible,
+            deviceImageVisible,
+            deviceName,
+            castVisible,
+            rulerDuration,
+            rulerTicks,
+            alertFeed,
+            active,
+            categories,
+            assignments,
+            view,
+            searchQuery,
+            searchLoading,
+            searchSubmitted,
+            serviceHits,
+            favorites,
+            sections,
+            section,
+            sectionVisible,
+            previousSectionEnabled,
+            nextSectionEnabled,
+            auth,
+            authState,
+            authVisible,
+            media,
+            playerWidth,
+            rms,
+            spectrum,
+            nativePosition,
+            bootstrap,
+            documents,
+            switches,
+            hostContext,
+            hostLive,
+            busy = playerBusy,
+            revision,
+            player = url,
+            host = name,
+            hostBusy = hostSearchBusy,
+            hostUrl,
+            pageProbe = pageInfo,
+            sdkProbe = sdk,
+            nativeReady,
+            eqProbe,
+            eqTrack = classicTrack,
+            eqArtist = classicArtist,
+            eqStatus = classicEq,
+            eqDesired,
+            gains,
+            restored,
+            fixtureReady,
+            adapterStatus,
+            nativeSource = source,
+            play = playState,
+            title,
+            elapsed,
+            remaining,
+            seekable,
+            seek,
+            max,
+            playlistLabel,
+            queuePlaylist,
+            queueMenuPlaylist,
+            queueItems,
+            contextEpisode,
+            contextItems,
+            queued,
+            queueSearch,
+            queueName,
+            visibleQueue,
+            queueWidth,
+            queueRows,
+            episodes,
+            status,
+            libraryStatus,
+            currentView,
+            width,
+            height,
+            playlist,
+            song = songUrl,
+            auto = autoAdvance,
+            liveStatus,
+            liveFixtureReady,
+            liveShows,
+            liveHint,
+            liveVisible,
+            goLiveVisible,
+            goLiveEnabled,
+            bridgeProgress,
+            castReady,
+            castConnecting,
+            castDeviceName,
+            mediaState,
+            castStage,
+            castError,
+            castEvents,
+            lastCastError,
+            receiverAlive,
+            castDiagnostics,
+            discovered,
+            selectedTitle = (EpisodeList.SelectedItem as Episode)?.Title,
+            playlistFilter = PlaylistFilter.SelectedItem as string,
+            playlists = listening.Playlists.ToDictionary(entry => entry.Key, entry => entry.Value.Count),
+            rows = EpisodeList.Items.Cast<Episode>().Take(24).Select(card => new
+            {
+                card.Key,
+                card.FavoriteChecked,
+                card.QueueChecked,
+                card.CanQueue,
+                card.CanFavorite,
+                card.Title,
+                card.DisplayTitle,
+                card.ChannelNumber,
+                card.ArtworkPlaceholder,
+                card.Kind,
+                card.Url,
+                card.SourcePage,
+                card.DisplayDate,
+                card.DisplayDuration,
+                card.ProgressLabel,
+                card.Position,
+                card.InProgress,
+                card.HasListened
+            })
+        };
+    }
+}

@@ -1,0 +1,324 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using Microsoft.Web.WebView2.Wpf;
+
+namespace FendeVio;
+
+public partial class MainWindow
+{
+    internal Grid SceneRoot, PresentationGrid, HeaderContent, LibraryWorkspace, LibraryContentGrid, SearchFilters, PlayerMiddleHost,
+        EpisodeColumnHead, NowTransportGrid, NowIdentityGrid, NowTrackPanel, SectionNavigation;
+    internal ColumnDefinition SidebarColumn, ClassicDockColumn, PortraitLeftColumn, PortraitRightColumn, LibraryColumn, UpNextColumn,
+        StateFilterColumn, PlaylistFilterColumn;
+    internal Border SidebarRail, Sidebar, PortraitSurface, SkinHeader, RetroReadout, SearchBubble, AlertBanner, PlayerNotice, UpNextPanel,
+        NowPlayingSurface, NowCastBadge, NowChannelArtworkFrame, SeekFrame;
+    internal Button SidebarToggle, CategoriesNav, AllChannelsNav, SearchBubbleButton, CastButton, QuickTuneButton, UpNextToggle, CompactButton,
+        TopButton, BrowserButton, HeaderMore, ReturnClassic, SkinButton, LayoutButton, AlertsButton, AlertListenButton, CategoryBackButton,
+        CategoryFilterButton, HostLiveButton, HostStationButton, ReturnToAirwaveButton, PlayPauseButton, PreviousPlaybackButton,
+        CurrentPlaylistButton, GoLiveButton, PreviousSection, NextSection, RestartLiveShowButton;
+    internal SkinBackdrop SceneArtwork;
+    internal ScrollViewer SidebarViewport, WorkspaceScroll;
+    internal DockPanel SidebarBody, SavedPlaceToolbar, CategoryToolbar;
+    internal StackPanel SidebarTop, SidebarFooter, Places, HeaderCopy, CatalogHeading, HostActions, LibraryActions, QueueEmpty, NowMetadata,
+        NowDevicePanel, LiveShowsPanel;
+    internal TextBox Filter, SearchBubbleInput, PlaceName, EpisodeSearch, NewPlaylistName;
+    internal SkinArtwork PortraitArtwork, HeaderArtwork;
+    internal TextBlock PortraitTitle, SkinEyebrow, SkinHeadline, HeaderSubtitle, CastLabel, AlertBannerTitle, AlertBannerDetail, CatalogTitle,
+        CatalogHosts, CatalogDescription, HostContext, SearchPlaceholder, EmptyLibraryTitle, EmptyLibraryMessage, LibraryStatus,
+        PlayerNoticeTitle, PlayerNoticeMessage, QueueSummary, NowOutputLabel, NowTitle, NowDeviceModel, NowStationName, NowSongName,
+        NowArtistName, NowSection, NowDetails, ElapsedTime, RemainingTime, LiveShowsHint, Status;
+    internal MenuItem ClassicConsoleMenu;
+    internal TabControl Views, LibraryCategories;
+    internal TabItem LibraryTab, PlayerTab;
+    internal ComboBox ListeningFilter, PlaylistFilter, EpisodeSort, PlaylistTarget, UpNextPlaylist, SectionPicker, LiveShowPicker;
+    internal Expander PlaylistActions;
+    internal CheckBox AutoAdvance;
+    internal ListBox EpisodeList, UpNextList;
+    internal WebView2 Player;
+    internal WrapPanel TransportButtons, NowOutputGroup;
+    internal Image NowDeviceImage, NowChannelArtwork;
+    internal Slider SeekSlider;
+    internal PlaybackRuler TimelineRuler;
+    internal ClassicPlayer ClassicView;
+
+    static readonly GridLength StarLength=new(1,GridUnitType.Star);
+
+    void InitializeComponent()
+    {
+        SceneRoot=new Grid();
+        SidebarColumn=new ColumnDefinition(); ClassicDockColumn=new ColumnDefinition();
+        SceneRoot.ColumnDefinitions.Add(SidebarColumn); SceneRoot.ColumnDefinitions.Add(ClassicDockColumn);
+
+        SidebarToggle=CreateButton(SidebarToggleClick);
+        SidebarRail=new Border{Child=SidebarToggle};
+        SceneRoot.Children.Add(InGrid(SidebarRail,0,0));
+        SceneArtwork=new SkinBackdrop();
+        SceneRoot.Children.Add(InGrid(SceneArtwork,0,0,2));
+
+        CategoriesNav=CreateButton(CategoriesNavClick);
+        AllChannelsNav=CreateButton(AllChannelsNavClick);
+        Filter=new TextBox(); Filter.TextChanged+=FilterChanged;
+        SidebarTop=Fill(new StackPanel(),CreateButton(NavigateClick),CreateButton(NavigateClick),CreateButton(NavigateClick),
+            CreateButton(OpenLibraryClick),CategoriesNav,AllChannelsNav,Filter);
+        SidebarFooter=Fill(new StackPanel(),CreateButton(SkinsClick),CreateButton(AboutClick),CreateButton(WebsiteClick));
+        DockPanel.SetDock(SidebarTop,Dock.Top); DockPanel.SetDock(SidebarFooter,Dock.Bottom);
+        Places=new StackPanel();
+        SidebarBody=Fill(new DockPanel(),SidebarTop,SidebarFooter,Places);
+        SidebarViewport=new ScrollViewer{Content=SidebarBody,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
+        Sidebar=new Border{Child=SidebarViewport};
+        SceneRoot.Children.Add(InGrid(Sidebar,0,0));
+
+        PortraitArtwork=new SkinArtwork(); PortraitTitle=new TextBlock();
+        PortraitSurface=new Border{Child=Fill(new Grid(),PortraitArtwork,PortraitTitle)};
+
+        HeaderArtwork=new SkinArtwork(); RetroReadout=new Border();
+        SkinEyebrow=new TextBlock(); SkinHeadline=new TextBlock(); HeaderSubtitle=new TextBlock();
+        HeaderCopy=Fill(new StackPanel(),SkinEyebrow,SkinHeadline,HeaderSubtitle);
+        SearchBubbleInput=new TextBox(); SearchBubbleInput.KeyDown+=SearchBubbleKeyDown;
+        var clearSearch=CreateButton(ClearServiceSearchClick); DockPanel.SetDock(clearSearch,Dock.Right);
+        SearchBubble=new Border{Child=Fill(new DockPanel(),clearSearch,SearchBubbleInput)};
+        SearchBubbleButton=CreateButton(SearchBubbleClick);
+        CastLabel=new TextBlock();
+        CastButton=CreateButton(CastClick); CastButton.Content=CastLabel;
+        QuickTuneButton=CreateButton(QuickTuneClick);
+        UpNextToggle=CreateButton(ToggleUpNextClick);
+        CompactButton=CreateButton(CompactClick);
+        TopButton=CreateButton(TopClick);
+        BrowserButton=CreateButton(BrowserClick);
+        HeaderMore=CreateButton(HeaderMoreClick);
+        ClassicConsoleMenu=CreateMenuItem(ReturnClassicClick);
+        var headerMenu=new ContextMenu();
+        foreach(var item in new[]{CreateMenuItem(CompactClick),CreateMenuItem(TopMenuClick),CreateMenuItem(BrowserClick),
+            CreateMenuItem(SkinsClick),CreateMenuItem(LayoutClick),ClassicConsoleMenu})
+            headerMenu.Items.Add(item);
+        HeaderMore.ContextMenu=headerMenu;
+        ReturnClassic=CreateButton(ReturnClassicClick);
+        SkinButton=CreateButton(SkinsClick);
+        LayoutButton=CreateButton(LayoutClick);
+        AlertsButton=CreateButton(AlertsClick);
+        var headerActions=Fill(new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right},
+            SearchBubble,SearchBubbleButton,CastButton,QuickTuneButton,UpNextToggle,CompactButton,TopButton,BrowserButton,HeaderMore,
+            ReturnClassic,SkinButton,LayoutButton,AlertsButton);
+        HeaderContent=Fill(new Grid(),HeaderCopy,headerActions);
+        SkinHeader=new Border{Child=Fill(new Grid(),HeaderArtwork,RetroReadout,HeaderContent)};
+
+        AlertListenButton=CreateButton(ListenToAlertClick);
+        AlertBannerTitle=new TextBlock(); AlertBannerDetail=new TextBlock();
+        AlertBanner=new Border{Child=Fill(new StackPanel(),CreateButton(DismissAlertClick),AlertListenButton,AlertBannerTitle,AlertBannerDetail)};
+
+        PlaceName=new TextBox();
+        SavedPlaceToolbar=Fill(new DockPanel(),CreateButton(BackClick),CreateButton(ReloadClick),CreateButton(SaveClick),PlaceName);
+
+        LibraryCategories=new TabControl(); LibraryCategories.SelectionChanged+=LibraryViewChanged;
+        CategoryBackButton=CreateButton(CategoryBackClick);
+        CategoryFilterButton=CreateButton(CategoryFilterClick);
+        CategoryToolbar=Fill(new DockPanel{LastChildFill=false},CategoryBackButton,CategoryFilterButton,CreateButton(ManageCategoriesClick));
+        CatalogTitle=new TextBlock(); CatalogHosts=new TextBlock(); CatalogDescription=new TextBlock();
+        HostContext=new TextBlock();
+        HostLiveButton=CreateButton(HostStationClick);
+        HostStationButton=CreateButton(HostStationClick);
+        HostActions=Fill(new StackPanel{Orientation=Orientation.Horizontal},HostContext,HostLiveButton,HostStationButton,CreateButton(ClearHostClick));
+        CatalogHeading=Fill(new StackPanel(),LibraryCategories,CategoryToolbar,CatalogTitle,CatalogHosts,CatalogDescription,HostActions);
+
+        StateFilterColumn=new ColumnDefinition(); PlaylistFilterColumn=new ColumnDefinition();
+        SearchFilters=new Grid();
+        SearchFilters.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        SearchFilters.ColumnDefinitions.Add(StateFilterColumn); SearchFilters.ColumnDefinitions.Add(PlaylistFilterColumn);
+        EpisodeSearch=new TextBox(); EpisodeSearch.TextChanged+=LibraryFilterChanged;
+        SearchPlaceholder=new TextBlock{IsHitTestVisible=false};
+        ListeningFilter=new ComboBox(); ListeningFilter.SelectionChanged+=LibraryFilterChanged;
+        PlaylistFilter=new ComboBox(); PlaylistFilter.SelectionChanged+=LibraryFilterChanged;
+        Fill(SearchFilters,InGrid(EpisodeSearch,0,0),InGrid(SearchPlaceholder,0,0),InGrid(ListeningFilter,0,1),InGrid(PlaylistFilter,0,2));
+
+        EpisodeSort=new ComboBox(); EpisodeSort.SelectionChanged+=LibraryFilterChanged;
+        PlaylistTarget=new ComboBox();
+        NewPlaylistName=new TextBox();
+        PlaylistActions=new Expander{Content=Fill(new StackPanel(),EpisodeSort,CreateButton(SaveEpisodeClick),CreateButton(AddPlaylistClick),
+            PlaylistTarget,CreateButton(ListenedClick),CreateButton(MoveUpClick),CreateButton(MoveDownClick),CreateButton(RemovePlaylistClick),
+            NewPlaylistName,CreateButton(CreatePlaylistClick))};
+        AutoAdvance=new CheckBox();
+        AutoAdvance.Checked+=AutoAdvanceChanged; AutoAdvance.Unchecked+=AutoAdvanceChanged;
+        LibraryActions=Fill(new StackPanel(),PlaylistActions,CreateButton(OpenNextClick),CreateButton(SeekBackClick),
+            CreateButton(SeekForwardClick),CreateButton(ResumeClick),AutoAdvance);
+
+        PlayerMiddleHost=new Grid();
+        EpisodeColumnHead=new Grid();
+        EpisodeList=new ListBox{ItemTemplate=CreateRowTemplate(OpenEpisodeClick,FavoriteRowClick,PlaylistRowClick,OpenEpisodeClick)};
+        EpisodeList.ContextMenuOpening+=EpisodeContextMenuOpening;
+        EpisodeList.PreviewMouseRightButtonDown+=EpisodeRightButtonDown;
+        EpisodeList.PreviewMouseLeftButtonDown+=LibraryMouseDown;
+        EpisodeList.PreviewMouseMove+=LibraryMouseMove;
+        EpisodeList.MouseDoubleClick+=EpisodeDoubleClick;
+        EmptyLibraryTitle=new TextBlock(); EmptyLibraryMessage=new TextBlock();
+        var emptyLibrary=Fill(new StackPanel(),EmptyLibraryTitle,EmptyLibraryMessage,CreateButton(ClearLibraryFiltersClick));
+        LibraryStatus=new TextBlock();
+        LibraryContentGrid=new Grid();
+        AddRows(LibraryContentGrid,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto,StarLength,GridLength.Auto);
+        Fill(LibraryContentGrid,InGrid(CatalogHeading,0,0),InGrid(SearchFilters,1,0),InGrid(LibraryActions,2,0),InGrid(PlayerMiddleHost,3,0),
+            InGrid(EpisodeColumnHead,4,0),InGrid(EpisodeList,5,0),InGrid(emptyLibrary,5,0),InGrid(LibraryStatus,6,0));
+        LibraryTab=new TabItem{Content=LibraryContentGrid};
+
+        PlayerNoticeTitle=new TextBlock(); PlayerNoticeMessage=new TextBlock();
+        ReturnToAirwaveButton=CreateButton(ReturnToAirwaveClick);
+        PlayerNotice=new Border{Child=Fill(new StackPanel(),PlayerNoticeTitle,PlayerNoticeMessage,ReturnToAirwaveButton)};
+        Player=new WebView2();
+        var playerGrid=new Grid();
+        AddRows(playerGrid,GridLength.Auto,StarLength);
+        Fill(playerGrid,InGrid(PlayerNotice,0,0),InGrid(Player,1,0));
+        PlayerTab=new TabItem{Content=playerGrid};
+
+        Views=new TabControl();
+        Views.Items.Add(LibraryTab); Views.Items.Add(PlayerTab);
+
+        UpNextPlaylist=new ComboBox(); UpNextPlaylist.SelectionChanged+=UpNextPlaylistChanged;
+        QueueSummary=new TextBlock();
+        var upNextHeader=Fill(new StackPanel(),CreateButton(CloseUpNextClick),UpNextPlaylist,CreateButton(AddSelectedUpNextClick),QueueSummary);
+        UpNextList=new ListBox{AllowDrop=true,ItemTemplate=CreateRowTemplate(RemoveUpNextClick)};
+        UpNextList.ContextMenuOpening+=QueueContextMenuOpening;
+        UpNextList.PreviewMouseRightButtonDown+=QueueRightButtonDown;
+        UpNextList.PreviewMouseLeftButtonDown+=QueueMouseDown;
+        UpNextList.PreviewMouseMove+=QueueMouseMove;
+        UpNextList.DragOver+=QueueDragOver;
+        UpNextList.DragLeave+=QueueDragLeave;
+        UpNextList.Drop+=QueueDrop;
+        UpNextList.PreviewKeyDown+=QueueKeyDown;
+        UpNextList.MouseDoubleClick+=QueueDoubleClick;
+        QueueEmpty=new StackPanel();
+        var queueButtons=Fill(new StackPanel{Orientation=Orientation.Horizontal},CreateButton(QueueMoveUpClick),CreateButton(QueueMoveDownClick),
+            CreateButton(QueuePlayClick));
+        var upNextBody=new Grid();
+        AddRows(upNextBody,GridLength.Auto,StarLength,GridLength.Auto);
+        Fill(upNextBody,InGrid(upNextHeader,0,0),InGrid(Fill(new Grid(),UpNextList,QueueEmpty),1,0),InGrid(queueButtons,2,0));
+        UpNextPanel=new Border{Child=upNextBody};
+
+        LibraryColumn=new ColumnDefinition(); UpNextColumn=new ColumnDefinition();
+        LibraryWorkspace=new Grid();
+        LibraryWorkspace.ColumnDefinitions.Add(LibraryColumn); LibraryWorkspace.ColumnDefinitions.Add(UpNextColumn);
+        Fill(LibraryWorkspace,InGrid(Views,0,0),InGrid(UpNextPanel,0,1));
+
+        PlayPauseButton=CreateButton(PlayPauseClick);
+        PreviousPlaybackButton=CreateButton(PreviousPlaybackClick);
+        TransportButtons=Fill(new WrapPanel(),PlayPauseButton,PreviousPlaybackButton,CreateButton(SeekBackClick),CreateButton(SeekForwardClick));
+
+        NowOutputLabel=new TextBlock();
+        NowCastBadge=new Border{Child=NowOutputLabel}; NowCastBadge.MouseLeftButtonUp+=CastOutputClick;
+        NowTitle=new TextBlock();
+        NowOutputGroup=Fill(new WrapPanel(),NowCastBadge,NowTitle);
+        NowDeviceImage=new Image(); NowDeviceModel=new TextBlock();
+        NowDevicePanel=Fill(new StackPanel{Orientation=Orientation.Horizontal},NowDeviceImage,NowDeviceModel);
+        NowDevicePanel.MouseLeftButtonUp+=CastOutputClick;
+        NowIdentityGrid=new Grid();
+        NowIdentityGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        NowIdentityGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        Fill(NowIdentityGrid,InGrid(NowOutputGroup,0,0),InGrid(NowDevicePanel,0,1));
+
+        NowChannelArtwork=new Image();
+        NowChannelArtworkFrame=new Border{Child=NowChannelArtwork};
+        NowStationName=new TextBlock(); NowSongName=new TextBlock(); NowArtistName=new TextBlock(); NowSection=new TextBlock(); NowDetails=new TextBlock();
+        NowTrackPanel=new Grid();
+        NowTrackPanel.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        NowTrackPanel.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        Fill(NowTrackPanel,InGrid(NowChannelArtworkFrame,0,0),
+            InGrid(Fill(new StackPanel(),NowStationName,NowSongName,NowArtistName,NowSection,NowDetails),0,1));
+        CurrentPlaylistButton=CreateButton(CurrentPlaylistClick);
+
+        ElapsedTime=new TextBlock(); RemainingTime=new TextBlock();
+        SeekSlider=new Slider();
+        SeekSlider.ValueChanged+=SeekSliderChanged;
+        SeekSlider.AddHandler(Thumb.DragStartedEvent,new DragStartedEventHandler(SeekDragStarted));
+        SeekSlider.AddHandler(Thumb.DragCompletedEvent,new DragCompletedEventHandler(SeekDragCompleted));
+        TimelineRuler=new PlaybackRuler();
+        var seekGrid=new Grid();
+        seekGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        seekGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        seekGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        AddRows(seekGrid,GridLength.Auto,GridLength.Auto);
+        Fill(seekGrid,InGrid(ElapsedTime,0,0),InGrid(SeekSlider,0,1),InGrid(RemainingTime,0,2),InGrid(TimelineRuler,1,1));
+        SeekFrame=new Border{Child=seekGrid};
+        GoLiveButton=CreateButton(GoLiveClick);
+
+        PreviousSection=CreateButton(PreviousSectionClick);
+        SectionPicker=new ComboBox(); SectionPicker.SelectionChanged+=SectionSelected;
+        NextSection=CreateButton(NextSectionClick);
+        SectionNavigation=new Grid();
+        SectionNavigation.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        SectionNavigation.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        SectionNavigation.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        Fill(SectionNavigation,InGrid(PreviousSection,0,0),InGrid(SectionPicker,0,1),InGrid(NextSection,0,2));
+
+        RestartLiveShowButton=CreateButton(RestartLiveShowClick);
+        LiveShowPicker=new ComboBox(); LiveShowPicker.SelectionChanged+=LiveShowSelected;
+        LiveShowsHint=new TextBlock();
+        LiveShowsPanel=Fill(new StackPanel(),RestartLiveShowButton,LiveShowPicker,LiveShowsHint);
+
+        NowMetadata=Fill(new StackPanel(),NowIdentityGrid,NowTrackPanel,CurrentPlaylistButton,SeekFrame,GoLiveButton,SectionNavigation,LiveShowsPanel);
+        NowTransportGrid=new Grid();
+        NowTransportGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        NowTransportGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        Fill(NowTransportGrid,InGrid(TransportButtons,0,0),InGrid(NowMetadata,0,1));
+        NowPlayingSurface=new Border{Child=NowTransportGrid};
+
+        Status=new TextBlock();
+
+        PortraitLeftColumn=new ColumnDefinition(); PortraitRightColumn=new ColumnDefinition();
+        PresentationGrid=new Grid();
+        PresentationGrid.ColumnDefinitions.Add(PortraitLeftColumn); PresentationGrid.ColumnDefinitions.Add(PortraitRightColumn);
+        AddRows(PresentationGrid,GridLength.Auto,GridLength.Auto,GridLength.Auto,StarLength,GridLength.Auto,GridLength.Auto);
+        Fill(PresentationGrid,InGrid(PortraitSurface,0,0),InGrid(SkinHeader,0,1),InGrid(AlertBanner,1,0,2),InGrid(SavedPlaceToolbar,2,0,2),
+            InGrid(LibraryWorkspace,3,0,2),InGrid(NowPlayingSurface,4,0,2),InGrid(Status,5,0,2));
+
+        WorkspaceScroll=new ScrollViewer{Content=PresentationGrid,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
+        WorkspaceScroll.PreviewMouseWheel+=WorkspaceMouseWheel;
+        SceneRoot.Children.Add(InGrid(WorkspaceScroll,0,1));
+
+        ClassicView=new ClassicPlayer();
+        SceneRoot.Children.Add(InGrid(ClassicView,0,1));
+
+        Content=SceneRoot;
+    }
+
+    static Button CreateButton(RoutedEventHandler click)
+    {
+        var button=new Button();
+        button.Click+=click;
+        return button;
+    }
+
+    static MenuItem CreateMenuItem(RoutedEventHandler click)
+    {
+        var item=new MenuItem();
+        item.Click+=click;
+        return item;
+    }
+
+    static DataTemplate CreateRowTemplate(params RoutedEventHandler[] clicks)
+    {
+        var row=new FrameworkElementFactory(typeof(StackPanel));
+        row.SetValue(StackPanel.OrientationProperty,Orientation.Horizontal);
+        foreach(var click in clicks)
+        {
+            var button=new FrameworkElementFactory(typeof(Button));
+            button.AddHandler(ButtonBase.ClickEvent,click);
+            row.AppendChild(button);
+        }
+        return new DataTemplate{VisualTree=row};
+    }
+
+    static T Fill<T>(T panel,params UIElement[] children) where T:Panel
+    {
+        foreach(var child in children) panel.Children.Add(child);
+        return panel;
+    }
+
+    static T InGrid<T>(T element,int row,int column,int columnSpan=1) where T:UIElement
+    {
+        Grid.SetRow(element,row); Grid.SetColumn(element,column); Grid.SetColumnSpan(element,columnSpan);
+        return element;
+    }
+
+    static void AddRows(Grid grid,params GridLength[] heights)
+    {
+        foreach(var height in heights) grid.RowDefinitions.Add(new RowDefinition{Height=height});
+    }
+}
