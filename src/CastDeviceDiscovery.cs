@@ -1,3 +1,3 @@
 namespace FendeVio;
 
-public sealed record CastDeviceIllustration(string Id, string Name, string Type, int Tile, string[] Aliases);
+public sealed record CastDeviceIllustration(string Id, string Name, string Type, int Tile, params string[] Aliases);

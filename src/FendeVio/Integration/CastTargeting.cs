@@ -67,10 +67,10 @@ public static class CastSourceResolver
                 matches[0].Url);
         }
         if (selected is not null &&
-            CastEntity.Parse(selected.Url) is { Type: "episode-audio" or "episode-podcast" } entity)
+            CastEntity.Parse(selected.Url) is { Type: "episode-audio" or "episode-podcast" } selectedEntity)
             return new CastTarget(
-                entity.Type,
-                entity.Id,
+                selectedEntity.Type,
+                selectedEntity.Id,
                 selected.Title,
                 Math.Max(0, double.IsFinite(selected.Position) ? selected.Position : 0),
                 0,
