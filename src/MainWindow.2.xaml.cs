@@ -265,9 +265,9 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
             source.Type != localCastExpectedType))
         {
             var fallback = listening.Episodes.Values.Concat(pageEpisodes)
-                .FirstOrDefault(ep => StreamingCast.TargetFor(ep) is { } target &&
-                                      target.EntityId == localCastExpectedId &&
-                                      target.EntityType == localCastExpectedType);
+                .FirstOrDefault(ep => CastEntity.Parse(ep.Url) is { } target &&
+                                      target.Id == localCastExpectedId &&
+                                      target.Type == localCastExpectedType);
             source = new NativeCastSource(localCastExpectedType, localCastExpectedId,
                 fallback?.Title ?? "Live SiriusXM", 0, 0, 0);
         }
