@@ -160,9 +160,7 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
     {
         if (castBridge?.Connected == true)
         {
-            var media = castBridge.Media;
-            var local = new CatalogSnapshot { Playback = media is null ? null : NativePlayback(media) };
-            UpdatePlayback(local);
+            RenderCastNowPlaying();
             return;
         }
         var source = await GetCurrentNativeCastSourceAsync();
@@ -179,6 +177,12 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
             playback.SeekEnd = Math.Max(playback.SeekEnd, source.Duration);
         }
         UpdatePlayback(new CatalogSnapshot { Playback = playback });
+    }
+    private void RenderCastNowPlaying()
+    {
+        var media = castBridge?.Media;
+        var local = new CatalogSnapshot { Playback = media is null ? null : NativePlayback(media) };
+        UpdatePlayback(local);
     }
     private void ResetPendingPlayback()
     {
@@ -208,7 +212,7 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
     {
         if (castBridge?.IsAlive == true) return castBridge;
         if (castStarting is not null) return await castStarting;
-        castStarting = StartCastBridgeAsync();
+        castStarting = EnsureCastBridge();
         try { return await castStarting; }
         finally { castStarting = null; }
     }
@@ -230,11 +234,7 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
         {
             await playbackTransitions.RunAsync(ticket, async token =>
             {
-            await (await EnsureCastBridgeAsync()).ConnectAsync(sink,
-                (requested?.Episode.Title ?? NowTitle.Text),
-                activeCastCheckpoint?.MediaId ?? requested?.Entity.Id ?? transferEntity,
-                resumeSession,
-                token);
+            await ConnectCastSinkAsync(sink, resumeSession, requested, transferEntity, transferPosition, token);
             await PauseLocalForCastAsync(token);
             });
         }
@@ -277,7 +277,7 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
         if (!localCastPlayIntent) { lastLocalCastSource = key; return; }
         var ticket = playbackTransitions.Begin();
         ResetPendingPlayback();
-        try { await playbackTransitions.RunAsync(ticket, async token => { await CompleteLocalCastTransferAsync(source, token, queueIdentity: true); lastLocalCastSource = key; }); }
+        try { await playbackTransitions.RunAsync(ticket, async token => { await MoveLocalSourceToCastAsync(source, key, token); lastLocalCastSource = key; }); }
         catch
         {
             if (playbackTransitions.IsCurrent(ticket))

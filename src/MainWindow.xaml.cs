@@ -14,7 +14,7 @@ using System.Windows.Controls;
 
 namespace FendeVio;
 
-public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class MainWindow : Window
 {
     private bool catalogLoadPending;
     private bool browsePageScoped;

@@ -232,7 +232,7 @@ public partial class MainWindow : Window
         if (command == "tuneLiveForTest")
             TuneLiveForTestAsync(Arg("id"));
         if (command == "nativeCastProbe")
-            TestNativeCastAsync();
+            RunNativeCastClientProbeAsync();
         if (command == "select")
             EpisodeList.SelectedItem = EpisodeList.Items.Cast<Episode>().FirstOrDefault(candidate =>
                 candidate.Url == Arg("url"));
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         if (command == "play" && EpisodeList.SelectedItem is Episode selected)
             OpenEpisode(selected);
         if (command == "queueContextOpen" && UpNextList.Items.Cast<QueueRow>()
-            .FirstOrDefault(row => row.Url == Arg("url")) is { } queueRow)
+            .FirstOrDefault(row => row.Episode.Url == Arg("url")) is { } queueRow)
         {
             queueMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
             queueMenu = CreateQueueMenu(queueRow, UpNextName);
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
         }
         if (command == "queueSelect")
             UpNextList.SelectedItem = UpNextList.Items.Cast<QueueRow>()
-                .FirstOrDefault(row => row.Url == Arg("url"));
+                .FirstOrDefault(row => row.Episode.Url == Arg("url"));
         if (command == "queueAdd")
             AddSelectedUpNextClick(this, new RoutedEventArgs());
         if (command == "queueDrop" && int.TryParse(Arg("index"), out int drop) &&
@@ -334,13 +334,13 @@ public partial class MainWindow : Window
         {
             if (eqWanted != (Arg("value") == "true"))
                 ClassicView.EqOn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            ApplyClassicEqAsync();
+            FetchClassicEqualizerAsync();
         }
         if (command == "eqBand" && int.TryParse(Arg("index"), out int band) && band >= 0 &&
             band < eqBands.Count && double.TryParse(Arg("db"), out double gain))
         {
             eqBands[band].Value = Math.Clamp(gain, -12, 12);
-            ApplyClassicEqAsync();
+            FetchClassicEqualizerAsync();
         }
         if (command == "playPause")
             PlayPauseClick(this, new RoutedEventArgs());
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
         if (command == "castPickerClick")
             castWindow?.TestDeviceClick(Arg("name"));
         if (command == "connectCast")
-            TestConnectCastAsync(Arg("name"));
+            ConnectNativeCastingAsync(Arg("name"));
         if (command == "disconnectCast" && castBridge is not null)
             DisconnectCastAsync();
         if (command == "compact")

@@ -130,7 +130,7 @@ public partial class MainWindow : Window
     private async Task<T?> ReadAlertFeedAsync<T>(string operation, string argument)
     {
         var script = $"(async()=>{{const sdk=await import({JsonSerializer.Serialize(nativeCastSdkUrl)});return await sdk[{JsonSerializer.Serialize(operation)}]?.({JsonSerializer.Serialize(argument)})??null;}})()";
-        var json = await EvaluatePlaybackAsync(script, allowMissing: true);
+        var json = await EvaluatePlaybackAsync(script, true);
         return json.ValueKind != JsonValueKind.Object ? default : JsonSerializer.Deserialize<T>(json);
     }
 
@@ -293,6 +293,86 @@ public partial class MainWindow : Window
         InitializeCastRestore();
         StartIntegrationDriver();
     }
+
+    // The 2-second page poll: reads the SiriusXM page and what plays, and feeds the library and the player from it.
+    private async Task RefreshCatalog()
+    {
+        if (refreshing || libraryClosed || Player.CoreWebView2 is null || catalogScript.Length == 0) return;
+        refreshing = true;
+        try
+        {
+            await CheckAuthenticationAsync();
+            var snapshot = JsonSerializer.Deserialize<CatalogSnapshot>(await EvaluatePlaybackAsync(catalogScript)) ?? new CatalogSnapshot();
+            if (RefreshCatalogDestination(snapshot) && !snapshot.Loading && (!browsePageScoped || Canonical(snapshot.Url) == browseDestination))
+            {
+                pageEpisodes = snapshot.Items.Where(e => IsSirius(e.Url)).Select(e => { e.Url = Canonical(e.Url); return e; }).DistinctBy(e => e.Key).ToList();
+                if (libraryView == "browse" && hostName.Length == 0)
+                {
+                    CatalogTitle.Text = snapshot.Title; CatalogHosts.Text = snapshot.Hosts; CatalogDescription.Text = snapshot.Description;
+                }
+            }
+            await RefreshServiceSearchAsync(snapshot);
+            await RefreshHostNavigationAsync();
+            if (castBridge?.Connected == true)
+            {
+                await castBridge.RefreshSessionAsync();
+                while (castBridge.TakeFinished() is { } ended)
+                    if (ended.SessionId + ":" + ended.EntityId != lastFinishedToken)
+                    {
+                        lastFinishedToken = ended.SessionId + ":" + ended.EntityId;
+                        UpdatePlayback(new CatalogSnapshot { Playback = NativePlayback(ended) });
+                    }
+                RenderCastNowPlaying();
+                CaptureCastSession();
+            }
+            else
+            {
+                if (snapshot.Playback is { } local && nativeCastSdkUrl.Length > 0 && await GetCurrentNativeCastSourceAsync() is { } source)
+                {
+                    local.EntityId = source.Id;
+                    local.Live = source.Type == "channel-linear";
+                    if (local.Title.Length == 0) local.Title = source.Title;
+                }
+                if (snapshot.Finished is { } finished && finished.EntityId + ":" + finished.Title != lastFinishedToken)
+                {
+                    lastFinishedToken = finished.EntityId + ":" + finished.Title;
+                    UpdatePlayback(new CatalogSnapshot { Playback = finished });
+                }
+                UpdatePlayback(snapshot);
+                if (castDesired && castBridge is not null && !connectingCast && activeCastCheckpoint is not null)
+                    Status.Text = "The connection to " + activeCastCheckpoint.DeviceName + " was lost. Press Play to resume there.";
+            }
+            await RefreshRecordedSectionsAsync();
+            if (pendingEpisode is { } pending && Canonical(snapshot.Url) == Canonical(pending.SourcePage) && !snapshot.Loading)
+            {
+                var id = JsonSerializer.Serialize(CastEntity.Parse(pending.Url)?.Id ?? "");
+                var pressed = await EvaluatePlaybackAsync("(()=>{const b=[...document.querySelectorAll('main button')].find(b=>window.__airwavePlaybackTarget?.(b)?.entityId===" + id + ");b?.click();return !!b;})()");
+                if (pressed.ValueKind == JsonValueKind.True) pendingEpisode = null;
+                else if (++pendingPlayAttempts >= 10) { pendingEpisode = null; ShowPlaybackProblem(pending.Title); }
+            }
+            if ((DateTimeOffset.UtcNow - lastLibraryWrite).TotalSeconds >= 30) WriteLibrary();
+            RefreshEpisodeList();
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or JsonException or COMException) { }
+        finally { refreshing = false; }
+    }
+
+    // Opens a show or channel page's listings in the library; the player page loads behind it.
+    private async Task OpenCatalogDestinationAsync(Episode item)
+    {
+        LeaveSearchForBrowse();
+        ClearHostClick(this, new RoutedEventArgs());
+        browseDestination = Canonical(item.Url); browseDestinationTitle = item.Title;
+        browseRequestedAt = DateTimeOffset.UtcNow; browseRequestRevision++;
+        catalogLoadPending = browsePageScoped = true; pageEpisodes = [];
+        Views.SelectedItem = LibraryTab; renderKey = ""; RefreshEpisodeList();
+        await NavigatePlayerAsync(item.Url, false);
+    }
+
+    // The library's item for a SiriusXM entity id, preferring the one listed on the given page.
+    private Episode? FindEpisodeChannel(Guid id, string page) =>
+        pageEpisodes.Concat(listening.Episodes.Values).Where(e => CastEntity.Parse(e.Url)?.Id == id.ToString())
+            .OrderByDescending(e => Canonical(e.SourcePage) == Canonical(page)).FirstOrDefault();
 
     private void OnPlayerNavigating(string url)
     {

@@ -1,6 +1,5 @@
 using Sharpcaster;
 using Sharpcaster.Models;
-using Sharpcaster.Models.Media;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Globalization;
@@ -235,7 +234,7 @@ public partial class MainWindow : Window
         try
         {
             var script="(async()=>{const sdk=await import("+JsonSerializer.Serialize(liveShowsSdkUrl)+");return await sdk.__airwaveLiveShows?.("+JsonSerializer.Serialize(media.EntityId)+","+JsonSerializer.Serialize(media.WindowStartTimestamp)+","+JsonSerializer.Serialize(media.WindowEndTimestamp)+")??[];})()";
-            var result=await EvaluatePlaybackAsync(script).WaitAsync(TimeSpan.FromSeconds(20));
+            var result=await EvaluatePlaybackAsync(script,true).WaitAsync(TimeSpan.FromSeconds(20));
             liveShowsMetadataStatus=result.ValueKind==JsonValueKind.Array ? $"received {result.GetArrayLength()}" : "invalid response";
             var current=castBridge?.Media;
             if(current is { Live:true } && castBridge!.Connected && current.EntityId==media.EntityId && liveShowsChannel==media.EntityId)
@@ -287,8 +286,21 @@ public partial class MainWindow : Window
     {
         var local=await EvaluatePlaybackAsync(mediaHealthScript,false);
         var nativeScript="(async()=>{const s=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return s.__airwavePlaybackHealth?.()??null;})()";
-        var nativeHealth=await EvaluatePlaybackAsync(nativeScript);
+        var nativeHealth=await EvaluatePlaybackAsync(nativeScript,true);
         mediaHealthForTest=JsonSerializer.SerializeToElement(new{element=local,native=nativeHealth});
+    }
+
+    // Starts the entity in the page's own player and waits until it plays. Without `tune`, an entity the page
+    // already holds is resumed where it is instead of being tuned again.
+    async Task StartLocalPlaybackAsync(Episode episode,CastEntity entity,CancellationToken token,bool tune=true)
+    {
+        var before=await EvaluatePlaybackAsync(mediaHealthScript,false);
+        var sameSource=(await GetCurrentNativeCastSourceAsync())?.Id==entity.Id;
+        token.ThrowIfCancellationRequested();
+        localBootstrapCount++;
+        if(tune || !sameSource)
+            await EvaluatePlaybackAsync("(async()=>{const sdk=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");await sdk.t().play("+JsonSerializer.Serialize(entity.Id)+","+JsonSerializer.Serialize(entity.Type)+");return true;})()",true);
+        if(!await WaitForLocalStartAsync(entity,before,sameSource,token)) throw new InvalidOperationException("The player did not start "+episode.Title+".");
     }
 
     async Task<bool> WaitForLocalStartAsync(CastEntity entity,JsonElement before,bool sameSource,CancellationToken token)
@@ -302,7 +314,7 @@ public partial class MainWindow : Window
             token.ThrowIfCancellationRequested();
             var source=await GetCurrentNativeCastSourceAsync();
             var health=await EvaluatePlaybackAsync(mediaHealthScript,false);
-            var native=await EvaluatePlaybackAsync("(async()=>{const s=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return s.__airwavePlaybackHealth?.()??null;})()");
+            var native=await EvaluatePlaybackAsync("(async()=>{const s=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return s.__airwavePlaybackHealth?.()??null;})()",true);
             var bound=sameSource ||
                 native.ValueKind==JsonValueKind.Object && native.TryGetProperty("entity",out var boundEntity) && boundEntity.GetString()==entity.Id ||
                 health.GetProperty("epoch").GetInt32()!=before.GetProperty("epoch").GetInt32() || health.GetProperty("node").GetInt32()!=before.GetProperty("node").GetInt32();
@@ -312,7 +324,7 @@ public partial class MainWindow : Window
                 native.TryGetProperty("entity",out var nativeEntity) && nativeEntity.GetString()==entity.Id)
             {
                 resumed=true;
-                await EvaluatePlaybackAsync("(async()=>{const s=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return await s.__airwaveResumeEntity?.("+JsonSerializer.Serialize(entity.Type)+","+JsonSerializer.Serialize(entity.Id)+");})()");
+                await EvaluatePlaybackAsync("(async()=>{const s=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return await s.__airwaveResumeEntity?.("+JsonSerializer.Serialize(entity.Type)+","+JsonSerializer.Serialize(entity.Id)+");})()",true);
             }
             if(source?.Id==entity.Id && bound && health.GetProperty("playing").GetBoolean() && health.GetProperty("ready").GetInt32()>=2 &&
                 health.GetProperty("error").GetInt32()==0)

@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         {
             var metadata = castBridge?.Connected == true ? castBridge.RecordedMetadata : null;
             if (metadata?.EntityId != id && nativeCastSdkUrl.Length > 0)
-                metadata = RecordedSections.Parse(await EvaluatePlaybackAsync("(async()=>{const sdk=await import(" + JsonSerializer.Serialize(nativeCastSdkUrl) + ");return sdk.__airwaveRecordedSections?.()??null;})()"));
+                metadata = RecordedSections.Parse(await EvaluatePlaybackAsync("(async()=>{const sdk=await import(" + JsonSerializer.Serialize(nativeCastSdkUrl) + ");return sdk.__airwaveRecordedSections?.()??null;})()", true));
             if (metadata?.EntityId != id || revision != playbackTransitions.Revision || nowMedia?.EntityId != id)
                 return;
             if (recordedSectionCache.Count >= 50) recordedSectionCache.Remove(recordedSectionCache.Keys.First());
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         var result = await RestorePreviousLocalAsync(new PlaybackReturnPoint("channel-linear", id, title, 0, timestamp), token);
         if (result.Contains("closest available listening position"))
         {
-            await EvaluatePlaybackAsync("(async()=>{const sdk=await import(" + JsonSerializer.Serialize(nativeCastSdkUrl) + ");return await sdk.__airwaveResumeEntity?.('channel-linear'," + JsonSerializer.Serialize(id) + ");})()");
+            await EvaluatePlaybackAsync("(async()=>{const sdk=await import(" + JsonSerializer.Serialize(nativeCastSdkUrl) + ");return await sdk.__airwaveResumeEntity?.('channel-linear'," + JsonSerializer.Serialize(id) + ");})()", true);
             token.ThrowIfCancellationRequested();
         }
         return result.Contains("closest available listening position") ? "Auto-tuned to the closest available position to the song's beginning." : "Auto-tuned live; this channel's earlier audio is unavailable.";

@@ -14,14 +14,19 @@ public partial class MainWindow : Window
     static readonly Dictionary<string, string[]> categorySuggestionCache = new(StringComparer.Ordinal);
     internal static void Bind(DependencyObject target, DependencyProperty property, object source, string path, BindingMode mode = BindingMode.OneWay) =>
         BindingOperations.SetBinding(target, property, new Binding(path) { Source = source, Mode = mode });
-    Episode Remember(Episode item)
+    Episode? Remember(Episode item)
     {
+        if (!CanAddToPlaylist(item))
+        {
+            LibraryStatus.Text = "This card has not loaded its link yet. Open it in the player first.";
+            return null;
+        }
         item.Url = IsSirius(item.Url) ? Canonical(item.Url) : "";
         item.Image = Uri.TryCreate(item.Image, UriKind.Absolute, out var imageUri)
             && imageUri.Scheme == Uri.UriSchemeHttps && imageUri.Host.EndsWith(".siriusxm.com", StringComparison.OrdinalIgnoreCase) ? item.Image : "";
-        if (item.Kind == "host") return item;
-        if (listening.Episodes.TryGetValue(item.Url, out var existing)) { CopyMetadata(item, existing); return existing; }
-        if (item.Url.Length > 0) listening.Episodes[item.Url] = item;
+        var key = PlaylistKey(item);
+        if (listening.Episodes.TryGetValue(key, out var existing)) { CopyMetadata(item, existing); return existing; }
+        listening.Episodes[key] = item;
         return item;
     }
 

@@ -8,8 +8,6 @@ namespace FendeVio;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record AlertChannelPage;
-
     private sealed record AlertEvent(string EventId, string ChannelId, string Name);
 
     private sealed record AlertChannelData(List<MusicAiring> Music, List<AlertEvent> Events);

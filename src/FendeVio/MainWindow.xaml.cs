@@ -195,7 +195,7 @@ public partial class MainWindow : Window
 	                    listening.Episodes.GetValueOrDefault(listening.PlayingEpisode) is { } current &&
 	                    CastEntity.Parse(current.Url) is not null)
 	                {
-	                    OpenEpisode(current, listening.PlayingPlaylist, resumePosition: 0);
+	                    OpenEpisode(current, listening.PlayingPlaylist);
 	                    return;
 	                }
 	                Status.Text = message;

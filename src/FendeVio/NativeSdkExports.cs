@@ -29,8 +29,9 @@ export const __airwavePlaybackSource=()=>{
 };
 export const __airwavePlaybackHealth=()=>{const entity=__airwaveEntity(),m=__airwaveMedia();
   return {ready:!!__airwaveInstance(),entity:entity?.id||'',type:entity?.type||'',playing:!!m&&!m.paused&&!m.ended,position:m?.currentTime||0,buffered:m?.readyState||0};};
-export const __airwaveResumeEntity=async(type,id)=>{const entity=__airwaveEntity();if(entity?.type!==type||entity.id!==id)return false;
-  const api={{{getApiFn}}}();if(typeof api?.play==='function')await api.play();else await __airwaveMedia()?.play();return true;};
+export const __airwaveResumeEntity=async(type,id)=>{const entity=__airwaveEntity(),m=__airwaveMedia();
+  if(entity?.type===type&&entity.id===id&&m){await m.play();return true;}
+  await {{{getApiFn}}}().play(id,type);return true;};
 export const __airwaveRecordedSections=()=>{
   const tune=__airwaveTune(),aod=tune?.streams?.find(s=>s?.metadata?.aod?.episode)?.metadata.aod;if(!aod)return null;
   const begin=Date.parse(aod.episode.startTimestamp);if(!Number.isFinite(begin))return null;

@@ -124,7 +124,7 @@ public partial class MainWindow : Window
                     if (!root.TryGetProperty("type", out var kind))
                         return;
                     if (kind.GetString() == "airwaveDocumentReady")
-                        await EvaluatePlaybackAsync("window.__airwaveNativeCastActive=" + (castBridge?.Connected == true ? "true" : "false"), refreshHosts: false);
+                        await EvaluatePlaybackAsync("window.__airwaveNativeCastActive=" + (castBridge?.Connected == true ? "true" : "false"));
                     if (kind.GetString() == "airwavePlaybackIntent")
                         await ObserveLocalPlaybackIntentAsync(
                             root.TryGetProperty("entityId", out var id) ? id.GetString() ?? "" : "",
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
         {
             // Prefer SiriusXM's own SPA navigation so the document can stay mounted.
             string wanted = JsonSerializer.Serialize(Canonical(url));
-            var clicked = await EvaluatePlaybackAsync(@"(()=>{const wanted=" + wanted + @";const a=[...document.querySelectorAll('a[href]')].find(a=>a.href.split('?')[0].replace(/\/$/,'')===wanted);const labels={'/player/search':['Search'],'/player':['Discover'],'/player/my-library':['Library']};const names=labels[new URL(wanted).pathname]||[];const control=a||[...document.querySelectorAll('nav button,aside button,[role=navigation] button,button[aria-label]')].find(b=>names.includes((b.getAttribute('aria-label')||b.textContent||'').trim()));if(!control){if(typeof history.state?.idx!=='number')return false;history.pushState({usr:null,key:Math.random().toString(36).slice(2,10),idx:history.state.idx+1},'',wanted);window.dispatchEvent(new PopStateEvent('popstate',{state:history.state}));return true;}window.__airwaveRouting=true;try{control.click();}finally{window.__airwaveRouting=false;}return true;})()", refreshHosts: false);
+            var clicked = await EvaluatePlaybackAsync(@"(()=>{const wanted=" + wanted + @";const a=[...document.querySelectorAll('a[href]')].find(a=>a.href.split('?')[0].replace(/\/$/,'')===wanted);const labels={'/player/search':['Search'],'/player':['Discover'],'/player/my-library':['Library']};const names=labels[new URL(wanted).pathname]||[];const control=a||[...document.querySelectorAll('nav button,aside button,[role=navigation] button,button[aria-label]')].find(b=>names.includes((b.getAttribute('aria-label')||b.textContent||'').trim()));if(!control){if(typeof history.state?.idx!=='number')return false;history.pushState({usr:null,key:Math.random().toString(36).slice(2,10),idx:history.state.idx+1},'',wanted);window.dispatchEvent(new PopStateEvent('popstate',{state:history.state}));return true;}window.__airwaveRouting=true;try{control.click();}finally{window.__airwaveRouting=false;}return true;})()");
             if (revision != navigationRevision) return;
             if (clicked.ValueKind == JsonValueKind.True) return;
         }

@@ -14,7 +14,6 @@ namespace FendeVio;
 
 public partial class MainWindow
 {
-    private bool catalogLoadPending;
     private DateTimeOffset browseRequestedAt;
     private bool categoryCatalogBusy;
     private bool categoryCatalogComplete;
@@ -164,7 +163,7 @@ public partial class MainWindow
         Episode[] entries = [.. CategoryEntries()];
         if (activeCategoryId.Length > 0)
         {
-            CategoryTree.First(listening.Categories, c => c.Id==activeCategoryId);
+            listening.Categories.First(c => c.Id==activeCategoryId);
             yield return new Episode { Kind="category", Title="‹ All categories", Url="category:", Show="Choose another category" };
         }
         foreach (LibraryCategory c in listening.Categories.Where(c => c.ParentId==activeCategoryId))
@@ -226,6 +225,19 @@ public partial class MainWindow
         menu.Items.Add(new Separator());
         MenuItem edit=new(){Header="Edit categories…"};edit.Click+=ManageCategoriesClick;menu.Items.Add(edit);
         menu.PlacementTarget=CategoryFilterButton;menu.IsOpen=true;
+    }
+
+    private void ManageCategoriesClick (object sender,RoutedEventArgs e)
+    {
+        CategoryEditorWindow editor=new(listening.Categories){Owner=this};
+        if (editor.ShowDialog()!=true) return;
+        listening.Categories=editor.Categories;
+        HashSet<string> ids=[.. listening.Categories.Select(c=>c.Id)];
+        foreach (List<string> assigned in listening.CategoryAssignments.Values) assigned.RemoveAll(id=>!ids.Contains(id));
+        if (!ids.Contains(activeCategoryId)) activeCategoryId="";
+        WriteLibrary();
+        renderKey="";
+        if (libraryView=="categories") SetCategory(activeCategoryId); else RefreshEpisodeList();
     }
 
     private void QuickTuneClick (object sender,RoutedEventArgs e)

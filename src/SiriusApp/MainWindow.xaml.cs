@@ -16,9 +16,6 @@ using System.Windows.Shapes;
 using Microsoft.Web.WebView2.Core;
 using Path = System.IO.Path;
 using Sharpcaster.Channels;
-using Sharpcaster.Controllers;
-using Sharpcaster.Models.Media;
-using Sharpcaster.Models.MediaStatus;
 
 namespace FendeVio;
 
@@ -27,12 +24,7 @@ public partial class MainWindow : Window
     void RestoreWindowPlacement()
     {
         var screens = new List<WindowScreen>();
-        EnumDisplayMonitors(nint.Zero, nint.Zero, (handle, _, _, _) =>
-        {
-            var info = MonitorInfo(handle);
-            screens.Add(new(info.Work.Left, info.Work.Top, info.Work.Width, info.Work.Height, info.Flags == 1, info.Dpi));
-            return true;
-        }, nint.Zero);
+        EnumDisplayMonitors(nint.Zero, nint.Zero, (nint handle, nint _, ref NativeRect _, nint _) => AddMonitorScreen(screens, handle), nint.Zero);
         if (windowLayout.Fit(screens, (int)MinWidth, (int)MinHeight) is not (var saved, var screen)) return;
         MinWidth = Math.Min(MinWidth, screen.Work.Width * 96d / Math.Max(48, screen.Dpi));
         MinHeight = Math.Min(MinHeight, screen.Work.Height * 96d / Math.Max(48, screen.Dpi));

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
@@ -31,6 +32,7 @@ public partial class MainWindow : Window
         }
         TimelineRuler.Visibility = media != null && !media.Live && media.Duration > 0
             ? Visibility.Visible : Visibility.Collapsed;
+        TimelineRuler.Duration = media is { Live: false, Duration: > 0 } ? media.Duration : 0;
         if (eqWanted || currentSkin.Id == "retro") QueueClassicEq();
         RenderLiveShows(media);
         GoLiveButton.Visibility = media?.Live == true && castBridge?.Connected == true ? Visibility.Visible : Visibility.Collapsed;
@@ -240,6 +242,87 @@ public partial class MainWindow : Window
         InitializeWorkspaceLayout();
         skinPreferences = SkinPreferences.Load(SkinPath);
         ApplyAppearance(PlayerSkin.Find(skinPreferences.Selected), skinPreferences.Get(PlayerSkin.Find(skinPreferences.Selected)));
+    }
+    // The classic console mirrors the main controls; its equaliser and spectrum work on the page's audio through ClassicAudio.js.
+    private void InitializeClassicPlayer()
+    {
+        var view = ClassicView;
+        view.Cast.Click += CastClick; view.Library.Click += (_, _) => OpenClassicLibrary(); view.Skins.Click += SkinsClick; view.Website.Click += WebsiteClick;
+        view.Play.Click += PlayPauseClick; view.Previous.Click += PreviousPlaybackClick; view.Back.Click += SeekBackClick; view.Forward.Click += SeekForwardClick;
+        view.Next.Click += OpenNextClick; view.Live.Click += GoLiveClick; view.Current.Click += CurrentPlaylistClick;
+        view.Add.Click += AddSelectedUpNextClick; view.Up.Click += QueueMoveUpClick; view.Down.Click += QueueMoveDownClick;
+        view.Remove.Click += (_, _) => { if (UpNextList.SelectedItem is QueueRow row) RemoveQueueItem(UpNextName, row.Key); };
+        view.Lists.Click += (_, _) => view.Playlist.IsDropDownOpen = true;
+        view.EqOn.Click += (_, _) => { eqWanted = !eqWanted; view.EqOn.Content = eqWanted ? "On ✓" : "On"; QueueClassicEq(); };
+        view.EqFlat.Click += (_, _) => { foreach (var band in eqBands) band.Value = 0; view.Preamp.Value = 0; };
+        Bind(view.Track, ClassicLedText.TextProperty, NowTitle, "Text");
+        Bind(view.Details, ClassicLedText.TextProperty, NowDetails, "Text");
+        Bind(view.Clock, TextBlock.TextProperty, ElapsedTime, "Text");
+        Bind(view.Remaining, TextBlock.TextProperty, RemainingTime, "Text");
+        Bind(view.Connection, TextBlock.TextProperty, NowOutputLabel, "Text");
+        Bind(view.Summary, TextBlock.TextProperty, QueueSummary, "Text");
+        Bind(view.Seek, System.Windows.Controls.Primitives.RangeBase.MinimumProperty, SeekSlider, "Minimum");
+        Bind(view.Seek, System.Windows.Controls.Primitives.RangeBase.MaximumProperty, SeekSlider, "Maximum");
+        Bind(view.Seek, IsEnabledProperty, SeekSlider, "IsEnabled");
+        Bind(view.Seek, System.Windows.Controls.Primitives.RangeBase.ValueProperty, SeekSlider, "Value", System.Windows.Data.BindingMode.TwoWay);
+        System.Windows.Data.BindingOperations.SetBinding(view.Play, ContentControl.ContentProperty,
+            new System.Windows.Data.Binding("Content") { Source = PlayPauseButton, Converter = new ClassicTransport() });
+        Bind(view.Playlist, ItemsControl.ItemsSourceProperty, UpNextPlaylist, "ItemsSource");
+        Bind(view.Playlist, System.Windows.Controls.Primitives.Selector.SelectedItemProperty, UpNextPlaylist, "SelectedItem", System.Windows.Data.BindingMode.TwoWay);
+        view.Preamp.Minimum = -12; view.Preamp.Maximum = 12;
+        view.Preamp.ValueChanged += (_, _) => QueueClassicEq();
+        for (int i = 0; i < 10; i++)
+        {
+            var band = new Slider { Orientation = Orientation.Vertical, Minimum = -12, Maximum = 12, Height = 76, Margin = new Thickness(4, 0, 4, 0) };
+            band.ValueChanged += (_, _) => QueueClassicEq();
+            eqBands.Add(band);
+            view.EqBands.Children.Add(band);
+        }
+        eqDebounce.Tick += async (_, _) => { eqDebounce.Stop(); await FetchClassicEqualizerAsync(); };
+        spectrumTimer.Tick += async (_, _) =>
+        {
+            if (spectrumBusy || DateTimeOffset.UtcNow < spectrumApplyAt || Player.CoreWebView2 is null) return;
+            spectrumBusy = true;
+            try
+            {
+                var frame = await EvaluatePlaybackAsync("window.__airwaveEqualizer?.frame()??null");
+                bool available = frame.ValueKind == JsonValueKind.Object && frame.GetProperty("available").GetBoolean();
+                view.Spectrum.SetFrame(available ? frame.GetProperty("levels").EnumerateArray().Select(level => level.GetDouble()).ToArray() : [],
+                    available ? frame.GetProperty("rms").GetDouble() : 0, available);
+                view.SpectrumStatus.Text = available ? "" : castBridge?.Connected == true ? "Spectrum unavailable while casting" : "Play on this PC for the spectrum";
+                if (!available) spectrumApplyAt = DateTimeOffset.UtcNow.AddSeconds(1);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or KeyNotFoundException or System.Runtime.InteropServices.COMException)
+            { spectrumApplyAt = DateTimeOffset.UtcNow.AddSeconds(2); }
+            finally { spectrumBusy = false; }
+        };
+        view.IsVisibleChanged += (_, _) =>
+        {
+            if (view.IsVisible) { spectrumTimer.Start(); QueueClassicEq(); return; }
+            spectrumTimer.Stop(); eqDebounce.Stop();
+            view.Spectrum.SetFrame([], 0, false);
+        };
+    }
+    private void QueueClassicEq()
+    {
+        eqDebounce.Stop();
+        eqDebounce.Start();
+    }
+    private async Task ReadClassicEqProbeAsync() => classicEqProbe = await EvaluatePlaybackAsync("window.__airwaveEqualizer?.status??null");
+    private void ReturnClassicClick(object sender, RoutedEventArgs e)
+    {
+        bool show = ClassicView.Visibility != Visibility.Visible;
+        classicLibraryOpen = !show;
+        classicDrawerOpen = show;
+        SetClassicPresentation(show);
+        ConfigureResponsiveLayout();
+    }
+    private void OpenClassicLibrary()
+    {
+        if (ClassicView.Visibility != Visibility.Visible) return;
+        classicLibraryOpen = true;
+        classicDrawerOpen = false;
+        SetClassicPresentation(false);
     }
     public void ApplyAppearance(PlayerSkin skin, SkinOptions options)
     {

@@ -35,12 +35,6 @@ public partial class MainWindow : Window
 	DateTimeOffset? startupCastReadyAt;
 	DateTimeOffset nextCastRestoreProbe;
 	bool restoringCast;
-	bool catalogLoadPending;
-	bool browsePageScoped;
-	DateTimeOffset browseRequestedAt;
-	long browseRequestRevision;
-	bool categoryCatalogBusy;
-	bool categoryCatalogComplete;
 	bool spectrumBusy;
 	DateTimeOffset spectrumApplyAt;
 	bool eqBusy;
@@ -57,21 +51,8 @@ public partial class MainWindow : Window
 	DataTemplate originalQueueTemplate;
 	Episode rightClickedEpisode;
 	ContextMenu episodeMenu;
-	Episode pendingEpisode;
 	int pendingPlayAttempts;
-	Episode resumeAfterStart;
 	double resumeAfterPosition;
-	JsonElement? footerForTest;
-	bool hostSearchPending;
-	long hostRevision;
-	DateTimeOffset hostScheduleFetched;
-	bool hostScheduleLoading;
-	NativeCastSource testNativeSource;
-	JsonElement? pageInfoForTest;
-	JsonElement? sdkProbeForTest;
-	JsonElement? alertFeedProbe;
-	JsonElement? onNowForTest;
-	bool serviceSearchLoading;
 	bool serviceSearchSubmitted;
 	long serviceSearchRevision;
 	DateTimeOffset serviceSearchSubmittedAt;
@@ -99,7 +80,6 @@ public partial class MainWindow : Window
 	long documentNavigationCount;
 	long viewSwitchCount;
 	long navigationRevision;
-	NativeCastBridge castBridge;
 	CastDeviceWindow castWindow;
 	Task<NativeCastBridge> castStarting;
 	bool closingCast;
@@ -113,8 +93,6 @@ public partial class MainWindow : Window
 	bool draggingSeek;
 	double seekWindowStart;
 	bool liveActionBusy;
-	bool localCastPlayIntent;
-	DateTimeOffset localCastIntentAt;
 	ResourceDictionary activeSkinResources;
 	QueueRow rightClickedQueueRow;
 	ContextMenu queueMenu;
@@ -175,7 +153,7 @@ public partial class MainWindow : Window
 		$"}};\r\n" +
 		$"export const __airwaveNowTrack=async(argument)=>{{\r\n" +
 		$"  if(typeof {live}!=='function')return null;\r\n" +
-		$"  const {{Id:id,Timestamp:seconds}}=JSON.parse(argument),at=seconds*1000;\r\n" +
+		$"  const {{id,timestamp:seconds}}=JSON.parse(argument),at=seconds*1000;\r\n" +
 		$"  const r=await {live}({{channelId:id,startTimestamp:new Date(at-900000).toISOString(),endTimestamp:new Date(at+120000).toISOString()}});\r\n" +
 		$"  const time=x=>Date.parse(x.timestamp||x.startTimestamp||'');\r\n" +
 		$"  const items=(r?.items||[]).filter(x=>Number.isFinite(time(x))).sort((a,b)=>time(a)-time(b));\r\n" +
@@ -261,5 +239,108 @@ public partial class MainWindow : Window
 		if (release.Delta is { } delta)
 			if (!Version.TryParse(delta.FromVersion, out var from) || from.Build < 0 || from.Revision != -1 || from >= next || !ValidPackage(delta.Url, delta.Sha256, delta.Size)) release = release with { Delta = null };
 		return release;
+	}
+
+	// Reads what the page shows into a SignInEvidence: the Login page, a sign-in prompt, an account control,
+	// the player's own content, a session-expired message and the Welcome page.
+	async Task<bool> CheckAuthenticationAsync()
+	{
+		if (Player.CoreWebView2 is null) return authScreenActive;
+		try
+		{
+			if (authenticationScript.Length == 0) authenticationScript = """
+(()=>{const path=location.pathname,text=(document.body?.innerText||'').slice(0,20000);
+const controls=[...document.querySelectorAll('a,button')].map(b=>((b.getAttribute('aria-label')||'')+' '+(b.textContent||'')).trim());
+return {LoginPage:/\/login\b/i.test(path)||!!document.querySelector('input[type=password]'),
+SignInPrompt:controls.some(t=>/^(sign in|log in)\b/i.test(t)),
+Account:controls.some(t=>/\b(my account|account settings|profile|sign out|log out)\b/i.test(t)),
+PlayerContent:!!document.querySelector('main [data-qa],footer button'),
+SessionExpired:/session (has )?expired|you have been signed out/i.test(text),
+WelcomePage:/\/welcome\b/i.test(path)};})()
+""";
+			if (JsonSerializer.Deserialize<SignInEvidence>(await EvaluatePlaybackAsync(authenticationScript)) is { } reading) signInGate.Observe(reading);
+		}
+		catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or JsonException or COMException) { return authScreenActive; }
+		ShowSignInScreen(signInGate.ShowSignIn);
+		return authScreenActive;
+	}
+	void ShowSignInScreen(bool active)
+	{
+		if (active == authScreenActive) return;
+		authScreenActive = active;
+		PlayerNotice.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
+		ConfigureResponsiveLayout();
+		if (active) return;
+		ApplyWorkspaceLayout();
+		SetClassicPresentation(currentSkin.Id == "retro" && !classicLibraryOpen);
+		ConfigureWorkspaceHeight();
+	}
+	// While SiriusXM asks for sign-in only its page is shown, with a way back to Airwave.
+	void ApplySignInLayout()
+	{
+		ApplySidebarLayout();
+		SetClassicPresentation(false);
+		UpdateUpNextLayout();
+		Views.SelectedItem = PlayerTab;
+		PlayerNoticeTitle.Text = "Sign in to SiriusXM";
+		PlayerNoticeMessage.Text = "Sign in below. Your library, playlists and casting return once SiriusXM has signed you in.";
+		ConfigureWorkspaceHeight(true);
+	}
+	async Task ReadAuthProbeForTestAsync()
+	{
+		await CheckAuthenticationAsync();
+		authProbeForTest = await EvaluatePlaybackAsync(authenticationScript);
+	}
+	void ShowPlaybackProblem(string title)
+	{
+		PlayerNoticeTitle.Text = "Playback needs your attention";
+		PlayerNoticeMessage.Text = "Airwave could not start " + title + ". Use the SiriusXM player below, or return to Airwave and choose it again.";
+		PlayerNotice.Visibility = Visibility.Visible;
+		Views.SelectedItem = PlayerTab;
+	}
+	void ReturnToAirwaveClick(object sender, RoutedEventArgs e)
+	{
+		if (authScreenActive) signInGate.ReturnToPlayer();
+		ShowSignInScreen(false);
+		PlayerNotice.Visibility = Visibility.Collapsed;
+		Views.SelectedItem = LibraryTab;
+	}
+	// Checks for a new version, saves your place, then starts the verified installer, which reopens Airwave
+	// with --update-result (read by UpdateResultMessage).
+	async void CheckUpdatesClick(object sender, RoutedEventArgs e)
+	{
+		if (updateBusy) return;
+		updateBusy = true;
+		try
+		{
+			using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+			Status.Text = "Checking for a new version…";
+			var current = Version.Parse(AppVersion);
+			var release = ParseRelease(await http.GetStringAsync(Website + "downloads/airwave/release.json"), current);
+			if (!Version.TryParse(release.Version, out var next) || next <= current) { Status.Text = "Airwave " + AppVersion + " is up to date."; return; }
+			var package = release.Delta is { } delta && Version.TryParse(delta.FromVersion, out var from) && from == current
+				? (delta.Url, delta.Sha256, delta.Size) : (release.Url, release.Sha256, release.Size);
+			if (!ValidPackage(package.Url, package.Sha256, package.Size)) throw new InvalidDataException("Unexpected installer.");
+			var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FendeVio", "Updates");
+			Directory.CreateDirectory(folder);
+			var installer = Path.Combine(folder, Path.GetFileName(new Uri(package.Url).AbsolutePath));
+			Status.Text = "Downloading Airwave " + release.Version + "…";
+			var bytes = await http.GetByteArrayAsync(package.Url);
+			if (bytes.Length != package.Size || !Convert.ToHexString(SHA256.HashData(bytes)).Equals(package.Sha256, StringComparison.OrdinalIgnoreCase))
+				throw new InvalidDataException("The download did not match its integrity information.");
+			await File.WriteAllBytesAsync(installer, bytes);
+			WriteLibrary();
+			SaveWindowLayout();
+			var start = new System.Diagnostics.ProcessStartInfo(installer) { UseShellExecute = false };
+			start.ArgumentList.Add("--update-result"); start.ArgumentList.Add(Path.Combine(folder, "result.json"));
+			start.ArgumentList.Add("--relaunch"); start.ArgumentList.Add(Environment.ProcessPath ?? "");
+			System.Diagnostics.Process.Start(start);
+			Close();
+		}
+		catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidDataException or JsonException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+		{
+			Status.Text = "Could not update Airwave now. Check your connection and try again from About.";
+		}
+		finally { updateBusy = false; }
 	}
 }

@@ -95,7 +95,7 @@ public partial class MainWindow
         {
             var resumePosition = resumeAfterPosition;
             resumeAfterStart = null;
-            Seek(resumePosition, showStatus: true, title: episode.Title);
+            Seek(resumePosition, true, episode.Title);
             return;
         }
         var engine = (castBridge?.Connected ?? false) ? "cast" : "local";
@@ -334,25 +334,6 @@ public partial class MainWindow
             LibraryStatus.Text = "Select an episode first.";
         }
         return selected;
-    }
-
-    private Episode? Remember(Episode episode)
-    {
-        if (!CanAddToPlaylist(episode))
-        {
-            LibraryStatus.Text = "This card has not loaded its link yet. Open it in the player first.";
-            return null;
-        }
-        if (IsSirius(episode.Url))
-        {
-            episode.Url = Canonical(episode.Url);
-        }
-        var saved = PlaylistKey(episode);
-        if (!listening.Episodes.TryGetValue(saved, out var existing))
-        {
-            listening.Episodes[saved] = existing = episode;
-        }
-        return existing;
     }
 
     private void SaveEpisodeClick(object sender, RoutedEventArgs e)

@@ -1,9 +1,9 @@
+using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Sharpcaster;
 using Sharpcaster.Models;
-using Sharpcaster.Models.Media;
 using System.Text.Json;
 
 namespace FendeVio;
