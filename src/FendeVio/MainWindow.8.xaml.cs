@@ -204,7 +204,7 @@ public partial class MainWindow
             await ConnectCastAsync(sink, automatic ? checkpoint : checkpoint with { WasPlaying = true });
             return true;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)
+        catch
         {
             if (!automatic) Status.Text = "Could not reconnect to " + checkpoint.DeviceName + ". Open Cast to choose a device.";
             return !automatic;
@@ -231,7 +231,11 @@ public partial class MainWindow
                     Status.Text = "Reconnected to " + castBridge.Receiver + (lastCastRestoreNote.Length > 0 ? " · " + lastCastRestoreNote : "");
                 else nextCastRestoreProbe = DateTimeOffset.UtcNow.AddSeconds(30);
             }
-            finally { restoringCast = false; if (castBridge?.Connected == true) startupCastSession = null; }
+            finally
+            {
+                restoringCast = false; startupCastRevision = playbackTransitions.Revision;
+                if (castBridge?.Connected == true) startupCastSession = null; else castDesired = false;
+            }
         };
     }
 
