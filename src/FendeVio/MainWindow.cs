@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace FendeVio;
@@ -47,21 +48,27 @@ public partial class MainWindow
     void InitializeComponent()
     {
         SceneRoot=new Grid();
-        SidebarColumn=new ColumnDefinition(); ClassicDockColumn=new ColumnDefinition();
-        SceneRoot.ColumnDefinitions.Add(SidebarColumn); SceneRoot.ColumnDefinitions.Add(ClassicDockColumn);
+        SidebarColumn=new ColumnDefinition(); ClassicDockColumn=new ColumnDefinition{Width=new GridLength(0)};
+        SceneRoot.ColumnDefinitions.Add(SidebarColumn); SceneRoot.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        SceneRoot.ColumnDefinitions.Add(ClassicDockColumn);
+        Resources["LibraryRows"]=new ItemsPanelTemplate(new FrameworkElementFactory(typeof(VirtualizingStackPanel)));
+        var tiles=new FrameworkElementFactory(typeof(WrapPanel)); tiles.SetValue(WrapPanel.ItemWidthProperty,240.0);
+        Resources["CategoryTiles"]=new ItemsPanelTemplate(tiles);
 
         SidebarToggle=CreateButton(SidebarToggleClick);
         SidebarRail=new Border{Child=SidebarToggle};
         SceneRoot.Children.Add(InGrid(SidebarRail,0,0));
         SceneArtwork=new SkinBackdrop();
-        SceneRoot.Children.Add(InGrid(SceneArtwork,0,0,2));
+        SceneRoot.Children.Add(InGrid(SceneArtwork,0,0,3));
 
-        CategoriesNav=CreateButton(CategoriesNavClick);
-        AllChannelsNav=CreateButton(AllChannelsNavClick);
+        CategoriesNav=CreateButton(CategoriesNavClick,"Categories");
+        AllChannelsNav=CreateButton(AllChannelsNavClick,"All channels");
         Filter=new TextBox(); Filter.TextChanged+=FilterChanged;
-        SidebarTop=Fill(new StackPanel(),CreateButton(NavigateClick),CreateButton(NavigateClick),CreateButton(NavigateClick),
-            CreateButton(OpenLibraryClick),CategoriesNav,AllChannelsNav,Filter);
-        SidebarFooter=Fill(new StackPanel(),CreateButton(SkinsClick),CreateButton(AboutClick),CreateButton(WebsiteClick));
+        SidebarTop=Fill(new StackPanel(),CreateButton(NavigateClick,"Discover","https://www.siriusxm.com/player"),
+            CreateButton(NavigateClick,"Search","https://www.siriusxm.com/player/search"),
+            CreateButton(NavigateClick,"Library","https://www.siriusxm.com/player/my-library"),
+            CreateButton(OpenLibraryClick,"Airwave library"),CategoriesNav,AllChannelsNav,WithHint(Filter,"Filter saved places"));
+        SidebarFooter=Fill(new StackPanel(),CreateButton(SkinsClick,"Skins"),CreateButton(AboutClick,"About"),CreateButton(WebsiteClick,"Website"));
         DockPanel.SetDock(SidebarTop,Dock.Top); DockPanel.SetDock(SidebarFooter,Dock.Bottom);
         Places=new StackPanel();
         SidebarBody=Fill(new DockPanel(),SidebarTop,SidebarFooter,Places);
@@ -76,49 +83,55 @@ public partial class MainWindow
         SkinEyebrow=new TextBlock(); SkinHeadline=new TextBlock(); HeaderSubtitle=new TextBlock();
         HeaderCopy=Fill(new StackPanel(),SkinEyebrow,SkinHeadline,HeaderSubtitle);
         SearchBubbleInput=new TextBox(); SearchBubbleInput.KeyDown+=SearchBubbleKeyDown;
-        var clearSearch=CreateButton(ClearServiceSearchClick); DockPanel.SetDock(clearSearch,Dock.Right);
-        SearchBubble=new Border{Child=Fill(new DockPanel(),clearSearch,SearchBubbleInput)};
-        SearchBubbleButton=CreateButton(SearchBubbleClick);
-        CastLabel=new TextBlock();
-        CastButton=CreateButton(CastClick); CastButton.Content=CastLabel;
-        QuickTuneButton=CreateButton(QuickTuneClick);
-        UpNextToggle=CreateButton(ToggleUpNextClick);
-        CompactButton=CreateButton(CompactClick);
-        TopButton=CreateButton(TopClick);
-        BrowserButton=CreateButton(BrowserClick);
-        HeaderMore=CreateButton(HeaderMoreClick);
-        ClassicConsoleMenu=CreateMenuItem(ReturnClassicClick);
+        var clearSearch=CreateButton(ClearServiceSearchClick,"Clear"); DockPanel.SetDock(clearSearch,Dock.Right);
+        SearchBubble=new Border{Child=Fill(new DockPanel(),clearSearch,WithHint(SearchBubbleInput,"Search SiriusXM"))};
+        SearchBubbleButton=CreateButton(SearchBubbleClick,"Search");
+        CastLabel=new TextBlock{Text="Cast"};
+        CastButton=CreateButton(CastClick,CastLabel);
+        QuickTuneButton=CreateButton(QuickTuneClick,"Quick tune");
+        UpNextToggle=CreateButton(ToggleUpNextClick,"Up next");
+        CompactButton=CreateButton(CompactClick,"Compact");
+        TopButton=CreateButton(TopClick,"Keep on top");
+        BrowserButton=CreateButton(BrowserClick,"Open in browser");
+        HeaderMore=CreateButton(HeaderMoreClick,"More ⋯");
+        ClassicConsoleMenu=CreateMenuItem(ReturnClassicClick,"Classic console");
         var headerMenu=new ContextMenu();
-        foreach(var item in new[]{CreateMenuItem(CompactClick),CreateMenuItem(TopMenuClick),CreateMenuItem(BrowserClick),
-            CreateMenuItem(SkinsClick),CreateMenuItem(LayoutClick),ClassicConsoleMenu})
+        foreach(var item in new[]{CreateMenuItem(CompactClick,"Compact"),CreateMenuItem(TopMenuClick,"Keep on top"),CreateMenuItem(BrowserClick,"Open in browser"),
+            CreateMenuItem(SkinsClick,"Skins"),CreateMenuItem(LayoutClick,"Layout"),ClassicConsoleMenu})
             headerMenu.Items.Add(item);
         HeaderMore.ContextMenu=headerMenu;
-        ReturnClassic=CreateButton(ReturnClassicClick);
-        SkinButton=CreateButton(SkinsClick);
-        LayoutButton=CreateButton(LayoutClick);
-        AlertsButton=CreateButton(AlertsClick);
+        ReturnClassic=CreateButton(ReturnClassicClick,"Classic console");
+        SkinButton=CreateButton(SkinsClick,"Skins");
+        LayoutButton=CreateButton(LayoutClick,"Layout");
+        AlertsButton=CreateButton(AlertsClick,"Alerts");
         var headerActions=Fill(new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right},
             SearchBubble,SearchBubbleButton,CastButton,QuickTuneButton,UpNextToggle,CompactButton,TopButton,BrowserButton,HeaderMore,
             ReturnClassic,SkinButton,LayoutButton,AlertsButton);
         HeaderContent=Fill(new Grid(),HeaderCopy,headerActions);
         SkinHeader=new Border{Child=Fill(new Grid(),HeaderArtwork,RetroReadout,HeaderContent)};
 
-        AlertListenButton=CreateButton(ListenToAlertClick);
+        AlertListenButton=CreateButton(ListenToAlertClick,"Listen now");
         AlertBannerTitle=new TextBlock(); AlertBannerDetail=new TextBlock();
-        AlertBanner=new Border{Child=Fill(new StackPanel(),CreateButton(DismissAlertClick),AlertListenButton,AlertBannerTitle,AlertBannerDetail)};
+        AlertBanner=new Border{Child=Fill(new StackPanel(),CreateButton(DismissAlertClick,"Dismiss"),AlertListenButton,AlertBannerTitle,AlertBannerDetail),
+            Visibility=Visibility.Collapsed};
 
         PlaceName=new TextBox();
-        SavedPlaceToolbar=Fill(new DockPanel(),CreateButton(BackClick),CreateButton(ReloadClick),CreateButton(SaveClick),PlaceName);
+        SavedPlaceToolbar=Fill(new DockPanel(),CreateButton(BackClick,"Back"),CreateButton(ReloadClick,"Reload"),CreateButton(SaveClick,"Save place"),
+            WithHint(PlaceName,"Name this place"));
 
         LibraryCategories=new TabControl(); LibraryCategories.SelectionChanged+=LibraryViewChanged;
-        CategoryBackButton=CreateButton(CategoryBackClick);
-        CategoryFilterButton=CreateButton(CategoryFilterClick);
-        CategoryToolbar=Fill(new DockPanel{LastChildFill=false},CategoryBackButton,CategoryFilterButton,CreateButton(ManageCategoriesClick));
+        foreach(var (view,label) in new[]{("browse","Browse"),("search","Search"),("show","Shows"),("host","Hosts"),("channel","Channels"),
+            ("categories","Categories"),("allchannels","All channels")})
+            LibraryCategories.Items.Add(new TabItem{Header=label,Tag=view});
+        CategoryBackButton=CreateButton(CategoryBackClick,"‹ Back");
+        CategoryFilterButton=CreateButton(CategoryFilterClick,"All categories ⌄");
+        CategoryToolbar=Fill(new DockPanel{LastChildFill=false},CategoryBackButton,CategoryFilterButton,CreateButton(ManageCategoriesClick,"Edit categories…"));
         CatalogTitle=new TextBlock(); CatalogHosts=new TextBlock(); CatalogDescription=new TextBlock();
         HostContext=new TextBlock();
-        HostLiveButton=CreateButton(HostStationClick);
-        HostStationButton=CreateButton(HostStationClick);
-        HostActions=Fill(new StackPanel{Orientation=Orientation.Horizontal},HostContext,HostLiveButton,HostStationButton,CreateButton(ClearHostClick));
+        HostLiveButton=CreateButton(HostStationClick,"Listen live");
+        HostStationButton=CreateButton(HostStationClick,"Station");
+        HostActions=Fill(new StackPanel{Orientation=Orientation.Horizontal,Visibility=Visibility.Collapsed},HostContext,HostLiveButton,HostStationButton,
+            CreateButton(ClearHostClick,"Clear"));
         CatalogHeading=Fill(new StackPanel(),LibraryCategories,CategoryToolbar,CatalogTitle,CatalogHosts,CatalogDescription,HostActions);
 
         StateFilterColumn=new ColumnDefinition(); PlaylistFilterColumn=new ColumnDefinition();
@@ -126,55 +139,58 @@ public partial class MainWindow
         SearchFilters.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
         SearchFilters.ColumnDefinitions.Add(StateFilterColumn); SearchFilters.ColumnDefinitions.Add(PlaylistFilterColumn);
         EpisodeSearch=new TextBox(); EpisodeSearch.TextChanged+=LibraryFilterChanged;
-        SearchPlaceholder=new TextBlock{IsHitTestVisible=false};
-        ListeningFilter=new ComboBox(); ListeningFilter.SelectionChanged+=LibraryFilterChanged;
+        SearchPlaceholder=new TextBlock{IsHitTestVisible=false,Text="Filter this list",Style=HintStyle(EpisodeSearch)};
+        ListeningFilter=new ComboBox{ItemsSource=new[]{"All","Unplayed","In progress","Listened","Saved"}}; ListeningFilter.SelectionChanged+=LibraryFilterChanged;
         PlaylistFilter=new ComboBox(); PlaylistFilter.SelectionChanged+=LibraryFilterChanged;
         Fill(SearchFilters,InGrid(EpisodeSearch,0,0),InGrid(SearchPlaceholder,0,0),InGrid(ListeningFilter,0,1),InGrid(PlaylistFilter,0,2));
 
-        EpisodeSort=new ComboBox(); EpisodeSort.SelectionChanged+=LibraryFilterChanged;
+        EpisodeSort=new ComboBox{ItemsSource=new[]{"Library order","State","Newest","Title","Recently opened"}}; EpisodeSort.SelectionChanged+=LibraryFilterChanged;
         PlaylistTarget=new ComboBox();
         NewPlaylistName=new TextBox();
-        PlaylistActions=new Expander{Content=Fill(new StackPanel(),EpisodeSort,CreateButton(SaveEpisodeClick),CreateButton(AddPlaylistClick),
-            PlaylistTarget,CreateButton(ListenedClick),CreateButton(MoveUpClick),CreateButton(MoveDownClick),CreateButton(RemovePlaylistClick),
-            NewPlaylistName,CreateButton(CreatePlaylistClick))};
-        AutoAdvance=new CheckBox();
+        PlaylistActions=new Expander{Header="Playlist actions",Content=Fill(new StackPanel(),EpisodeSort,CreateButton(SaveEpisodeClick,"Save"),
+            CreateButton(AddPlaylistClick,"Add to playlist"),PlaylistTarget,CreateButton(ListenedClick,"Mark listened"),CreateButton(MoveUpClick,"Move up"),
+            CreateButton(MoveDownClick,"Move down"),CreateButton(RemovePlaylistClick,"Remove from playlist"),
+            WithHint(NewPlaylistName,"New playlist name"),CreateButton(CreatePlaylistClick,"Create playlist"))};
+        AutoAdvance=new CheckBox{Content="Play the next episode when one ends"};
         AutoAdvance.Checked+=AutoAdvanceChanged; AutoAdvance.Unchecked+=AutoAdvanceChanged;
-        LibraryActions=Fill(new StackPanel(),PlaylistActions,CreateButton(OpenNextClick),CreateButton(SeekBackClick),
-            CreateButton(SeekForwardClick),CreateButton(ResumeClick),AutoAdvance);
+        LibraryActions=Fill(new StackPanel(),PlaylistActions,CreateButton(OpenNextClick,"Play next unplayed"),CreateButton(SeekBackClick,"−30 s"),
+            CreateButton(SeekForwardClick,"+30 s"),CreateButton(ResumeClick,"Resume selected"),AutoAdvance);
 
         PlayerMiddleHost=new Grid();
         EpisodeColumnHead=new Grid();
-        EpisodeList=new ListBox{ItemTemplate=CreateRowTemplate(OpenEpisodeClick,FavoriteRowClick,PlaylistRowClick,OpenEpisodeClick)};
+        EpisodeList=new ListBox{HorizontalContentAlignment=HorizontalAlignment.Stretch,ItemTemplate=CreateRowTemplate("DisplayTitle|ShowLine|ProgressLabel",(new Binding("FavoriteGlyph"),FavoriteRowClick),
+            (new Binding("QueueGlyph"),PlaylistRowClick),(new Binding("OpenLabel"),OpenEpisodeClick))};
+        ScrollViewer.SetHorizontalScrollBarVisibility(EpisodeList,ScrollBarVisibility.Disabled);
         EpisodeList.ContextMenuOpening+=EpisodeContextMenuOpening;
         EpisodeList.PreviewMouseRightButtonDown+=EpisodeRightButtonDown;
         EpisodeList.PreviewMouseLeftButtonDown+=LibraryMouseDown;
         EpisodeList.PreviewMouseMove+=LibraryMouseMove;
         EpisodeList.MouseDoubleClick+=EpisodeDoubleClick;
         EmptyLibraryTitle=new TextBlock(); EmptyLibraryMessage=new TextBlock();
-        var emptyLibrary=Fill(new StackPanel(),EmptyLibraryTitle,EmptyLibraryMessage,CreateButton(ClearLibraryFiltersClick));
+        var emptyLibrary=Fill(new StackPanel(),EmptyLibraryTitle,EmptyLibraryMessage,CreateButton(ClearLibraryFiltersClick,"Clear filters"));
         LibraryStatus=new TextBlock();
         LibraryContentGrid=new Grid();
         AddRows(LibraryContentGrid,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto,StarLength,GridLength.Auto);
         Fill(LibraryContentGrid,InGrid(CatalogHeading,0,0),InGrid(SearchFilters,1,0),InGrid(LibraryActions,2,0),InGrid(PlayerMiddleHost,3,0),
             InGrid(EpisodeColumnHead,4,0),InGrid(EpisodeList,5,0),InGrid(emptyLibrary,5,0),InGrid(LibraryStatus,6,0));
-        LibraryTab=new TabItem{Content=LibraryContentGrid};
+        LibraryTab=new TabItem{Header="Library",Content=LibraryContentGrid};
 
         PlayerNoticeTitle=new TextBlock(); PlayerNoticeMessage=new TextBlock();
-        ReturnToAirwaveButton=CreateButton(ReturnToAirwaveClick);
-        PlayerNotice=new Border{Child=Fill(new StackPanel(),PlayerNoticeTitle,PlayerNoticeMessage,ReturnToAirwaveButton)};
+        ReturnToAirwaveButton=CreateButton(ReturnToAirwaveClick,"Return to Airwave");
+        PlayerNotice=new Border{Child=Fill(new StackPanel(),PlayerNoticeTitle,PlayerNoticeMessage,ReturnToAirwaveButton),Visibility=Visibility.Collapsed};
         Player=new WebView2();
         var playerGrid=new Grid();
         AddRows(playerGrid,GridLength.Auto,StarLength);
         Fill(playerGrid,InGrid(PlayerNotice,0,0),InGrid(Player,1,0));
-        PlayerTab=new TabItem{Content=playerGrid};
+        PlayerTab=new TabItem{Header="Player & sign in",Content=playerGrid};
 
         Views=new TabControl();
         Views.Items.Add(LibraryTab); Views.Items.Add(PlayerTab);
 
         UpNextPlaylist=new ComboBox(); UpNextPlaylist.SelectionChanged+=UpNextPlaylistChanged;
         QueueSummary=new TextBlock();
-        var upNextHeader=Fill(new StackPanel(),CreateButton(CloseUpNextClick),UpNextPlaylist,CreateButton(AddSelectedUpNextClick),QueueSummary);
-        UpNextList=new ListBox{AllowDrop=true,ItemTemplate=CreateRowTemplate(RemoveUpNextClick)};
+        var upNextHeader=Fill(new StackPanel(),CreateButton(CloseUpNextClick,"Close"),UpNextPlaylist,CreateButton(AddSelectedUpNextClick,"Add selected"),QueueSummary);
+        UpNextList=new ListBox{AllowDrop=true,HorizontalContentAlignment=HorizontalAlignment.Stretch,ItemTemplate=CreateRowTemplate("Title|Details|State",("Remove",RemoveUpNextClick))};
         UpNextList.ContextMenuOpening+=QueueContextMenuOpening;
         UpNextList.PreviewMouseRightButtonDown+=QueueRightButtonDown;
         UpNextList.PreviewMouseLeftButtonDown+=QueueMouseDown;
@@ -184,9 +200,9 @@ public partial class MainWindow
         UpNextList.Drop+=QueueDrop;
         UpNextList.PreviewKeyDown+=QueueKeyDown;
         UpNextList.MouseDoubleClick+=QueueDoubleClick;
-        QueueEmpty=new StackPanel();
-        var queueButtons=Fill(new StackPanel{Orientation=Orientation.Horizontal},CreateButton(QueueMoveUpClick),CreateButton(QueueMoveDownClick),
-            CreateButton(QueuePlayClick));
+        QueueEmpty=Fill(new StackPanel(),new TextBlock{Text="Nothing queued. Add episodes with + or drag them here.",TextWrapping=TextWrapping.Wrap});
+        var queueButtons=Fill(new StackPanel{Orientation=Orientation.Horizontal},CreateButton(QueueMoveUpClick,"Move up"),CreateButton(QueueMoveDownClick,"Move down"),
+            CreateButton(QueuePlayClick,"Play"));
         var upNextBody=new Grid();
         AddRows(upNextBody,GridLength.Auto,StarLength,GridLength.Auto);
         Fill(upNextBody,InGrid(upNextHeader,0,0),InGrid(Fill(new Grid(),UpNextList,QueueEmpty),1,0),InGrid(queueButtons,2,0));
@@ -197,9 +213,9 @@ public partial class MainWindow
         LibraryWorkspace.ColumnDefinitions.Add(LibraryColumn); LibraryWorkspace.ColumnDefinitions.Add(UpNextColumn);
         Fill(LibraryWorkspace,InGrid(Views,0,0),InGrid(UpNextPanel,0,1));
 
-        PlayPauseButton=CreateButton(PlayPauseClick);
-        PreviousPlaybackButton=CreateButton(PreviousPlaybackClick);
-        TransportButtons=Fill(new WrapPanel(),PlayPauseButton,PreviousPlaybackButton,CreateButton(SeekBackClick),CreateButton(SeekForwardClick));
+        PlayPauseButton=CreateButton(PlayPauseClick,"Play");
+        PreviousPlaybackButton=CreateButton(PreviousPlaybackClick,"Previous");
+        TransportButtons=Fill(new WrapPanel(),PlayPauseButton,PreviousPlaybackButton,CreateButton(SeekBackClick,"−30 s"),CreateButton(SeekForwardClick,"+30 s"));
 
         NowOutputLabel=new TextBlock();
         NowCastBadge=new Border{Child=NowOutputLabel}; NowCastBadge.MouseLeftButtonUp+=CastOutputClick;
@@ -221,7 +237,7 @@ public partial class MainWindow
         NowTrackPanel.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
         Fill(NowTrackPanel,InGrid(NowChannelArtworkFrame,0,0),
             InGrid(Fill(new StackPanel(),NowStationName,NowSongName,NowArtistName,NowSection,NowDetails),0,1));
-        CurrentPlaylistButton=CreateButton(CurrentPlaylistClick);
+        CurrentPlaylistButton=CreateButton(CurrentPlaylistClick,"Up next");
 
         ElapsedTime=new TextBlock(); RemainingTime=new TextBlock();
         SeekSlider=new Slider();
@@ -236,18 +252,18 @@ public partial class MainWindow
         AddRows(seekGrid,GridLength.Auto,GridLength.Auto);
         Fill(seekGrid,InGrid(ElapsedTime,0,0),InGrid(SeekSlider,0,1),InGrid(RemainingTime,0,2),InGrid(TimelineRuler,1,1));
         SeekFrame=new Border{Child=seekGrid};
-        GoLiveButton=CreateButton(GoLiveClick);
+        GoLiveButton=CreateButton(GoLiveClick,"Go live");
 
-        PreviousSection=CreateButton(PreviousSectionClick);
+        PreviousSection=CreateButton(PreviousSectionClick,"‹ Previous section");
         SectionPicker=new ComboBox(); SectionPicker.SelectionChanged+=SectionSelected;
-        NextSection=CreateButton(NextSectionClick);
+        NextSection=CreateButton(NextSectionClick,"Next section ›");
         SectionNavigation=new Grid();
         SectionNavigation.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
         SectionNavigation.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
         SectionNavigation.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
         Fill(SectionNavigation,InGrid(PreviousSection,0,0),InGrid(SectionPicker,0,1),InGrid(NextSection,0,2));
 
-        RestartLiveShowButton=CreateButton(RestartLiveShowClick);
+        RestartLiveShowButton=CreateButton(RestartLiveShowClick,"Restart this show");
         LiveShowPicker=new ComboBox(); LiveShowPicker.SelectionChanged+=LiveShowSelected;
         LiveShowsHint=new TextBlock();
         LiveShowsPanel=Fill(new StackPanel(),RestartLiveShowButton,LiveShowPicker,LiveShowsHint);
@@ -263,10 +279,11 @@ public partial class MainWindow
 
         PortraitLeftColumn=new ColumnDefinition(); PortraitRightColumn=new ColumnDefinition();
         PresentationGrid=new Grid();
-        PresentationGrid.ColumnDefinitions.Add(PortraitLeftColumn); PresentationGrid.ColumnDefinitions.Add(PortraitRightColumn);
-        AddRows(PresentationGrid,GridLength.Auto,GridLength.Auto,GridLength.Auto,StarLength,GridLength.Auto,GridLength.Auto);
-        Fill(PresentationGrid,InGrid(PortraitSurface,0,0),InGrid(SkinHeader,0,1),InGrid(AlertBanner,1,0,2),InGrid(SavedPlaceToolbar,2,0,2),
-            InGrid(LibraryWorkspace,3,0,2),InGrid(NowPlayingSurface,4,0,2),InGrid(Status,5,0,2));
+        PresentationGrid.ColumnDefinitions.Add(PortraitLeftColumn); PresentationGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=StarLength});
+        PresentationGrid.ColumnDefinitions.Add(PortraitRightColumn);
+        AddRows(PresentationGrid,GridLength.Auto,GridLength.Auto,StarLength,GridLength.Auto,GridLength.Auto,GridLength.Auto);
+        Fill(PresentationGrid,InGrid(PortraitSurface,0,0),InGrid(SkinHeader,0,1),InGrid(NowPlayingSurface,1,1),InGrid(LibraryWorkspace,2,1),
+            InGrid(SavedPlaceToolbar,3,1),InGrid(AlertBanner,4,1),InGrid(Status,5,1));
 
         WorkspaceScroll=new ScrollViewer{Content=PresentationGrid,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
         WorkspaceScroll.PreviewMouseWheel+=WorkspaceMouseWheel;
@@ -278,32 +295,57 @@ public partial class MainWindow
         Content=SceneRoot;
     }
 
-    static Button CreateButton(RoutedEventHandler click)
+    static Button CreateButton(RoutedEventHandler click,object? content=null,object? tag=null)
     {
-        var button=new Button();
+        var button=new Button{Content=content,Tag=tag};
         button.Click+=click;
         return button;
     }
 
-    static MenuItem CreateMenuItem(RoutedEventHandler click)
+    static MenuItem CreateMenuItem(RoutedEventHandler click,string header)
     {
-        var item=new MenuItem();
+        var item=new MenuItem{Header=header};
         item.Click+=click;
         return item;
     }
 
-    static DataTemplate CreateRowTemplate(params RoutedEventHandler[] clicks)
+    // A row: its item's text lines, then its buttons, each carrying the row's item as Tag.
+    static DataTemplate CreateRowTemplate(string lines,params (object Content,RoutedEventHandler Click)[] buttons)
     {
-        var row=new FrameworkElementFactory(typeof(StackPanel));
-        row.SetValue(StackPanel.OrientationProperty,Orientation.Horizontal);
-        foreach(var click in clicks)
+        var row=new FrameworkElementFactory(typeof(DockPanel));
+        foreach(var (content,click) in buttons.Reverse())
         {
             var button=new FrameworkElementFactory(typeof(Button));
             button.AddHandler(ButtonBase.ClickEvent,click);
+            button.SetBinding(TagProperty,new Binding());
+            if(content is BindingBase binding) button.SetBinding(ContentControl.ContentProperty,binding);
+            else button.SetValue(ContentControl.ContentProperty,content);
+            button.SetValue(DockPanel.DockProperty,Dock.Right);
             row.AppendChild(button);
         }
+        var text=new FrameworkElementFactory(typeof(StackPanel));
+        foreach(var path in lines.Split('|'))
+        {
+            var line=new FrameworkElementFactory(typeof(TextBlock));
+            line.SetBinding(TextBlock.TextProperty,new Binding(path));
+            line.SetValue(TextBlock.TextTrimmingProperty,TextTrimming.CharacterEllipsis);
+            text.AppendChild(line);
+        }
+        row.AppendChild(text);
         return new DataTemplate{VisualTree=row};
     }
+
+    // A hint shown over an empty text box.
+    static Style HintStyle(TextBox box)
+    {
+        var style=new Style(typeof(TextBlock));
+        style.Setters.Add(new Setter(VisibilityProperty,Visibility.Collapsed));
+        style.Triggers.Add(new DataTrigger{Binding=new Binding("Text"){Source=box},Value="",Setters={new Setter(VisibilityProperty,Visibility.Visible)}});
+        return style;
+    }
+
+    static Grid WithHint(TextBox box,string hint) =>
+        Fill(new Grid(),box,new TextBlock{Text=hint,IsHitTestVisible=false,Opacity=.6,Margin=new Thickness(6,2,6,2),Style=HintStyle(box)});
 
     static T Fill<T>(T panel,params UIElement[] children) where T:Panel
     {
