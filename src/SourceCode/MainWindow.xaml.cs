@@ -248,15 +248,22 @@ public partial class MainWindow : Window
     {
         var view = ClassicView;
         view.Cast.Click += CastClick; view.Library.Click += (_, _) => OpenClassicLibrary(); view.Skins.Click += SkinsClick; view.Website.Click += WebsiteClick;
-        view.Play.Click += PlayPauseClick; view.Previous.Click += PreviousPlaybackClick; view.Back.Click += SeekBackClick; view.Forward.Click += SeekForwardClick;
-        view.Next.Click += OpenNextClick; view.Live.Click += GoLiveClick; view.Current.Click += CurrentPlaylistClick;
+        view.Play.Click += PlayPauseClick; view.Back.Click += SeekBackClick; view.Forward.Click += SeekForwardClick;
+        view.Live.Click += GoLiveClick; view.Current.Click += CurrentPlaylistClick;
+        // With a recorded item's sections, Previous and Next move between sections; otherwise between items.
+        view.Previous.Click += (s, e) => { if (SectionNavigation.Visibility == Visibility.Visible) PreviousSectionClick(s, e); else PreviousPlaybackClick(s, e); };
+        view.Next.Click += (s, e) => { if (SectionNavigation.Visibility == Visibility.Visible) NextSectionClick(s, e); else OpenNextClick(s, e); };
         view.Add.Click += AddSelectedUpNextClick; view.Up.Click += QueueMoveUpClick; view.Down.Click += QueueMoveDownClick;
         view.Remove.Click += (_, _) => { if (UpNextList.SelectedItem is QueueRow row) RemoveQueueItem(UpNextName, row.Key); };
         view.Lists.Click += (_, _) => view.Playlist.IsDropDownOpen = true;
         view.EqOn.Click += (_, _) => { eqWanted = !eqWanted; view.EqOn.Content = eqWanted ? "On ✓" : "On"; QueueClassicEq(); };
         view.EqFlat.Click += (_, _) => { foreach (var band in eqBands) band.Value = 0; view.Preamp.Value = 0; };
         Bind(view.Track, ClassicLedText.TextProperty, NowTitle, "Text");
-        Bind(view.Details, ClassicLedText.TextProperty, NowDetails, "Text");
+        System.Windows.Data.BindingOperations.SetBinding(view.Details, ClassicLedText.TextProperty, new System.Windows.Data.MultiBinding
+        {
+            Converter = new ClassicSectionDetails(),
+            Bindings = { new System.Windows.Data.Binding("Text") { Source = NowSection }, new System.Windows.Data.Binding("Text") { Source = NowDetails } }
+        });
         Bind(view.Clock, TextBlock.TextProperty, ElapsedTime, "Text");
         Bind(view.Remaining, TextBlock.TextProperty, RemainingTime, "Text");
         Bind(view.Connection, TextBlock.TextProperty, NowOutputLabel, "Text");
@@ -389,7 +396,7 @@ public partial class MainWindow : Window
             skinPreferences = preferences;
             var skin = PlayerSkin.Find(preferences.Selected);
             ApplyAppearance(skin, preferences.Get(skin));
-            Status.Text = "Skin saved � " + skin.Name;
+            Status.Text = "Skin saved · " + skin.Name;
         };
         picker.ShowDialog();
     }
