@@ -258,7 +258,8 @@ PlayerContent:!!document.querySelector('main [data-qa],footer button'),
 SessionExpired:/session (has )?expired|you have been signed out/i.test(text),
 WelcomePage:/\/welcome\b/i.test(path)};})()
 """;
-			if (JsonSerializer.Deserialize<SignInEvidence>(await EvaluatePlaybackAsync(authenticationScript)) is { } reading) signInGate.Observe(reading);
+			authProbeForTest = await EvaluatePlaybackAsync(authenticationScript);
+			if (JsonSerializer.Deserialize<SignInEvidence>(authProbeForTest.Value) is { } reading) signInGate.Observe(reading);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or JsonException or COMException) { return authScreenActive; }
 		ShowSignInScreen(signInGate.ShowSignIn);
@@ -286,11 +287,8 @@ WelcomePage:/\/welcome\b/i.test(path)};})()
 		PlayerNoticeMessage.Text = "Sign in below. Your library, playlists and casting return once SiriusXM has signed you in.";
 		ConfigureWorkspaceHeight(true);
 	}
-	async Task ReadAuthProbeForTestAsync()
-	{
-		await CheckAuthenticationAsync();
-		authProbeForTest = await EvaluatePlaybackAsync(authenticationScript);
-	}
+	// The probe keeps the reading that CheckAuthenticationAsync last took.
+	async Task ReadAuthProbeForTestAsync() => await CheckAuthenticationAsync();
 	void ShowPlaybackProblem(string title)
 	{
 		PlayerNoticeTitle.Text = "Playback needs your attention";
