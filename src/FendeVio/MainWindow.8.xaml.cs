@@ -262,12 +262,12 @@ public partial class MainWindow
 
     MenuItem CategoryBrowseItem(LibraryCategory category)
     {
+        // A leaf opens its category; a heading lists "All of" it, then its children.
         var item = new MenuItem { Header = category.Name };
         var children = listening.Categories.Where(c => IsChildCategory(c, category)).ToArray();
         var open = children.Length == 0 ? item : new MenuItem { Header = "All of " + category.Name };
         open.Click += (_, e) => { e.Handled = true; SetCategory(category.Id); };
-        if (children.Length == 0) return item;
-        item.Items.Add(open);
+        if (children.Length > 0) item.Items.Add(open);
         foreach (var child in children) item.Items.Add(CategoryBrowseItem(child));
         return item;
     }
