@@ -1,10 +1,10 @@
-using System.Windows; using System.Windows.Controls; using System.Windows.Media; using System.Windows.Threading;
+using System.Windows; using System.Windows.Controls; using System.Windows.Threading;
 namespace FendeVio;
 /// <summary>The pop-up for an alert that fires while the window is not active: bottom right of the screen, closes by itself.</summary>
 public sealed class ListeningAlertToast:Window{readonly DispatcherTimer expiry=new(){Interval=TimeSpan.FromSeconds(20)};
  public ListeningAlertToast(Window owner,ListeningAlert alert,Action listen){Title="Airwave alert";Width=360;SizeToContent=SizeToContent.Height;WindowStyle=WindowStyle.None;ResizeMode=ResizeMode.NoResize;Topmost=true;ShowInTaskbar=false;ShowActivated=false;
-  Background=new SolidColorBrush(Color.FromRgb(16,23,34));Foreground=Brushes.WhiteSmoke;FontFamily=new FontFamily("Segoe UI");BorderBrush=new SolidColorBrush(Color.FromRgb(97,97,121));BorderThickness=new Thickness(1);
-  Resources.MergedDictionaries.Add(owner.Resources);SetResourceReference(BackgroundProperty,"SkinSurface");SetResourceReference(ForegroundProperty,"SkinText");SetResourceReference(BorderBrushProperty,"SkinEdge");
+  BorderThickness=new Thickness(1);
+  Resources.MergedDictionaries.Add(owner.Resources);SetResourceReference(BackgroundProperty,"SkinSurface");SetResourceReference(ForegroundProperty,"SkinText");SetResourceReference(BorderBrushProperty,"SkinEdge");SetResourceReference(FontFamilyProperty,"SkinBodyFont");
   var root=new StackPanel{Margin=new Thickness(16)};Content=root;
   root.Children.Add(new TextBlock{Text=alert.Title,FontSize=15,FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap});
   root.Children.Add(new TextBlock{Text=alert.Detail,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,12)});

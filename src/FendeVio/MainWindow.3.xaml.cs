@@ -305,7 +305,13 @@ public partial class MainWindow : Window
             var snapshot = JsonSerializer.Deserialize<CatalogSnapshot>(await EvaluatePlaybackAsync(catalogScript)) ?? new CatalogSnapshot();
             if (RefreshCatalogDestination(snapshot) && !snapshot.Loading && (!browsePageScoped || Canonical(snapshot.Url) == browseDestination))
             {
-                pageEpisodes = snapshot.Items.Where(e => IsSirius(e.Url)).Select(e => { e.Url = Canonical(e.Url); return e; }).DistinctBy(e => e.Key).ToList();
+                pageEpisodes = snapshot.Items.Where(e => IsSirius(e.Url)).Select(e =>
+                {
+                    e.Url = Canonical(e.Url);
+                    if (listening.Episodes.GetValueOrDefault(PlaylistKey(e)) is not { } known) return e;
+                    CopyMetadata(e, known);
+                    return known;
+                }).DistinctBy(e => e.Key).ToList();
                 if (libraryView == "browse" && hostName.Length == 0)
                 {
                     CatalogTitle.Text = snapshot.Title; CatalogHosts.Text = snapshot.Hosts; CatalogDescription.Text = snapshot.Description;
@@ -331,6 +337,13 @@ public partial class MainWindow : Window
                 {
                     local.EntityId = source.Id;
                     local.Live = source.Type == "channel-linear";
+                    if (local.Live && source.LiveTimestamp > 0)
+                    {
+                        // The media element's time 0 as a live time: window start + slider position is then a live time.
+                        local.LiveTimestamp = source.LiveTimestamp;
+                        local.WindowStartTimestamp = source.LiveTimestamp - source.Position;
+                        local.LiveEdgeTimestamp = local.WindowStartTimestamp + local.SeekEnd;
+                    }
                     if (local.Title.Length == 0) local.Title = source.Title;
                 }
                 if (snapshot.Finished is { } finished && finished.EntityId + ":" + finished.Title != lastFinishedToken)

@@ -135,7 +135,7 @@ public partial class MainWindow : Window
     {
         if(e.Key==Key.F && Keyboard.Modifiers==ModifierKeys.Control) { SearchBubbleInput.Focus(); SearchBubbleInput.SelectAll(); e.Handled=true; return; }
         if(e.Key==Key.Enter && EpisodeList.IsKeyboardFocusWithin && EpisodeList.SelectedItem is Episode item) { OpenEpisode(item); e.Handled=true; }
-        else if(e.Key==Key.Left && Keyboard.Modifiers==ModifierKeys.Alt) { BackClick(this,new RoutedEventArgs()); e.Handled=true; }
+        else if((e.Key==Key.System ? e.SystemKey : e.Key)==Key.Left && Keyboard.Modifiers==ModifierKeys.Alt) { BackClick(this,new RoutedEventArgs()); e.Handled=true; }
     }
 
     void SeekBackClick(object sender, RoutedEventArgs e) { resumeAfterStart=null; Seek(-30,false); }

@@ -21,7 +21,7 @@ public partial class MainWindow
     internal SkinBackdrop SceneArtwork;
     internal ScrollViewer SidebarViewport, WorkspaceScroll;
     internal DockPanel SidebarBody, SavedPlaceToolbar, CategoryToolbar;
-    internal StackPanel SidebarTop, SidebarFooter, Places, HeaderCopy, CatalogHeading, HostActions, LibraryActions, QueueEmpty, NowMetadata,
+    internal StackPanel SidebarTop, SidebarFooter, Places, HeaderCopy, CatalogHeading, HostActions, LibraryActions, QueueEmpty, EmptyLibrary, NowMetadata,
         NowDevicePanel, LiveShowsPanel;
     internal TextBox Filter, SearchBubbleInput, PlaceName, EpisodeSearch, NewPlaylistName;
     internal SkinArtwork PortraitArtwork, HeaderArtwork;
@@ -167,12 +167,12 @@ public partial class MainWindow
         EpisodeList.PreviewMouseMove+=LibraryMouseMove;
         EpisodeList.MouseDoubleClick+=EpisodeDoubleClick;
         EmptyLibraryTitle=new TextBlock(); EmptyLibraryMessage=new TextBlock();
-        var emptyLibrary=Fill(new StackPanel(),EmptyLibraryTitle,EmptyLibraryMessage,CreateButton(ClearLibraryFiltersClick,"Clear filters"));
+        EmptyLibrary=Fill(new StackPanel(),EmptyLibraryTitle,EmptyLibraryMessage,CreateButton(ClearLibraryFiltersClick,"Clear filters"));
         LibraryStatus=new TextBlock();
         LibraryContentGrid=new Grid();
         AddRows(LibraryContentGrid,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto,StarLength,GridLength.Auto);
         Fill(LibraryContentGrid,InGrid(CatalogHeading,0,0),InGrid(SearchFilters,1,0),InGrid(LibraryActions,2,0),InGrid(PlayerMiddleHost,3,0),
-            InGrid(EpisodeColumnHead,4,0),InGrid(EpisodeList,5,0),InGrid(emptyLibrary,5,0),InGrid(LibraryStatus,6,0));
+            InGrid(EpisodeColumnHead,4,0),InGrid(EpisodeList,5,0),InGrid(EmptyLibrary,5,0),InGrid(LibraryStatus,6,0));
         LibraryTab=new TabItem{Header="Library",Content=LibraryContentGrid};
 
         PlayerNoticeTitle=new TextBlock(); PlayerNoticeMessage=new TextBlock();
@@ -292,6 +292,10 @@ public partial class MainWindow
         ClassicView=new ClassicPlayer();
         SceneRoot.Children.Add(InGrid(ClassicView,0,1));
 
+        // The skin's resources, merged by ApplyAppearance, reach the view by reference, as in the dialogs.
+        SetResourceReference(BackgroundProperty,"SkinBackground"); SetResourceReference(ForegroundProperty,"SkinText"); SetResourceReference(FontFamilyProperty,"SkinBodyFont");
+        Sidebar.SetResourceReference(Border.BackgroundProperty,"SidebarBrush"); NowPlayingSurface.SetResourceReference(Border.BackgroundProperty,"PlayerBrush");
+        SkinHeader.SetResourceReference(Border.BackgroundProperty,"SkinSurface"); UpNextPanel.SetResourceReference(Border.BackgroundProperty,"SkinSurface");
         Content=SceneRoot;
     }
 
@@ -313,6 +317,7 @@ public partial class MainWindow
     static DataTemplate CreateRowTemplate(string lines,params (object Content,RoutedEventHandler Click)[] buttons)
     {
         var row=new FrameworkElementFactory(typeof(DockPanel));
+        row.SetResourceReference(MarginProperty,"SkinRowPadding");
         foreach(var (content,click) in buttons.Reverse())
         {
             var button=new FrameworkElementFactory(typeof(Button));

@@ -188,7 +188,7 @@ public partial class MainWindow
                 yield return e;
     }
     private void CategoriesNavClick(object sender,RoutedEventArgs e){OpenClassicLibrary();EpisodeSearch.Text="";SetCategory("");}
-    private void AllChannelsNavClick(object sender, RoutedEventArgs e){ OpenClassicLibrary();  EpisodeSearch.Text=""; SetLibraryView ("allchannels");}
+    private void AllChannelsNavClick(object sender, RoutedEventArgs e){ OpenClassicLibrary();  EpisodeSearch.Text=""; SetLibraryView ("allchannels"); Views.SelectedItem=LibraryTab;}
 
     private void InitializeQuickTuneExamples()
     {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace FendeVio;
 /// <summary>Choose a skin and its options; each change is handed on at once through PreferencesChanged.</summary>

@@ -91,7 +91,7 @@ public partial class MainWindow
         {
             return;
         }
-        if (resumeAfterStart?.Url == episode.Url && media.Playing && media.Duration > 0)
+        if (resumeAfterStart?.Url == episode.Url && media.Playing && media.Duration > 0 && !playbackTransitions.Busy)
         {
             var resumePosition = resumeAfterPosition;
             resumeAfterStart = null;
@@ -242,6 +242,7 @@ public partial class MainWindow
             rows = rows.OrderBy(e => e.ChannelNumber ?? int.MaxValue).ThenBy(e => e.Title, StringComparer.CurrentCultureIgnoreCase);
         }
         var list = rows.ToList();
+        EmptyLibrary.Visibility = list.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // A channel arrives as a bare Sirius page. Borrow the number the same
         // channel already carries elsewhere, then roll it with the others.
         foreach (var channel in list.Where(e => e.Kind == "channel" && e.ChannelNumber is null))
