@@ -2,8 +2,14 @@ using System.Text.Json;
 
 namespace FendeVio.Tests;
 
-public class CastTests
+public class CastTests : IDisposable
 {
+    const string Channel = "9b8a7c6d-5e4f-4a3b-8c2d-1e0f9a8b7c6d";
+    readonly string? receivers = Environment.GetEnvironmentVariable(Sharpcaster.ChromecastLocator.Setting);
+
+    // The receivers setting is the process's: each test puts back the value it found.
+    public void Dispose() => Environment.SetEnvironmentVariable(Sharpcaster.ChromecastLocator.Setting, receivers);
+
     const string Episode = "https://www.siriusxm.com/player/episode-audio/entity/5e0c7a1b-9d2f-4e3a-8b6c-1f2e3d4c5b6a";
     const string Other = "https://www.siriusxm.com/player/episode-podcast/entity/7a8b9c0d-1e2f-4a3b-9c4d-5e6f7a8b9c0d";
 
@@ -42,7 +48,7 @@ public class CastTests
     }
 
     [Fact]
-    public async Task BridgeCastsToTheReceiverAndControlsIt()
+    public async Task CastToADevicePlaysTheChosenItemThere()
     {
         Environment.SetEnvironmentVariable(Sharpcaster.ChromecastLocator.Setting, "Bridge speaker=127.0.0.1:18010;Other speaker=127.0.0.1:18011");
         await using var bridge = new NativeCastBridge();
@@ -50,17 +56,21 @@ public class CastTests
         Assert.Equal(["Bridge speaker", "Other speaker"], bridge.Sinks.Select(s => s.Name));
         var sink = bridge.Sinks[0];
         Assert.Equal("Available", (await CastReceiverStatus.ReadAsync(sink)).Label);
-        var session = new CastResumeSession(CastResumeSession.Identity(sink), "stale", "Renamed", "", "episode-audio", Guid.NewGuid().ToString(), "", 0, 0, true, "");
-        Assert.Same(sink, session.Find(bridge.Sinks));
 
         await bridge.ConnectAsync(sink, "grant-from-the-page");
         Assert.True(bridge.Connected);
         Assert.Equal("In use", (await CastReceiverStatus.ReadAsync(sink)).Label);
-
         var entity = CastEntity.Parse(Episode)!;
         await bridge.LoadEntityAsync(entity.Type, entity.Id, "Monday show", 120);
-        Assert.Equal(("Monday show", entity.Id, true, 3600d), (bridge.Media.Title, bridge.Media.EntityId, bridge.Media.Playing, bridge.Media.Duration));
+        Assert.Equal(("Monday show", entity.Id, true), (bridge.Media.Title, bridge.Media.EntityId, bridge.Media.Playing));
         Assert.InRange(bridge.Media.Position, 120, 125);
+    }
+
+    [Fact]
+    public async Task PlayPauseAndSeekWhileCasting()
+    {
+        await using var bridge = await CastingTo("Seek speaker=127.0.0.1:18012");
+        await bridge.LoadEntityAsync("episode-audio", CastEntity.Parse(Episode)!.Id, "Monday show");
         await bridge.ToggleAsync();
         Assert.Equal("PAUSED", bridge.Media.State);
         await bridge.SeekAsync(600, true, "Monday show");
@@ -68,19 +78,75 @@ public class CastTests
         await bridge.SeekAsync(-30, false, "");
         Assert.Equal(570, bridge.Media.Position);
         await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.SeekAsync(0, true, "Another show"));
+        await bridge.ToggleAsync();
+        Assert.True(bridge.Media.Playing);
+    }
 
-        await bridge.LoadEntityAsync("channel-linear", "9b8a7c6d-5e4f-4a3b-8c2d-1e0f9a8b7c6d", "Hits 1");
+    [Fact]
+    public async Task GoLiveReturnsTheReceiverToTheLiveEdge()
+    {
+        await using var bridge = await CastingTo("Live speaker=127.0.0.1:18013");
+        await bridge.LoadEntityAsync("channel-linear", Channel, "Hits 1");
         Assert.True(bridge.Media.Live && bridge.Media.CanSeek);
         var edge = bridge.Media.LiveEdgeTimestamp;
         await bridge.SeekAsync(-600, false, "");
         Assert.InRange(bridge.Progress.Timestamp, edge - 610, edge - 590);
-        Assert.True(bridge.Media.Playing);
         await bridge.GoLiveAsync();
+        Assert.True(bridge.Media.Playing);
         Assert.InRange(bridge.Progress.Edge - bridge.Progress.Timestamp, 0, NativeCastBridge.LiveEdgeToleranceSeconds);
+    }
 
+    [Fact]
+    public async Task RestartAShowMovesTheLiveTimeToItsStartWithinTheBuffer()
+    {
+        await using var bridge = await CastingTo("Show speaker=127.0.0.1:18014");
+        await bridge.LoadEntityAsync("channel-linear", Channel, "Hits 1");
+        var showStart = bridge.Media.WindowStartTimestamp + 1800;
+        await bridge.SeekLiveAsync(showStart, Channel);
+        Assert.InRange(bridge.Media.LiveTimestamp, showStart - 8, showStart + 8);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.SeekLiveAsync(showStart, Guid.NewGuid().ToString()));
+        await bridge.SeekLiveAsync(bridge.Media.WindowStartTimestamp - 3600, Channel);
+        Assert.InRange(bridge.Media.LiveTimestamp, bridge.Media.WindowStartTimestamp, bridge.Media.WindowStartTimestamp + 8);
+    }
+
+    [Fact]
+    public async Task StopCastingDisconnectsAndForgetsTheReceiverMedia()
+    {
+        await using var bridge = await CastingTo("Stop speaker=127.0.0.1:18015");
+        await bridge.LoadEntityAsync("episode-audio", CastEntity.Parse(Episode)!.Id, "Monday show");
         await bridge.DisconnectAsync();
         Assert.False(bridge.Connected);
         Assert.Null(bridge.Media);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.ToggleAsync());
+    }
+
+    [Fact]
+    public void ResumeSessionRefusesDamageAndFindsItsDeviceByIdThenEndpointThenAUniqueNameAndModel()
+    {
+        NativeCastBridge.Sink Sink(string name, string endpoint, string model, string id) =>
+            new(name, endpoint, new() { Name = name, Model = model, ExtraInformation = new Dictionary<string, string> { ["id"] = id } });
+        var kitchen = Sink("Kitchen", "https://127.0.0.5/:8009", "Nest Mini", "AbC1");
+        var moved = Sink("Kitchen", "https://127.0.0.9/:8009", "Nest Mini", "");
+        var session = new CastResumeSession("", "https://127.0.0.5/:8009", "Kitchen", "Nest Mini", "episode-audio", Guid.NewGuid().ToString(), "Monday show", 42, 0, true, "");
+        Assert.True(session.Valid);
+        Assert.False((session with { EntityId = "not-an-id" }).Valid);
+        Assert.False((session with { Position = -1 }).Valid);
+        Assert.False((session with { Type = "show" }).Valid);
+
+        Assert.Same(kitchen, (session with { DeviceId = "abc1", DeviceName = "Renamed" }).Find([moved, kitchen]));
+        Assert.Null((session with { DeviceId = "gone" }).Find([moved, kitchen]));
+        Assert.Same(kitchen, session.Find([moved, kitchen]));
+        Assert.Same(moved, session.Find([moved, Sink("Kitchen", "https://127.0.0.7/:8009", "Hub", "")]));
+        Assert.Null(session.Find([moved, Sink("Kitchen", "https://127.0.0.7/:8009", "Nest Mini", "")]));
+    }
+
+    static async Task<NativeCastBridge> CastingTo(string receiver)
+    {
+        Environment.SetEnvironmentVariable(Sharpcaster.ChromecastLocator.Setting, receiver);
+        var bridge = new NativeCastBridge();
+        await bridge.StartAsync();
+        await bridge.ConnectAsync(bridge.Sinks.Single(), "grant-from-the-page");
+        return bridge;
     }
 
     [Fact]

@@ -35,6 +35,16 @@ public class CatalogTests
     }
 
     [Fact]
+    public void ShowListingsMatchOnTwoDistinctiveWordsIgnoringFillerOrOnAOneWordTitle()
+    {
+        Assert.True(CatalogDestinationRules.Matches("The Howard Stern Show", "Howard Stern: Live from the studio"));
+        Assert.False(CatalogDestinationRules.Matches("Howard Stern Show", "Howard 100 News"));
+        Assert.False(CatalogDestinationRules.Matches("The Official Show Podcast", "The Official Show Podcast"));
+        Assert.True(CatalogDestinationRules.Matches("Dr. Jazz", "Real Jazz"));
+        Assert.False(CatalogDestinationRules.Matches("Jazz", "Classic Rewind"));
+    }
+
+    [Fact]
     public void CategoryTreeDropsBadRowsBreaksCyclesAndWalksBranches()
     {
         var rows = CategoryTree.Normalize([new("a", " Alpha ", "b"), new("b", "Beta", "a"), new("c", "Gamma", "missing"), new("bad id", "X"), new("d", "Delta", "e"), new("e", "Epsilon"), new("a", "Again")]);
