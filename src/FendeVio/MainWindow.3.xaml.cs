@@ -308,9 +308,7 @@ public partial class MainWindow : Window
                 pageEpisodes = snapshot.Items.Where(e => IsSirius(e.Url)).Select(e =>
                 {
                     e.Url = Canonical(e.Url);
-                    if (listening.Episodes.GetValueOrDefault(PlaylistKey(e)) is not { } known) return e;
-                    CopyMetadata(e, known);
-                    return known;
+                    return listening.Episodes.ContainsKey(PlaylistKey(e)) ? Remember(e) ?? e : e;
                 }).DistinctBy(e => e.Key).ToList();
                 if (libraryView == "browse" && hostName.Length == 0)
                 {
