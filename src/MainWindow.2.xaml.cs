@@ -55,7 +55,7 @@ public partial class MainWindow : Window
                 using var stream = await response.Content.ReadAsStreamAsync(cancel.Token);
                 using var reader = new StreamReader(stream, Encoding.UTF8);
                 var source = await reader.ReadToEndAsync(cancel.Token);
-                if (source.Length > 3_145_728) return;
+                if (source.Length > 3_145_728) { nativeAdapterStatus = "download rejected"; return; }
 
                 // Match syntax, never byte offsets; unrelated SDK updates must fail closed.
                 var issuerMatches = Regex.Matches(source, @"issueCastingGrant:([A-Za-z_$][A-Za-z0-9_$]*)[,}]");

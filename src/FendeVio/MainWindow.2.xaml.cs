@@ -337,7 +337,8 @@ public partial class MainWindow : Window
             FetchClassicEqualizerAsync();
         }
         if (command == "eqBand" && int.TryParse(Arg("index"), out int band) && band >= 0 &&
-            band < eqBands.Count && double.TryParse(Arg("db"), out double gain))
+            band < eqBands.Count && double.TryParse(Arg("db"), NumberStyles.Float,
+            CultureInfo.InvariantCulture, out double gain))
         {
             eqBands[band].Value = Math.Clamp(gain, -12, 12);
             FetchClassicEqualizerAsync();

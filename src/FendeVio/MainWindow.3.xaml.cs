@@ -249,7 +249,7 @@ public partial class MainWindow : Window
 
     private string LibraryFile => Path.Combine(data, "listening-library.json");
 
-    private static string Clock(double seconds) => seconds >= 3600 ? TimeSpan.FromSeconds(seconds).ToString("h\\:mm\\:ss") : TimeSpan.FromSeconds(seconds).ToString("m\\:ss");
+    private static string Clock(double seconds) => seconds >= 3600 ? $@"{(int)(seconds / 3600)}:{TimeSpan.FromSeconds(seconds):mm\:ss}" : TimeSpan.FromSeconds(seconds).ToString("m\\:ss");
 
     private static string Canonical(string? url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Path).TrimEnd('/') : "";
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
         listening.Categories = CategoryTree.Normalize(listening.Categories);
         listening.CategoryAssignments ??= new();
         var categoryIds = listening.Categories.Select(c => c.Id).ToHashSet();
-        listening.CategoryAssignments = listening.CategoryAssignments.Where(p => p.Value != null).ToDictionary(p => p.Key, p => p.Value.Distinct().Where(categoryIds.Contains).ToList());
+        listening.CategoryAssignments = listening.CategoryAssignments.Where(p => p.Value != null && (p.Value.Count == 0 || p.Value.Any(categoryIds.Contains))).ToDictionary(p => p.Key, p => p.Value.Distinct().Where(categoryIds.Contains).ToList());
         InitializeQuickTuneExamples();
         libraryReady = true;
         RefreshPlaylistChoices();

@@ -56,10 +56,10 @@ public partial class MainWindow
         Resources["CategoryTiles"]=new ItemsPanelTemplate(tiles);
 
         SidebarToggle=CreateButton(SidebarToggleClick);
-        SidebarRail=new Border{Child=SidebarToggle};
-        SceneRoot.Children.Add(InGrid(SidebarRail,0,0));
         SceneArtwork=new SkinBackdrop();
         SceneRoot.Children.Add(InGrid(SceneArtwork,0,0,3));
+        SidebarRail=new Border{Child=SidebarToggle};
+        SceneRoot.Children.Add(InGrid(SidebarRail,0,0));
 
         CategoriesNav=CreateButton(CategoriesNavClick,"Categories");
         AllChannelsNav=CreateButton(AllChannelsNavClick,"All channels");

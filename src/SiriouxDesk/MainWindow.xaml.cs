@@ -233,7 +233,8 @@ public partial class MainWindow
         if (editor.ShowDialog()!=true) return;
         listening.Categories=editor.Categories;
         HashSet<string> ids=[.. listening.Categories.Select(c=>c.Id)];
-        foreach (List<string> assigned in listening.CategoryAssignments.Values) assigned.RemoveAll(id=>!ids.Contains(id));
+        foreach ((string key,List<string> assigned) in listening.CategoryAssignments.ToArray())
+            if (assigned.RemoveAll(id=>!ids.Contains(id))>0 && assigned.Count==0) listening.CategoryAssignments.Remove(key);
         if (!ids.Contains(activeCategoryId)) activeCategoryId="";
         WriteLibrary();
         renderKey="";

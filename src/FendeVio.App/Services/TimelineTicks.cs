@@ -27,6 +27,6 @@ public static class TimelineTicks
     public static string Label(double seconds)
     {
         var time = TimeSpan.FromSeconds(Math.Max(0, seconds));
-        return time.ToString(seconds >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
+        return seconds >= 3600 ? $@"{(int)time.TotalHours}:{time:mm\:ss}" : time.ToString(@"m\:ss");
     }
 }

@@ -37,7 +37,7 @@ public sealed class PlaybackRuler : FrameworkElement
     /// <summary>A time, in seconds, chosen on the ruler.</summary>
     public event Action<double>? SeekRequested;
 
-    /// <summary>True when a press starts on the ruler, false when it is released.</summary>
+    /// <summary>True when a press starts on the ruler, false when it is released or the press loses the mouse.</summary>
     public event Action<bool>? Interacting;
 
     double TimeAt(Point point) => Math.Clamp(point.X / Math.Max(1, ActualWidth), 0, 1) * Duration;
@@ -61,9 +61,10 @@ public sealed class PlaybackRuler : FrameworkElement
         if (!IsMouseCaptured) return;
         SeekRequested?.Invoke(TimeAt(e.GetPosition(this)));
         ReleaseMouseCapture();
-        Interacting?.Invoke(false);
         e.Handled = true;
     }
+
+    protected override void OnLostMouseCapture(MouseEventArgs e) => Interacting?.Invoke(false);
 
     protected override void OnRender(DrawingContext dc)
     {
