@@ -249,7 +249,7 @@ public partial class MainWindow : Window
 
     private string LibraryFile => Path.Combine(data, "listening-library.json");
 
-    private static string Clock(double seconds) => seconds >= 3600 ? $@"{(int)(seconds / 3600)}:{TimeSpan.FromSeconds(seconds):mm\:ss}" : TimeSpan.FromSeconds(seconds).ToString("m\\:ss");
+    private static string Clock(double seconds) => TimelineTicks.Label(seconds);
 
     private static string Canonical(string? url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Path).TrimEnd('/') : "";
