@@ -47,9 +47,9 @@ public static class CastDeviceArtwork
             atlas.EndInit();
             atlas.Freeze();
         }
-        const int c = 8, r = 5; var col = entry.Tile % c; var row = entry.Tile / c;
-        var x0 = col * atlas.PixelWidth / c; var y0 = row * atlas.PixelHeight / r;
-        var cropped = new System.Windows.Media.Imaging.CroppedBitmap(atlas, new System.Windows.Int32Rect(x0, y0, ((col + 1) * atlas.PixelWidth / c) - x0, ((row + 1) * atlas.PixelHeight / r) - y0));
+        const int columns = 8, rows = 5; var col = entry.Tile % columns; var row = entry.Tile / columns;
+        var x0 = col * atlas.PixelWidth / columns; var y0 = row * atlas.PixelHeight / rows;
+        var cropped = new System.Windows.Media.Imaging.CroppedBitmap(atlas, new System.Windows.Int32Rect(x0, y0, ((col + 1) * atlas.PixelWidth / columns) - x0, ((row + 1) * atlas.PixelHeight / rows) - y0));
         cropped.Freeze(); images[entry.Id] = cropped; return cropped;
     }
 }

@@ -38,8 +38,8 @@ public sealed class CastDeviceWindow:Window{
     await slots.WaitAsync();
     try {
      if(closed)return;
-     var t=await CastReceiverStatus.ReadAsync(row.Sink);
-     if(!closed&&!IsCurrent(row))row.Update(t.Label,t.Detail,false);
+     var reading=await CastReceiverStatus.ReadAsync(row.Sink);
+     if(!closed&&!IsCurrent(row))row.Update(reading.Label,reading.Detail,false);
     } finally{slots.Release();}
    }));
   } finally { slots.Dispose(); }

@@ -50,10 +50,10 @@ public static class CategoryTree
         new("sports-football", "Football", "sports"), new("sports-basketball", "Basketball", "sports"), new("sports-baseball", "Baseball", "sports"), new("sports-soccer", "Soccer", "sports")
     ];
 
-    private static bool DistinctIdentity(LibraryCategory c) { return System.Text.RegularExpressions.Regex.IsMatch(c.Id, "^[A-Za-z0-9_-]{1,64}$") && !string.IsNullOrWhiteSpace(c.Name) && c.Name.Length <= 60; }
+    private static bool Valid(LibraryCategory c) { return System.Text.RegularExpressions.Regex.IsMatch(c.Id, "^[A-Za-z0-9_-]{1,64}$") && !string.IsNullOrWhiteSpace(c.Name) && c.Name.Length <= 60; }
     public static List<LibraryCategory> Normalize(IEnumerable<LibraryCategory> source)
     {
-        var rows = (source ?? Defaults()).Where(c => c is not null && DistinctIdentity(c)).DistinctBy(c => c.Id).Select(c => c with { Name = c.Name.Trim() }).ToList();
+        var rows = (source ?? Defaults()).Where(c => c is not null && Valid(c)).DistinctBy(c => c.Id).Select(c => c with { Name = c.Name.Trim() }).ToList();
         var ids = rows.Select(c => c.Id).ToHashSet();
         return rows.Select(c => { var seen = new HashSet<string> { c.Id }; var parent = c.ParentId; while (parent.Length > 0) { if (!ids.Contains(parent) || !seen.Add(parent)) return c with { ParentId = "" }; parent = rows.First(r => r.Id == parent).ParentId; } return c; }).ToList();
     }

@@ -18,10 +18,10 @@ public sealed class CategoryEditorWindow:Window{
   DockPanel.SetDock(intro,Dock.Top);root.Children.Add(intro);
   var buttons=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,Margin=new(0,16,0,0)};
   DockPanel.SetDock(buttons,Dock.Bottom);root.Children.Add(buttons);
-  var useButton=new Button{Content="Cancel",IsCancel=true};
+  var cancel=new Button{Content="Cancel",IsCancel=true};
   var save=new Button{Content="Use categories",IsDefault=true};
   save.Click+=(_,_)=>{Categories=CategoryTree.Normalize(Categories);DialogResult=true;};
-  buttons.Children.Add(useButton);buttons.Children.Add(save);
+  buttons.Children.Add(cancel);buttons.Children.Add(save);
   var grid=new Grid();grid.ColumnDefinitions.Add(new(){Width=new(1,GridUnitType.Star)});grid.ColumnDefinitions.Add(new(){Width=new(1,GridUnitType.Star)});root.Children.Add(grid);
   list.Margin=new(0,0,16,0);grid.Children.Add(list);
   var side=new StackPanel();Grid.SetColumn(side,1);grid.Children.Add(side);

@@ -65,13 +65,13 @@ public sealed class ClassicEqualizer : FrameworkElement
             dc.DrawRectangle(Brushes.Black, pen, new Rect(x, 31, 7, 76));
             dc.DrawRectangle(grn, null, new Rect(x + 2, 32, 3, 74));
             dc.DrawRectangle(new LinearGradientBrush(Colors.White, Color.FromRgb(89, 105, 117), 90), new Pen(Brushes.Black, 1), new Rect(x - 5, 64, 17, 10));
-            T(labels[i], Math.Max(0, x - 9), 113, i == 0 ? 7 : 9);
+            Label(labels[i], Math.Max(0, x - 9), 113, i == 0 ? 7 : 9);
         }
 
-        T("+12 dB", 4, 24, 7);
-        T("0", 2, 79, 7);
-        T("−12", 1, 101, 7);
-        void T(string t, double x, double y, double size = 9) => dc.DrawText(new FormattedText(t, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Consolas"), size, new SolidColorBrush(Color.FromRgb(222, 219, 181)), 1), new Point(x, y));
+        Label("+12 dB", 4, 24, 7);
+        Label("0", 2, 79, 7);
+        Label("−12", 1, 101, 7);
+        void Label(string text, double x, double y, double size = 9) => dc.DrawText(new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Consolas"), size, new SolidColorBrush(Color.FromRgb(222, 219, 181)), 1), new Point(x, y));
     }
 }
 

@@ -73,9 +73,8 @@ public partial class MainWindow : Window
             var response = await client.SendAsync(null, "urn:x-cast:com.google.cast.media", 2, media, application.TransportId)
                 .WaitAsync(TimeSpan.FromSeconds(30));
             using var message = JsonDocument.Parse(response);
-            var status2 = message.RootElement;
-            var state = status2.TryGetProperty("type", out var type) ? type.GetString() : "";
-            var playerState = ""; double current = 0; string contentUrl = ""; string idleReason = "";
+            var state = message.RootElement.TryGetProperty("type", out var type) ? type.GetString() : "";
+            var playerState = ""; double current = 0; string title = ""; string idleReason = "";
             for (var attempt = 0; attempt < 25; attempt++)
             {
                 await Task.Delay(1000);
@@ -91,12 +90,12 @@ public partial class MainWindow : Window
                     idleReason = playback.TryGetProperty("idleReason", out var reason) ? reason.GetString() ?? "" : "";
                     current = playback.TryGetProperty("currentTime", out var time) ? time.GetDouble() : 0;
                     if (playback.TryGetProperty("media", out var selected) && selected.TryGetProperty("metadata", out var metadata) &&
-                        metadata.TryGetProperty("title", out var value2)) contentUrl = value2.GetString() ?? "";
+                        metadata.TryGetProperty("title", out var titleValue)) title = titleValue.GetString() ?? "";
                     if (playerState == "PLAYING" && current > .5) break;
                 }
             }
             var result = new { completed = true, authenticatedChromecastSender = true, receiver = receiver.Name,
-                media = state, player = playerState, title = contentUrl, current, idle = idleReason,
+                media = state, player = playerState, title, current, idle = idleReason,
                 accepted = playerState == "PLAYING" && current > .5, phase };
             File.WriteAllText(Path.Combine(data, "TestArtifacts", "native-cast-probe.json"), JsonSerializer.Serialize(result));
             Status.Text = $"Native Cast probe · {playerState} · {current}";

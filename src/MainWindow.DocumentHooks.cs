@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         return item;
     }
 
-    async Task<NativeCastBridge> EnsureCastBridge()
+    async Task<NativeCastBridge> StartCastBridgeAsync()
     {
         var bridge = new NativeCastBridge();
         try

@@ -381,7 +381,7 @@ public partial class MainWindow : Window
     }
 
     // The library's item for a SiriusXM entity id, preferring the one listed on the given page.
-    private Episode? FindEpisodeChannel(Guid id, string page) =>
+    private Episode? FindEpisode(Guid id, string page) =>
         pageEpisodes.Concat(listening.Episodes.Values).Where(e => CastEntity.Parse(e.Url)?.Id == id.ToString())
             .OrderByDescending(e => Canonical(e.SourcePage) == Canonical(page)).FirstOrDefault();
 

@@ -212,7 +212,7 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
     {
         if (castBridge?.IsAlive == true) return castBridge;
         if (castStarting is not null) return await castStarting;
-        castStarting = EnsureCastBridge();
+        castStarting = StartCastBridgeAsync();
         try { return await castStarting; }
         finally { castStarting = null; }
     }

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         var ticket=playbackTransitions.Begin();
         navigationRevision++;
         ResetPendingPlayback();
-        var nameOfPlaylist=playlist??(listening.Playlists.ContainsKey(PlaylistFilter.SelectedItem as string ?? "") ? PlaylistFilter.SelectedItem as string ?? "" : "");
+        var playlistName=playlist??(listening.Playlists.ContainsKey(PlaylistFilter.SelectedItem as string ?? "") ? PlaylistFilter.SelectedItem as string ?? "" : "");
         var stored=Remember(item);
         var position=returnPoint is not null && entity.Type!="channel-linear" ? returnPoint.Position : entity.Type is "episode-audio" or "episode-podcast" && !stored.HasListened ? stored.Position : 0;
         pendingSelection=new(stored,entity,position);
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         else if(entity.Type is "episode-audio" or "episode-podcast" && IsSirius(stored.SourcePage)) { Navigate(stored.SourcePage); pendingEpisode=stored; resumeAfterStart=position>0?stored:null; resumeAfterPosition=position; }
         else Navigate(stored.Url);
         token.ThrowIfCancellationRequested();
-        listening.PlayingPlaylist=entity.Type is "episode-audio" or "episode-podcast" ? nameOfPlaylist : "";
+        listening.PlayingPlaylist=entity.Type is "episode-audio" or "episode-podcast" ? playlistName : "";
         listening.PlayingEpisode=currentEpisodeUrl=entity.Type is "episode-audio" or "episode-podcast" ? stored.Url : "";
         pendingSelection=null; listening.NextAfterRemovedCurrent="";
         stored.LastOpened=DateTimeOffset.UtcNow;

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         string Arg(string name) => request.TryGetProperty(name, out JsonElement value) &&
                                    value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
         Episode? EpisodeArg() => Guid.TryParse(Arg("url"), out Guid id)
-            ? FindEpisodeChannel(id, Arg("page"))
+            ? FindEpisode(id, Arg("page"))
             : null;
         string command = Arg("command");
         if (command == "closeCastPicker" && App.IsTestProfile)

@@ -47,11 +47,11 @@ public sealed class NativeCastBridge : IAsyncDisposable {
 			if(id.Id == 4008 && state is IEnumerable<KeyValuePair<string, object>> items && items.FirstOrDefault(v => v.Key=="NameSpace").Value as string=="urn:x-cast:com.sxm.cast") {
 				try {
 					var frame = items.FirstOrDefault(v => v.Key=="Payload").Value as string ?? "{}";
-					using var event_ = JsonDocument.Parse(frame);
-					var root = event_.RootElement;
+					using var message = JsonDocument.Parse(frame);
+					var root = message.RootElement;
 					double Number(string key)=>root.TryGetProperty(key, out var v) && v.TryGetDouble(out var n) && double.IsFinite(n) ? n : 0;
 					if(root.TryGetProperty("type",out var kindProp)&&kindProp.GetString()=="PROGRESS")
-						owner.ReadLiveProgress(new(Number("liveTimestamp"),Number("liveEdgeTimestamp"),Number("timeElapsed"),Number("duration"),root.TryGetProperty("playerState",out var statep)?statep.GetString()??"":""));
+						owner.ReadLiveProgress(new(Number("liveTimestamp"),Number("liveEdgeTimestamp"),Number("timeElapsed"),Number("duration"),root.TryGetProperty("playerState",out var playerState)?playerState.GetString()??"":""));
 				} catch { }
 			}
 			// Cast SDK event IDs 4003/4006/4009 only record the event name and error type.
@@ -399,13 +399,13 @@ public sealed class NativeCastBridge : IAsyncDisposable {
 			if(Media is not {} target || target.SessionId<=0) throw new InvalidOperationException("Play an episode first.");
 			// Choose the command from the freshly reported state and wait until the
 			// receiver confirms the opposite state.
-			var target_ = target.Playing ? "PAUSED" : "PLAYING";
+			var expected = target.Playing ? "PAUSED" : "PLAYING";
 			await SendCoreAsync(new(){["type"]=target.Playing?"PAUSE":"PLAY",["mediaSessionId"]=target.SessionId});
-			for(var attempt=0;attempt<10&&Media?.State!=target_;attempt++) {
+			for(var attempt=0;attempt<10&&Media?.State!=expected;attempt++) {
 				await Task.Delay(250,cancellationToken);
 				await SendCoreAsync(new(){["type"]="GET_STATUS"});
 			}
-			if(Media?.State!=target_) throw new InvalidOperationException("The receiver has not confirmed the playback change.");
+			if(Media?.State!=expected) throw new InvalidOperationException("The receiver has not confirmed the playback change.");
 		} finally { gate.Release(); }
 	}
 	public async Task SeekAsync(double seconds,bool absolute,string expectedTitle,CancellationToken cancellationToken=default) {
