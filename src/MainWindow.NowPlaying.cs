@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         RenderLiveShows(media);
         GoLiveButton.Visibility = media?.Live == true && castBridge?.Connected == true ? Visibility.Visible : Visibility.Collapsed;
         GoLiveButton.IsEnabled = !liveActionBusy && media?.Live == true && castBridge?.Media?.SessionId > 0 &&
-            (media.LiveTimestamp <= 0 || !media.Playing || media.LiveEdgeTimestamp - media.LiveTimestamp > 5);
+            (media.LiveTimestamp <= 0 || !media.Playing || media.LiveEdgeTimestamp - media.LiveTimestamp > NativeCastBridge.LiveEdgeToleranceSeconds);
         UpdatePlaylistButton();
         RenderSectionNavigation();
         if (media == null || string.IsNullOrWhiteSpace(media.Title))
@@ -92,8 +92,8 @@ public partial class MainWindow : Window
             ElapsedTime.ToolTip = dt.ToString("ddd MMM d, h:mm:ss tt zzz");
         }
         else ElapsedTime.Text = nowMedia?.Playing == true ? "LIVE" : "Paused";
-        RemainingTime.Text = behind > 5 ? "−" + Clock(behind) : nowMedia?.Playing == true ? "LIVE" : "Paused";
-        RemainingTime.ToolTip = behind > 5 ? Clock(behind) + " behind live" : "At the live edge";
+        RemainingTime.Text = behind > NativeCastBridge.LiveEdgeToleranceSeconds ? "−" + Clock(behind) : nowMedia?.Playing == true ? "LIVE" : "Paused";
+        RemainingTime.ToolTip = behind > NativeCastBridge.LiveEdgeToleranceSeconds ? Clock(behind) + " behind live" : "At the live edge";
     }
     private void ShowSeekTimes(double position, double duration)
     {
