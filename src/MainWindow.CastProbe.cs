@@ -33,7 +33,7 @@ public partial class MainWindow : Window
             phase = "authorization";
             var grant = await GetNativeCastingGrantAsync();
             phase = "discovery";
-            const string appId = "YOUR_CAST_APP_ID";
+            const string appId = "4156CAC9";
             var receivers = await new ChromecastLocator(null).FindReceiversAsync(
                 TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(8));
             var receiver = receivers.SingleOrDefault(r =>
