@@ -83,7 +83,7 @@ public sealed class CastDeviceWindow:Window{
   var startup=new CheckBox{Content=new TextBlock{Text="Reconnect to the last device when Airwave starts",TextWrapping=TextWrapping.Wrap,MaxWidth=300},IsChecked=owner.ReconnectCastOnStartup,FontSize=14,Foreground=owner.Foreground,Margin=new Thickness(0,8,0,0)};
   startup.Checked+=(_,_)=>owner.SetReconnectCastOnStartup(true);startup.Unchecked+=(_,_)=>owner.SetReconnectCastOnStartup(false);
   root.Children.Remove(actions);var footer=new StackPanel();footer.Children.Add(actions);footer.Children.Add(startup);DockPanel.SetDock(footer,Dock.Bottom);root.Children.Insert(root.Children.Count-1,footer);
-  devices.MouseLeftButtonUp+=async(_,e)=>{if((e.OriginalSource as DependencyObject)is DependencyObject&&ItemsControl.ContainerFromElement(devices,(DependencyObject)e.OriginalSource)is ListBoxItem)await ConnectSelectedAsync();};
+  devices.MouseLeftButtonUp+=async(_,e)=>{if(e.OriginalSource is DependencyObject source&&ItemsControl.ContainerFromElement(devices,source)is ListBoxItem)await ConnectSelectedAsync();};
   devices.PreviewKeyDown+=async(_,e)=>{if(busy){e.Handled=true;return;}if(e.Key==Key.Enter){e.Handled=true;await ConnectSelectedAsync();}};
   disconnect.Click+=async(_,_)=>{if(busy||bridge is null)return;busy=true;try{await owner.DisconnectCastAsync();status.Text="Disconnected. Local playback is available.";}catch{status.Text="Receiver did not respond. It may still be playing.";}finally{busy=false;UpdateCurrent();}};
   refresh.Click+=async(_,_)=>await DiscoverAsync(true);

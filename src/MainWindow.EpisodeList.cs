@@ -93,9 +93,8 @@ public partial class MainWindow
         }
         if (resumeAfterStart?.Url == episode.Url && media.Playing && media.Duration > 0 && !playbackTransitions.Busy)
         {
-            var resumePosition = resumeAfterPosition;
             resumeAfterStart = null;
-            Seek(resumePosition, true, episode.Title);
+            Seek(resumeAfterPosition, true, episode.Title);
             return;
         }
         var engine = (castBridge?.Connected ?? false) ? "cast" : "local";

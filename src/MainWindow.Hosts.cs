@@ -86,7 +86,6 @@ public partial class MainWindow : Window
         EpisodeSearch.Text=""; ListeningFilter.SelectedIndex=0; PlaylistFilter.SelectedItem="All available"; EpisodeSort.SelectedIndex=0;
         HostContext.Text="Finding shows for "+hostName+"…"; HostActions.Visibility=Visibility.Visible; HostStationButton.Visibility=hostStationUrl.Length>0 ? Visibility.Visible : Visibility.Collapsed; HostLiveButton.Visibility=Visibility.Collapsed;
         await NavigatePlayerAsync("https://www.siriusxm.com/player/search", false);
-        await Task.CompletedTask;
     }
     private async Task RefreshHostNavigationAsync()
     {
@@ -145,18 +144,15 @@ public partial class MainWindow : Window
     }
     private async Task AlertFeedProbeAsync()
     {
-        var result=await EvaluatePlaybackAsync("(async()=>{const s=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return s.__airwaveAlertFeedProbe?await s.__airwaveAlertFeedProbe('194adbca-34d6-cb94-b153-3488ee563308'):null;})()",true);
-        alertFeedProbe=result;
+        alertFeedProbe=await EvaluatePlaybackAsync("(async()=>{const s=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return s.__airwaveAlertFeedProbe?await s.__airwaveAlertFeedProbe('194adbca-34d6-cb94-b153-3488ee563308'):null;})()",true);
     }
     private async Task ProbeSdkForTestAsync()
     {
-        var result=await EvaluatePlaybackAsync("(async()=>{try{const sdk=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return {module:"+JsonSerializer.Serialize(nativeCastSdkUrl)+",exports:Object.keys(sdk),apiType:typeof sdk.t,ready:sdk.__airwavePlaybackReady?.()??false,playType:sdk.__airwavePlaybackReady?.()?typeof sdk.t?.()?.play:'not initialized',source:sdk.__airwavePlaybackSource?.()};}catch(e){return {errorName:e.name,error:String(e.message).replace(/https?:\\/\\/[^ ]+/g,'[module URL]')};}})()",true);
-        sdkProbeForTest=result;
+        sdkProbeForTest=await EvaluatePlaybackAsync("(async()=>{try{const sdk=await import("+JsonSerializer.Serialize(nativeCastSdkUrl)+");return {module:"+JsonSerializer.Serialize(nativeCastSdkUrl)+",exports:Object.keys(sdk),apiType:typeof sdk.t,ready:sdk.__airwavePlaybackReady?.()??false,playType:sdk.__airwavePlaybackReady?.()?typeof sdk.t?.()?.play:'not initialized',source:sdk.__airwavePlaybackSource?.()};}catch(e){return {errorName:e.name,error:String(e.message).replace(/https?:\\/\\/[^ ]+/g,'[module URL]')};}})()",true);
     }
     private async Task ReadPageInfoForTestAsync()
     {
-        var result=await EvaluatePlaybackAsync("(()=>{const m=document.querySelector('main');return {historyKeys:Object.keys(history.state||{}),title:document.title,text:(m?.innerText||'').slice(0,10000),cards:[...(m?.querySelectorAll('[data-qa=content-item-title]')||[])].slice(0,8).map(n=>{const c=n.closest('[aria-label]');return {title:n.textContent,qa:c?.getAttribute('data-qa'),nodes:[...(c?.querySelectorAll('[data-qa]')||[])].map(e=>({qa:e.getAttribute('data-qa'),text:e.textContent?.trim().slice(0,200),label:e.getAttribute('aria-label')}))};}),inputs:[...document.querySelectorAll('input')].map(e=>({type:e.type,placeholder:e.placeholder,label:e.getAttribute('aria-label'),qa:e.getAttribute('data-qa')})),links:[...(m?.querySelectorAll('a[href]')||[])].slice(0,100).map(a=>({text:a.innerText,url:a.href.split('?')[0]}))};})()");
-        pageInfoForTest=result;
+        pageInfoForTest=await EvaluatePlaybackAsync("(()=>{const m=document.querySelector('main');return {historyKeys:Object.keys(history.state||{}),title:document.title,text:(m?.innerText||'').slice(0,10000),cards:[...(m?.querySelectorAll('[data-qa=content-item-title]')||[])].slice(0,8).map(n=>{const c=n.closest('[aria-label]');return {title:n.textContent,qa:c?.getAttribute('data-qa'),nodes:[...(c?.querySelectorAll('[data-qa]')||[])].map(e=>({qa:e.getAttribute('data-qa'),text:e.textContent?.trim().slice(0,200),label:e.getAttribute('aria-label')}))};}),inputs:[...document.querySelectorAll('input')].map(e=>({type:e.type,placeholder:e.placeholder,label:e.getAttribute('aria-label'),qa:e.getAttribute('data-qa')})),links:[...(m?.querySelectorAll('a[href]')||[])].slice(0,100).map(a=>({text:a.innerText,url:a.href.split('?')[0]}))};})()");
     }
     private async Task CastLiveForTestAsync(string id)
     {

@@ -181,8 +181,7 @@ export const __airwaveLiveShows=async(id,start,end)=>{if(!/^[0-9a-f-]{36}$/i.tes
     private void RenderCastNowPlaying()
     {
         var media = castBridge?.Media;
-        var local = new CatalogSnapshot { Playback = media is null ? null : NativePlayback(media) };
-        UpdatePlayback(local);
+        UpdatePlayback(new CatalogSnapshot { Playback = media is null ? null : NativePlayback(media) });
     }
     private void ResetPendingPlayback()
     {

@@ -421,305 +421,164 @@ public partial class MainWindow : Window
             encoder.Save(stream);
             return new { path, width = ActualWidth, height = ActualHeight };
         }
-        PlaybackReturnPoint previousReturn = playbackHistory.Previous;
-        PlaybackReturnPoint currentReturn = playbackHistory.Current;
-        bool playbackReturning = playbackHistory.Returning;
-        bool previousReady = PreviousPlaybackButton.IsEnabled;
-        double library = WorkspaceScroll.VerticalOffset;
-        double librarySpace = WorkspaceScroll.ScrollableHeight;
-        JsonElement? footer = footerForTest;
-        object artwork = CachedArtwork.Store.Diagnostics;
-        bool categoryBusy = categoryCatalogBusy;
-        bool categoryComplete = categoryCatalogComplete;
-        int categoryAnchors = categoryCatalogAnchors.Count;
-        int categoryPending = categoryCatalogPending.Count;
-        int visibleChannels = CategoryEntries().Count(candidate => candidate.Kind == "channel");
-        var headings = observedHeadings;
-        double? deviceViewport = castWindow?.DiagnosticOffset;
-        object?[]? deviceRows = castWindow?.DiagnosticRows;
-        string trackStatus = trackMetadataStatus;
-        TrackIdentity? track = liveTrack;
-        bool sidebarVisible = Sidebar.IsVisible;
-        double sidebarWidth = SidebarColumn.ActualWidth;
-        bool categoryBack = CategoryBackButton.IsVisible;
-        double? episodeScroll = FindScrollViewer(EpisodeList)?.VerticalOffset;
-        string nowAlignment = NowTitle.TextAlignment.ToString();
-        double deviceFont = NowDeviceModel.FontSize;
-        string? station = CachedArtwork.GetUrl(NowChannelArtwork);
-        bool faceVisible = NowChannelArtwork.Source is not null;
-        double stationFont = NowStationName.FontSize;
-        double trackFont = NowSongName.FontSize;
-        double artistFont = NowArtistName.FontSize;
-        double seekHeight = SeekSlider.ActualHeight;
-        string nowStation = NowStationName.Text;
-        string nowSong = NowSongName.Text;
-        string nowArtist = NowArtistName.Text;
-        string catalogTitle = CatalogTitle.Text;
-        string catalogDescription = CatalogDescription.Text;
-        bool catalogPending = catalogLoadPending;
-        bool scopedPage = browsePageScoped;
-        string destination = browseDestination;
-        JsonElement? nowPlaying = onNowForTest;
-        List<ListeningAlertRule> alertRules = listening.Alerts;
-        List<MusicAiring> airings = lastAlertMusic;
-        var sinks = castBridge?.Sinks.Select(sink => new { sink.Name, sink.Model });
-        string coverage = alertCoverage;
-        bool catalogComplete = alertCatalogComplete;
-        int alertChannels = this.alertChannels.Count;
-        bool alertsBusy = alertBusy;
-        List<ListeningAlert> recent = recentAlerts;
-        string nowOutput = NowOutputLabel.Text;
-        string? deviceStatus = castBridge?.ReceiverModel;
-        bool deviceVisible = NowDevicePanel.Visibility == Visibility.Visible;
-        bool deviceImageVisible = NowDeviceImage.Source is not null;
-        string deviceName = NowDeviceModel.Text;
-        bool castVisible = NowCastBadge.Visibility == Visibility.Visible;
-        double rulerDuration = TimelineRuler.Duration;
-        IReadOnlyList<TimelineTick> rulerTicks = TimelineTicks.Build(TimelineRuler.Duration,
-            TimelineRuler.ActualWidth);
-        JsonElement? alertFeed = alertFeedProbe;
-        string active = activeCategoryId;
-        List<LibraryCategory> categories = listening.Categories;
-        Dictionary<string, List<string>> assignments = listening.CategoryAssignments;
-        string view = libraryView;
-        string searchQuery = serviceSearchQuery;
-        bool searchLoading = serviceSearchLoading;
-        bool searchSubmitted = serviceSearchSubmitted;
-        int serviceHits = serviceSearchResults.Count;
-        List<FavoriteCard> favorites = listening.Favorites;
-        RecordedSectionMap sections = currentSections;
-        string section = NowSection.Text;
-        bool sectionVisible = SectionNavigation.Visibility == Visibility.Visible;
-        bool previousSectionEnabled = PreviousSection.IsEnabled;
-        bool nextSectionEnabled = NextSection.IsEnabled;
-        JsonElement? auth = authProbeForTest;
-        string authState = signInGate.State;
-        bool authVisible = authScreenActive;
-        JsonElement? media = mediaHealthForTest;
-        double playerWidth = ClassicView.ActualWidth;
-        double rms = ClassicView.Spectrum.LastRms;
-        bool spectrum = ClassicView.Spectrum.Available;
-        double? nativePosition = nowMedia?.Position;
-        int bootstrap = localBootstrapCount;
-        long documents = documentNavigationCount;
-        long switches = viewSwitchCount;
-        string hostContext = HostContext.Text;
-        bool hostLive = HostLiveButton.Visibility == Visibility.Visible;
-        bool playerBusy = playbackTransitions.Busy;
-        long revision = playbackTransitions.Revision;
-        string? url = Player.Source?.GetLeftPart(UriPartial.Path);
-        string name = hostName;
-        bool hostSearchBusy = hostSearchPending;
-        string hostUrl = hostStationUrl;
-        JsonElement? pageInfo = pageInfoForTest;
-        JsonElement? sdk = sdkProbeForTest;
-        string? nativeReady = castBridge?.StatusIdentity;
-        JsonElement? eqProbe = classicEqProbe;
-        string classicTrack = ClassicView.Track.Text, classicArtist = ClassicView.Details.Text,
-            classicEq = ClassicView.EqStatus.Text;
-        bool eqDesired = eqWanted;
-        var gains = eqBands.Select(slider => slider.Value).ToArray();
-        CastTarget? restored = lastCastTarget;
-        bool fixtureReady = nativeCastSdkUrl.Length > 0;
-        string? adapterStatus = nativeAdapterStatus;
-        NativeCastSource? source = testNativeSource;
-        object playState = PlayPauseButton.Content;
-        string title = NowTitle.Text, elapsed = ElapsedTime.Text, remaining = RemainingTime.Text;
-        bool seekable = SeekSlider.IsEnabled;
-        double seek = SeekSlider.Value, max = SeekSlider.Maximum;
-        object playlistLabel = CurrentPlaylistButton.Content;
-        object? queuePlaylist = queueMenu?.Tag;
-        string? queueMenuPlaylist = this.queueMenuPlaylist;
-        var queueItems = queueMenu?.Items.OfType<MenuItem>()
-            .Select(menu => new { label = menu.Header as string, enabled = menu.IsEnabled }).ToArray();
-        object? contextEpisode = episodeMenu?.Tag;
-        var contextItems = episodeMenu?.Items.OfType<MenuItem>().Select(menu => new
-        {
-            label = menu.Header as string, enabled = menu.IsEnabled,
-            children = menu.Items.OfType<MenuItem>().Select(child => new
-            { label = child.Header as string, enabled = child.IsEnabled }).ToArray()
-        }).ToArray();
-        var queued = listening.QueueReplay.GetValueOrDefault(UpNextName) ?? [];
-        string queueSearch = EpisodeSearch.Text, queueName = UpNextName;
-        bool visibleQueue = UpNextPanel.Visibility == Visibility.Visible;
-        double queueWidth = UpNextPanel.ActualWidth;
-        var queueRows = UpNextList.Items.Cast<QueueRow>()
-            .Select(row => new { row.Key, row.Title, row.State });
-        int episodes = listening.Episodes.Count;
-        string status = Status.Text, libraryStatus = LibraryStatus.Text;
-        string currentView = Views.SelectedItem == LibraryTab ? "library" : "player";
-        double width = ActualWidth, height = ActualHeight;
-        string playlist = listening.PlayingPlaylist, songUrl = listening.PlayingEpisode;
-        bool autoAdvance = listening.AutoAdvance;
-        string liveStatus = liveShowsMetadataStatus;
-        bool liveFixtureReady = liveShowsSdkUrl.Length > 0;
-        var liveShows = LiveShowPicker.Items.OfType<LiveBufferShow>().ToArray();
-        string liveHint = LiveShowsHint.Text;
-        bool liveVisible = LiveShowsPanel.Visibility == Visibility.Visible;
-        bool goLiveVisible = GoLiveButton.Visibility == Visibility.Visible;
-        bool goLiveEnabled = GoLiveButton.IsEnabled;
-        NativeCastBridge.LiveProgress? bridgeProgress = castBridge?.Progress;
-        bool castReady = castBridge?.Connected == true;
-        bool castConnecting = connectingCast;
-        string? castDeviceName = castBridge?.Receiver;
-        var mediaState = castBridge?.Media;
-        string? castStage = castBridge?.DiagnosticStage, castError = castBridge?.DiagnosticError;
-        string[]? castEvents = castBridge?.DiagnosticEvents;
-        string? lastCastError = this.lastCastError;
-        bool? receiverAlive = castBridge?.IsAlive;
-        string? castDiagnostics = castWindow?.DiagnosticStatus;
-        var discovered = castBridge?.Sinks.Select(sink => sink.Name);
         return new
         {
-            previousReturn,
-            currentReturn,
-            returning = playbackReturning,
-            previousReady,
-            library,
-            librarySpace,
-            footer,
-            artwork,
-            categoryBusy,
-            categoryComplete,
-            categoryAnchors,
-            categoryPending,
-            visibleChannels,
-            headings,
-            deviceViewport,
-            deviceRows,
-            trackStatus,
-            track,
-            sidebarVisible,
-            sidebarWidth,
-            categoryBack,
-            episodeScroll,
-            nowAlignment,
-            deviceFont,
-            station,
-            faceVisible,
-            stationFont,
-            trackFont,
-            artistFont,
-            seekHeight,
-            station_text = nowStation,
-            song_text = nowSong,
-            artist_text = nowArtist,
-            catalogTitle,
-            catalogDescription,
-            catalogPending,
-            scopedPage,
-            destination,
-            nowPlaying,
-            alerts = alertRules,
-            airing = airings,
-            sinks,
-            coverage,
-            catalogComplete,
-            alertChannels,
-            alertsBusy,
-            recent,
-            nowOutput,
-            deviceStatus,
-            deviceVisible,
-            deviceImageVisible,
-            deviceName,
-            castVisible,
-            rulerDuration,
-            rulerTicks,
-            alertFeed,
-            active,
-            categories,
-            assignments,
-            view,
-            searchQuery,
-            searchLoading,
-            searchSubmitted,
-            serviceHits,
-            favorites,
-            sections,
-            section,
-            sectionVisible,
-            previousSectionEnabled,
-            nextSectionEnabled,
-            auth,
-            authState,
-            authVisible,
-            media,
-            playerWidth,
-            rms,
-            spectrum,
-            nativePosition,
-            bootstrap,
-            documents,
-            switches,
-            hostContext,
-            hostLive,
-            busy = playerBusy,
-            revision,
-            player = url,
-            host = name,
-            hostBusy = hostSearchBusy,
-            hostUrl,
-            pageProbe = pageInfo,
-            sdkProbe = sdk,
-            nativeReady,
-            eqProbe,
-            eqTrack = classicTrack,
-            eqArtist = classicArtist,
-            eqStatus = classicEq,
-            eqDesired,
-            gains,
-            restored,
-            fixtureReady,
-            adapterStatus,
-            nativeSource = source,
-            play = playState,
-            title,
-            elapsed,
-            remaining,
-            seekable,
-            seek,
-            max,
-            playlistLabel,
-            queuePlaylist,
+            previousReturn = playbackHistory.Previous,
+            currentReturn = playbackHistory.Current,
+            returning = playbackHistory.Returning,
+            previousReady = PreviousPlaybackButton.IsEnabled,
+            library = WorkspaceScroll.VerticalOffset,
+            librarySpace = WorkspaceScroll.ScrollableHeight,
+            footer = footerForTest,
+            artwork = CachedArtwork.Store.Diagnostics,
+            categoryBusy = categoryCatalogBusy,
+            categoryComplete = categoryCatalogComplete,
+            categoryAnchors = categoryCatalogAnchors.Count,
+            categoryPending = categoryCatalogPending.Count,
+            visibleChannels = CategoryEntries().Count(candidate => candidate.Kind == "channel"),
+            headings = observedHeadings,
+            deviceViewport = castWindow?.DiagnosticOffset,
+            deviceRows = castWindow?.DiagnosticRows,
+            trackStatus = trackMetadataStatus,
+            track = liveTrack,
+            sidebarVisible = Sidebar.IsVisible,
+            sidebarWidth = SidebarColumn.ActualWidth,
+            categoryBack = CategoryBackButton.IsVisible,
+            episodeScroll = FindScrollViewer(EpisodeList)?.VerticalOffset,
+            nowAlignment = NowTitle.TextAlignment.ToString(),
+            deviceFont = NowDeviceModel.FontSize,
+            station = CachedArtwork.GetUrl(NowChannelArtwork),
+            faceVisible = NowChannelArtwork.Source is not null,
+            stationFont = NowStationName.FontSize,
+            trackFont = NowSongName.FontSize,
+            artistFont = NowArtistName.FontSize,
+            seekHeight = SeekSlider.ActualHeight,
+            station_text = NowStationName.Text,
+            song_text = NowSongName.Text,
+            artist_text = NowArtistName.Text,
+            catalogTitle = CatalogTitle.Text,
+            catalogDescription = CatalogDescription.Text,
+            catalogPending = catalogLoadPending,
+            scopedPage = browsePageScoped,
+            destination = browseDestination,
+            nowPlaying = onNowForTest,
+            alerts = listening.Alerts,
+            airing = lastAlertMusic,
+            sinks = castBridge?.Sinks.Select(sink => new { sink.Name, sink.Model }),
+            coverage = alertCoverage,
+            catalogComplete = alertCatalogComplete,
+            alertChannels = alertChannels.Count,
+            alertsBusy = alertBusy,
+            recent = recentAlerts,
+            nowOutput = NowOutputLabel.Text,
+            deviceStatus = castBridge?.ReceiverModel,
+            deviceVisible = NowDevicePanel.Visibility == Visibility.Visible,
+            deviceImageVisible = NowDeviceImage.Source is not null,
+            deviceName = NowDeviceModel.Text,
+            castVisible = NowCastBadge.Visibility == Visibility.Visible,
+            rulerDuration = TimelineRuler.Duration,
+            rulerTicks = TimelineTicks.Build(TimelineRuler.Duration, TimelineRuler.ActualWidth),
+            alertFeed = alertFeedProbe,
+            active = activeCategoryId,
+            categories = listening.Categories,
+            assignments = listening.CategoryAssignments,
+            view = libraryView,
+            searchQuery = serviceSearchQuery,
+            searchLoading = serviceSearchLoading,
+            searchSubmitted = serviceSearchSubmitted,
+            serviceHits = serviceSearchResults.Count,
+            favorites = listening.Favorites,
+            sections = currentSections,
+            section = NowSection.Text,
+            sectionVisible = SectionNavigation.Visibility == Visibility.Visible,
+            previousSectionEnabled = PreviousSection.IsEnabled,
+            nextSectionEnabled = NextSection.IsEnabled,
+            auth = authProbeForTest,
+            authState = signInGate.State,
+            authVisible = authScreenActive,
+            media = mediaHealthForTest,
+            playerWidth = ClassicView.ActualWidth,
+            rms = ClassicView.Spectrum.LastRms,
+            spectrum = ClassicView.Spectrum.Available,
+            nativePosition = nowMedia?.Position,
+            bootstrap = localBootstrapCount,
+            documents = documentNavigationCount,
+            switches = viewSwitchCount,
+            hostContext = HostContext.Text,
+            hostLive = HostLiveButton.Visibility == Visibility.Visible,
+            busy = playbackTransitions.Busy,
+            revision = playbackTransitions.Revision,
+            player = Player.Source?.GetLeftPart(UriPartial.Path),
+            host = hostName,
+            hostBusy = hostSearchPending,
+            hostUrl = hostStationUrl,
+            pageProbe = pageInfoForTest,
+            sdkProbe = sdkProbeForTest,
+            nativeReady = castBridge?.StatusIdentity,
+            eqProbe = classicEqProbe,
+            eqTrack = ClassicView.Track.Text,
+            eqArtist = ClassicView.Details.Text,
+            eqStatus = ClassicView.EqStatus.Text,
+            eqDesired = eqWanted,
+            gains = eqBands.Select(slider => slider.Value).ToArray(),
+            restored = lastCastTarget,
+            fixtureReady = nativeCastSdkUrl.Length > 0,
+            adapterStatus = nativeAdapterStatus,
+            nativeSource = testNativeSource,
+            play = PlayPauseButton.Content,
+            title = NowTitle.Text,
+            elapsed = ElapsedTime.Text,
+            remaining = RemainingTime.Text,
+            seekable = SeekSlider.IsEnabled,
+            seek = SeekSlider.Value,
+            max = SeekSlider.Maximum,
+            playlistLabel = CurrentPlaylistButton.Content,
+            queuePlaylist = queueMenu?.Tag,
             queueMenuPlaylist,
-            queueItems,
-            contextEpisode,
-            contextItems,
-            queued,
-            queueSearch,
-            queueName,
-            visibleQueue,
-            queueWidth,
-            queueRows,
-            episodes,
-            status,
-            libraryStatus,
-            currentView,
-            width,
-            height,
-            playlist,
-            song = songUrl,
-            auto = autoAdvance,
-            liveStatus,
-            liveFixtureReady,
-            liveShows,
-            liveHint,
-            liveVisible,
-            goLiveVisible,
-            goLiveEnabled,
-            bridgeProgress,
-            castReady,
-            castConnecting,
-            castDeviceName,
-            mediaState,
-            castStage,
-            castError,
-            castEvents,
+            queueItems = queueMenu?.Items.OfType<MenuItem>()
+                .Select(menu => new { label = menu.Header as string, enabled = menu.IsEnabled }).ToArray(),
+            contextEpisode = episodeMenu?.Tag,
+            contextItems = episodeMenu?.Items.OfType<MenuItem>().Select(menu => new
+            {
+                label = menu.Header as string, enabled = menu.IsEnabled,
+                children = menu.Items.OfType<MenuItem>().Select(child => new
+                { label = child.Header as string, enabled = child.IsEnabled }).ToArray()
+            }).ToArray(),
+            queued = listening.QueueReplay.GetValueOrDefault(UpNextName) ?? [],
+            queueSearch = EpisodeSearch.Text,
+            queueName = UpNextName,
+            visibleQueue = UpNextPanel.Visibility == Visibility.Visible,
+            queueWidth = UpNextPanel.ActualWidth,
+            queueRows = UpNextList.Items.Cast<QueueRow>()
+                .Select(row => new { row.Key, row.Title, row.State }),
+            episodes = listening.Episodes.Count,
+            status = Status.Text,
+            libraryStatus = LibraryStatus.Text,
+            currentView = Views.SelectedItem == LibraryTab ? "library" : "player",
+            width = ActualWidth,
+            height = ActualHeight,
+            playlist = listening.PlayingPlaylist,
+            song = listening.PlayingEpisode,
+            auto = listening.AutoAdvance,
+            liveStatus = liveShowsMetadataStatus,
+            liveFixtureReady = liveShowsSdkUrl.Length > 0,
+            liveShows = LiveShowPicker.Items.OfType<LiveBufferShow>().ToArray(),
+            liveHint = LiveShowsHint.Text,
+            liveVisible = LiveShowsPanel.Visibility == Visibility.Visible,
+            goLiveVisible = GoLiveButton.Visibility == Visibility.Visible,
+            goLiveEnabled = GoLiveButton.IsEnabled,
+            bridgeProgress = castBridge?.Progress,
+            castReady = castBridge?.Connected == true,
+            castConnecting = connectingCast,
+            castDeviceName = castBridge?.Receiver,
+            mediaState = castBridge?.Media,
+            castStage = castBridge?.DiagnosticStage,
+            castError = castBridge?.DiagnosticError,
+            castEvents = castBridge?.DiagnosticEvents,
             lastCastError,
-            receiverAlive,
-            castDiagnostics,
-            discovered,
+            receiverAlive = castBridge?.IsAlive,
+            castDiagnostics = castWindow?.DiagnosticStatus,
+            discovered = castBridge?.Sinks.Select(sink => sink.Name),
             selectedTitle = (EpisodeList.SelectedItem as Episode)?.Title,
             playlistFilter = PlaylistFilter.SelectedItem as string,
             playlists = listening.Playlists.ToDictionary(entry => entry.Key, entry => entry.Value.Count),

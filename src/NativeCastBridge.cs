@@ -244,7 +244,7 @@ public sealed class NativeCastBridge : IAsyncDisposable {
 			if(!Connected || loadedId.Length==0) return;
 			// Only a LOAD response from the current load generation may repair that LOAD.
 			if(expectedRevision>0 && expectedRevision!=Interlocked.Read(ref loadRevision)) return;
-			var sectionSource = new JsonElement?();
+			JsonElement? sectionSource = null;
 			var state=Text(item,"playerState");
 			string title="",artist="",album="",entity="";
 			double duration=0;bool live=false,hasMetadata=false;

@@ -97,8 +97,7 @@ public sealed class SkinArtwork : FrameworkElement
         Glow(dc, 760, 75, 260, secondary, .28);
         Glow(dc, 500, 220, 210, accent, .18);
 
-        var motif = s.Motif;
-        switch (motif)
+        switch (s.Motif)
         {
             case "studio":
                 for (var i = 0; i < 11; i++) Figure(dc, [new(400 + i * 45, 0), new(550 + i * 28, 230), new(570 + i * 28, 230)], i % 2 == 0 ? accent : secondary, .11, 1, true);
