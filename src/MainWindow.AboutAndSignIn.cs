@@ -1,22 +1,11 @@
-using System;
-using System.ComponentModel;
-using System.Linq;
 using System.IO;
-using System.IO.Pipes;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 namespace FendeVio;
 
 public partial class MainWindow : Window

@@ -1,9 +1,7 @@
 using System.IO;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Sharpcaster;
-using Sharpcaster.Models;
 using System.Text.Json;
 
 namespace FendeVio;

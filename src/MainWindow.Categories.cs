@@ -1,14 +1,6 @@
-using System.ComponentModel;
-using System.IO;
-using System.Net.Http;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Automation.Peers;
 using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
 
 namespace FendeVio;
 

@@ -1,11 +1,6 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Data;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
 
 namespace FendeVio;
 

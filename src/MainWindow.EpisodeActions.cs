@@ -1,13 +1,7 @@
-using System.Collections.Concurrent;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Microsoft.Web.WebView2.Core;
-using Sharpcaster.Models;
-using Sharpcaster.Models.ChromecastStatus;
 
 namespace FendeVio;
 
@@ -190,15 +184,15 @@ public partial class MainWindow : Window
             if (document.RootElement.TryGetProperty("result", out var response) &&
                 response.TryGetProperty("value", out var value))
             {
-	                string message = value.GetString() ?? "";
-	                if (message == "Select an episode and press Play first." &&
-	                    listening.Episodes.GetValueOrDefault(listening.PlayingEpisode) is { } current &&
-	                    CastEntity.Parse(current.Url) is not null)
-	                {
-	                    OpenEpisode(current, listening.PlayingPlaylist);
-	                    return;
-	                }
-	                Status.Text = message;
+                string message = value.GetString() ?? "";
+                if (message == "Select an episode and press Play first." &&
+                    listening.Episodes.GetValueOrDefault(listening.PlayingEpisode) is { } current &&
+                    CastEntity.Parse(current.Url) is not null)
+                {
+                    OpenEpisode(current, listening.PlayingPlaylist);
+                    return;
+                }
+                Status.Text = message;
             }
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException)

@@ -1,26 +1,12 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.IO;
-using System.IO.Pipes;
-using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Runtime.CompilerServices;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using RichTextBox = System.Windows.Controls.RichTextBox;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using Webview = Microsoft.Web.WebView2.Wpf.WebView2;
 using WebCore = Microsoft.Web.WebView2.Core;
 
 namespace FendeVio;

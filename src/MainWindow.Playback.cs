@@ -1,19 +1,10 @@
-using Sharpcaster;
-using Sharpcaster.Models;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Globalization;
-using Microsoft.Web.WebView2.Core;
-using System.IO.Pipes;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 
 namespace FendeVio;
 

@@ -1,16 +1,7 @@
-using System.IO.Packaging;
-using System.Linq;
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Net.Http;
-using System.IO.Pipes;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using Microsoft.Web.WebView2.Core;
 
 namespace FendeVio;
 

@@ -1,19 +1,12 @@
 using System.Globalization;
 using System.IO;
-using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Runtime.InteropServices;
-using System.Windows.Documents;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace FendeVio;
 

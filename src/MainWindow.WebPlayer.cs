@@ -1,16 +1,10 @@
 using Microsoft.Web.WebView2.Core;
-using System;
 using System.IO;
-using System.Linq;
-using System.Collections.Generic;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Net.Http;
-using System.Security.Cryptography;
 namespace FendeVio;
 public partial class MainWindow : Window
 {

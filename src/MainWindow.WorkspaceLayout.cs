@@ -1,21 +1,11 @@
 using System.IO;
-using System.IO.Pipes;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Buffers;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Shapes;
-using Microsoft.Web.WebView2.Core;
 using Path = System.IO.Path;
-using Sharpcaster.Channels;
 
 namespace FendeVio;
 

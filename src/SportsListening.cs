@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-
 namespace FendeVio;
 public sealed record SportsAiring(string EventId, string ChannelId, string Channel, string Home, string Away, int? HomeScore, int? AwayScore, string State, string PlayType, string PlayId, double Timestamp);
 public sealed record ListeningAlert(string Id, string RuleId, string Title, string Detail, string ChannelId, bool AutoTune, string Kind)
