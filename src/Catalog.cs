@@ -50,7 +50,7 @@ public static class CategoryTree
         new("sports-football", "Football", "sports"), new("sports-basketball", "Basketball", "sports"), new("sports-baseball", "Baseball", "sports"), new("sports-soccer", "Soccer", "sports")
     ];
 
-    private static bool Valid(LibraryCategory c) { return System.Text.RegularExpressions.Regex.IsMatch(c.Id, "^[A-Za-z0-9_-]{1,64}$") && !string.IsNullOrWhiteSpace(c.Name) && c.Name.Length <= 60; }
+    private static bool Valid(LibraryCategory c) { return Regex.IsMatch(c.Id, "^[A-Za-z0-9_-]{1,64}$") && !string.IsNullOrWhiteSpace(c.Name) && c.Name.Length <= 60; }
     public static List<LibraryCategory> Normalize(IEnumerable<LibraryCategory> source)
     {
         var rows = (source ?? Defaults()).Where(c => c is not null && Valid(c)).DistinctBy(c => c.Id).Select(c => c with { Name = c.Name.Trim() }).ToList();

@@ -23,7 +23,7 @@ public partial class MainWindow : Window
             {
                 if (origin is MenuItem row && row.ActualHeight > 0) rowHeight = row.ActualHeight;
                 if (origin is ScrollViewer target) { viewer = target; break; }
-                origin = origin is Visual ? System.Windows.Media.VisualTreeHelper.GetParent(origin) : LogicalTreeHelper.GetParent(origin);
+                origin = origin is Visual ? VisualTreeHelper.GetParent(origin) : LogicalTreeHelper.GetParent(origin);
             }
             if (viewer is null) return;
             e.Handled = true;

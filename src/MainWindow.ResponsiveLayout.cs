@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         var shortWindow = Height < 700;
         var tiles = libraryView is "categories" or "allchannels";
         var tilePanel = libraryView == "categories" && activeCategoryId.Length == 0 && width >= 560 ? "CategoryTiles" : "LibraryRows";
-        if (!ReferenceEquals(EpisodeList.ItemsPanel, Resources[tilePanel])) EpisodeList.ItemsPanel = (System.Windows.Controls.ItemsPanelTemplate)Resources[tilePanel];
+        if (!ReferenceEquals(EpisodeList.ItemsPanel, Resources[tilePanel])) EpisodeList.ItemsPanel = (ItemsPanelTemplate)Resources[tilePanel];
         PresentationGrid.Margin = Width < 760 ? new Thickness(10) : new Thickness(20, 16, 20, 12);
         HeaderContent.Margin = compact ? new Thickness(12, 8, 12, 6) : new Thickness(16, 10, 16, 6);
         SkinHeadline.FontSize = compact || shortWindow ? 20 : currentSkin.Id is "sports" or "alternative" ? 30 : 26;

@@ -98,10 +98,10 @@ public partial class MainWindow
         if (libraryReady) WriteLibrary();
     }
 
-    private void ToggleUpNextClick(object sender, System.Windows.RoutedEventArgs e) =>
+    private void ToggleUpNextClick(object sender, RoutedEventArgs e) =>
         SetUpNextVisible(UpNextPanel.Visibility != Visibility.Visible);
 
-    private void CloseUpNextClick(object sender, System.Windows.RoutedEventArgs e) =>
+    private void CloseUpNextClick(object sender, RoutedEventArgs e) =>
         SetUpNextVisible(false);
 
     private void RefreshUpNext()
@@ -142,7 +142,7 @@ public partial class MainWindow
         QueueEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private void UpNextPlaylistChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void UpNextPlaylistChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!libraryReady || updatingUpNext) return;
         listening.UpNextPlaylist = UpNextName;
@@ -151,7 +151,7 @@ public partial class MainWindow
         WriteLibrary();
     }
 
-    private void AddSelectedUpNextClick(object sender, System.Windows.RoutedEventArgs e)
+    private void AddSelectedUpNextClick(object sender, RoutedEventArgs e)
     {
         var selected = SelectedEpisode();
         if (selected is null || Remember(selected) is not { } episode) return;
@@ -199,10 +199,10 @@ public partial class MainWindow
         if (UpNextList.Items.Count > 0) UpNextList.SelectedIndex = Math.Min(index, UpNextList.Items.Count - 1);
     }
 
-    private void RemoveUpNextClick(object sender, System.Windows.RoutedEventArgs e)
+    private void RemoveUpNextClick(object sender, RoutedEventArgs e)
     {
         e.Handled = true;
-        if (((System.Windows.Controls.Button)sender).Tag is QueueRow row) RemoveQueueItem(UpNextName, row.Key);
+        if (((Button)sender).Tag is QueueRow row) RemoveQueueItem(UpNextName, row.Key);
     }
 
     private void MoveQueueSelection(int direction)
@@ -213,17 +213,17 @@ public partial class MainWindow
         if (index + direction < 0 || index + direction >= queue.Count) return;
         ReorderUpNext(UpNextName, row.Key, index + (direction < 0 ? -1 : 2));
     }
-    private void QueueMoveUpClick(object sender, System.Windows.RoutedEventArgs e) => MoveQueueSelection(-1);
-    private void QueueMoveDownClick(object sender, System.Windows.RoutedEventArgs e) => MoveQueueSelection(1);
+    private void QueueMoveUpClick(object sender, RoutedEventArgs e) => MoveQueueSelection(-1);
+    private void QueueMoveDownClick(object sender, RoutedEventArgs e) => MoveQueueSelection(1);
 
-    private void QueuePlayClick(object sender, System.Windows.RoutedEventArgs e)
+    private void QueuePlayClick(object sender, RoutedEventArgs e)
     {
         if (UpNextList.SelectedItem is QueueRow row) OpenEpisode(row.Episode, UpNextName, null, 0);
     }
 
     private void QueueDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        if (!IsInteractive(e.OriginalSource as System.Windows.DependencyObject) && UpNextList.SelectedItem is QueueRow row)
+        if (!IsInteractive(e.OriginalSource as DependencyObject) && UpNextList.SelectedItem is QueueRow row)
             OpenEpisode(row.Episode, UpNextName, null, 0);
     }
 
@@ -250,38 +250,38 @@ public partial class MainWindow
         }
     }
 
-    private static bool IsInteractive(System.Windows.DependencyObject? source)
+    private static bool IsInteractive(DependencyObject? source)
     {
         for (var item = source; item is not null;
-            item = item is System.Windows.FrameworkContentElement content ? content.Parent :
+            item = item is FrameworkContentElement content ? content.Parent :
                 item is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(item) : null)
             if (item is System.Windows.Controls.Primitives.ButtonBase or
                 System.Windows.Controls.Primitives.ScrollBar or System.Windows.Controls.Primitives.Thumb or
-                System.Windows.Controls.TextBox) return true;
+                TextBox) return true;
         return false;
     }
 
     private void QueueMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         queueDragRow = null;
-        if (IsInteractive(e.OriginalSource as System.Windows.DependencyObject)) return;
+        if (IsInteractive(e.OriginalSource as DependencyObject)) return;
         queueDragStart = e.GetPosition(UpNextList);
-        queueDragRow = (System.Windows.Controls.ItemsControl.ContainerFromElement(UpNextList, e.OriginalSource as System.Windows.DependencyObject)
-            as System.Windows.Controls.ListBoxItem)?.DataContext as QueueRow;
+        queueDragRow = (ItemsControl.ContainerFromElement(UpNextList, e.OriginalSource as DependencyObject)
+            as ListBoxItem)?.DataContext as QueueRow;
     }
 
     private void LibraryMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         libraryDragEpisode = null;
-        if (IsInteractive(e.OriginalSource as System.Windows.DependencyObject)) return;
+        if (IsInteractive(e.OriginalSource as DependencyObject)) return;
         libraryDragStart = e.GetPosition(EpisodeList);
-        libraryDragEpisode = (System.Windows.Controls.ItemsControl.ContainerFromElement(EpisodeList, e.OriginalSource as System.Windows.DependencyObject)
-            as System.Windows.Controls.ListBoxItem)?.DataContext as Episode;
+        libraryDragEpisode = (ItemsControl.ContainerFromElement(EpisodeList, e.OriginalSource as DependencyObject)
+            as ListBoxItem)?.DataContext as Episode;
     }
 
-    private static bool PassedDragThreshold(System.Windows.Point origin, System.Windows.Point current) =>
-        Math.Abs(origin.X - current.X) >= System.Windows.SystemParameters.MinimumHorizontalDragDistance ||
-            Math.Abs(origin.Y - current.Y) >= System.Windows.SystemParameters.MinimumVerticalDragDistance;
+    private static bool PassedDragThreshold(Point origin, Point current) =>
+        Math.Abs(origin.X - current.X) >= SystemParameters.MinimumHorizontalDragDistance ||
+            Math.Abs(origin.Y - current.Y) >= SystemParameters.MinimumVerticalDragDistance;
 
     private void QueueMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
     {
@@ -290,8 +290,8 @@ public partial class MainWindow
         var data = new QueueDragPayload(queueDragRow.Key, UpNextName);
         queueDragRow = null;
         draggingQueue = true;
-        try { System.Windows.DragDrop.DoDragDrop(UpNextList,
-            new System.Windows.DataObject(typeof(QueueDragPayload), data), System.Windows.DragDropEffects.Move); }
+        try { DragDrop.DoDragDrop(UpNextList,
+            new DataObject(typeof(QueueDragPayload), data), DragDropEffects.Move); }
         finally { draggingQueue = false; ClearDropCue(); RefreshUpNext(); }
     }
 
@@ -303,9 +303,9 @@ public partial class MainWindow
         libraryDragEpisode = null;
         if (episode is null) return;
         draggingQueue = true;
-        try { System.Windows.DragDrop.DoDragDrop(EpisodeList,
-            new System.Windows.DataObject(typeof(QueueDragPayload), new QueueDragPayload(PlaylistKey(episode), "")),
-            System.Windows.DragDropEffects.Copy); }
+        try { DragDrop.DoDragDrop(EpisodeList,
+            new DataObject(typeof(QueueDragPayload), new QueueDragPayload(PlaylistKey(episode), "")),
+            DragDropEffects.Copy); }
         finally { draggingQueue = false; ClearDropCue(); RefreshUpNext(); }
     }
 
@@ -317,8 +317,8 @@ public partial class MainWindow
 
     private int QueueDropIndex(DragEventArgs e)
     {
-        if (System.Windows.Controls.ItemsControl.ContainerFromElement(UpNextList, e.OriginalSource as System.Windows.DependencyObject)
-            is System.Windows.Controls.ListBoxItem item)
+        if (ItemsControl.ContainerFromElement(UpNextList, e.OriginalSource as DependencyObject)
+            is ListBoxItem item)
         {
             var index = UpNextList.ItemContainerGenerator.IndexFromContainer(item);
             var after = e.GetPosition(item).Y > item.ActualHeight / 2;
@@ -329,23 +329,23 @@ public partial class MainWindow
         return UpNextList.Items.Count;
     }
 
-    private void QueueDragOver(object sender, System.Windows.DragEventArgs e)
+    private void QueueDragOver(object sender, DragEventArgs e)
     {
         ClearDropCue();
-        e.Effects = System.Windows.DragDropEffects.None;
+        e.Effects = DragDropEffects.None;
         e.Handled = true;
         if (e.Data.GetData(typeof(QueueDragPayload)) is not QueueDragPayload data ||
             !listening.Episodes.ContainsKey(data.Key)) return;
-        e.Effects = data.Playlist == UpNextName ? System.Windows.DragDropEffects.Move : System.Windows.DragDropEffects.Copy;
+        e.Effects = data.Playlist == UpNextName ? DragDropEffects.Move : DragDropEffects.Copy;
         QueueDropIndex(e);
         var pointer = e.GetPosition(UpNextList).Y;
         if (pointer < 24) FindScrollViewer(UpNextList)?.LineUp();
         else if (pointer > UpNextList.ActualHeight - 24) FindScrollViewer(UpNextList)?.LineDown();
     }
 
-    private void QueueDragLeave(object sender, System.Windows.DragEventArgs e) => ClearDropCue();
+    private void QueueDragLeave(object sender, DragEventArgs e) => ClearDropCue();
 
-    private void QueueDrop(object sender, System.Windows.DragEventArgs e)
+    private void QueueDrop(object sender, DragEventArgs e)
     {
         e.Handled = true;
         if (e.Data.GetData(typeof(QueueDragPayload)) is QueueDragPayload data)
@@ -353,8 +353,8 @@ public partial class MainWindow
             var index = QueueDropIndex(e);
             draggingQueue = false;
             ReorderUpNext(UpNextName, data.Key, index);
-            e.Effects = data.Playlist == UpNextName ? System.Windows.DragDropEffects.Move :
-                System.Windows.DragDropEffects.Copy;
+            e.Effects = data.Playlist == UpNextName ? DragDropEffects.Move :
+                DragDropEffects.Copy;
         }
         ClearDropCue();
     }

@@ -60,7 +60,7 @@ public static class SkinResources
         r["SkinDisplayFont"] = new FontFamily(skin.DisplayFont);
         r["SkinRadius"] = new CornerRadius(skin.Radius);
         r["SkinInnerRadius"] = new CornerRadius(Math.Max(1, skin.Radius - 1));
-        r["SkinRowPadding"] = new System.Windows.Thickness(8, opts.Density == "Comfortable" ? 12 : 7, 8, opts.Density == "Comfortable" ? 12 : 7);
+        r["SkinRowPadding"] = new Thickness(8, opts.Density == "Comfortable" ? 12 : 7, 8, opts.Density == "Comfortable" ? 12 : 7);
         r["SkinDateColumn"] = new GridLength(92);
         r["SkinDurationColumn"] = new GridLength(70);
         r["SkinWideMetadataVisibility"] = Visibility.Visible;

@@ -8,23 +8,23 @@ public sealed class AlertRules
 {
     static string Normal(string text) => System.Text.RegularExpressions.Regex.Replace(text.Normalize().ToUpperInvariant().Replace("’", "").Replace("'", ""), @"[^\p{L}\p{N}]+", " ").Trim();
     public static double SongStart(ListeningAlert alert, double now) => alert.Kind == "music" && double.IsFinite(alert.AiringStart) && alert.AiringStart > 0 && alert.AiringStart <= now + 5 ? alert.AiringStart : 0;
-    public static bool Valid(ListeningAlertRule r) => r.Kind is "artist" or "song" or "team" && System.Guid.TryParse(r.Id, out _) && !string.IsNullOrWhiteSpace(r.Match) && r.Match.Length <= 150;
+    public static bool Valid(ListeningAlertRule r) => r.Kind is "artist" or "song" or "team" && Guid.TryParse(r.Id, out _) && !string.IsNullOrWhiteSpace(r.Match) && r.Match.Length <= 150;
     static string ArtistKey(string text) => Normal(text) is var n && n.StartsWith("THE ", StringComparison.Ordinal) ? n[4..] : n;
-    static bool ArtistMatch(string artist, string query) => ArtistKey(artist) == ArtistKey(query) || System.Linq.Enumerable.Any(System.Text.RegularExpressions.Regex.Split(artist, @"\s+(?:feat\.?|ft\.?|featuring|with|&|x)\s+|,\s*", System.Text.RegularExpressions.RegexOptions.IgnoreCase), part => ArtistKey(part) == ArtistKey(query));
+    static bool ArtistMatch(string artist, string query) => ArtistKey(artist) == ArtistKey(query) || Enumerable.Any(System.Text.RegularExpressions.Regex.Split(artist, @"\s+(?:feat\.?|ft\.?|featuring|with|&|x)\s+|,\s*", System.Text.RegularExpressions.RegexOptions.IgnoreCase), part => ArtistKey(part) == ArtistKey(query));
     static bool TeamMatch(string team, string query) => Normal(team) == Normal(query) || (" " + Normal(team) + " ").Contains(" " + Normal(query) + " ", StringComparison.Ordinal);
     bool New(string id) { if (!delivered.Add(id)) return false; deliveredOrder.Enqueue(id); while (deliveredOrder.Count > 2000) delivered.Remove(deliveredOrder.Dequeue()); return true; }
-    public System.Collections.Generic.IReadOnlyList<ListeningAlert> Music(System.Collections.Generic.IEnumerable<ListeningAlertRule> rules, System.Collections.Generic.IEnumerable<MusicAiring> airings)
+    public IReadOnlyList<ListeningAlert> Music(IEnumerable<ListeningAlertRule> rules, IEnumerable<MusicAiring> airings)
     {
-        var alerts = new System.Collections.Generic.List<ListeningAlert>();
-        foreach (var a in airings.Where(a => System.Guid.TryParse(a.ChannelId, out _) && a.Title.Length > 0 && a.Artist.Length > 0 && a.AiringId.Length > 0))
+        var alerts = new List<ListeningAlert>();
+        foreach (var a in airings.Where(a => Guid.TryParse(a.ChannelId, out _) && a.Title.Length > 0 && a.Artist.Length > 0 && a.AiringId.Length > 0))
             foreach (var r in rules.Where(r => r.Enabled && Valid(r) && r.Kind is "artist" or "song"))
                 if (r.Kind == "artist" ? !ArtistMatch(a.Artist, r.Match) : Normal(a.Title) != Normal(r.Match)) continue;
                 else { var id = r.Id + ":" + a.ChannelId + ":" + a.AiringId + ":" + a.Start; if (New(id)) alerts.Add(new(id, r.Id, a.Artist + " · " + a.Title, "On " + a.Channel, a.ChannelId, r.AutoTune, "music") { AiringStart = a.Start }); }
         return alerts;
     }
-    public System.Collections.Generic.IReadOnlyList<ListeningAlert> Sports(System.Collections.Generic.IEnumerable<ListeningAlertRule> rules, System.Collections.Generic.IEnumerable<SportsAiring> events)
+    public IReadOnlyList<ListeningAlert> Sports(IEnumerable<ListeningAlertRule> rules, IEnumerable<SportsAiring> events)
     {
-        var alerts = new System.Collections.Generic.List<ListeningAlert>();
+        var alerts = new List<ListeningAlert>();
         foreach (var e in events)
         {
             if (e.EventId.Length == 0 || (e.Home.Length == 0 && e.Away.Length == 0)) continue;
@@ -46,6 +46,6 @@ public sealed class AlertRules
         if (sports.Count > 500) foreach (var id in sports.OrderBy(p => p.Value.Timestamp).Take(sports.Count - 500).Select(p => p.Key).ToArray()) sports.Remove(id);
         return alerts;
     }
-    readonly System.Collections.Generic.HashSet<string> delivered = new(); readonly System.Collections.Generic.Queue<string> deliveredOrder = new();
-    readonly System.Collections.Generic.Dictionary<string, SportsAiring> sports = new();
+    readonly HashSet<string> delivered = new(); readonly Queue<string> deliveredOrder = new();
+    readonly Dictionary<string, SportsAiring> sports = new();
 }
