@@ -1,4 +1,4 @@
-// Evaluated in the SiriusXM page by the classic console (MainWindow.FetchClassicEqualizerAsync): an equaliser on the page's
+// Evaluated in the SiriusXM page by the classic console (MainWindow.ApplyClassicEqAsync): an equaliser on the page's
 // media element through Web Audio (one filter per console band, then a preamp gain) and the spectrum frame the console draws.
 window.__airwaveEqualizer ??= (()=>{
   const bands=[70,180,320,600,1000,3000,6000,12000,14000,16000];

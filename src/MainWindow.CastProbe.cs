@@ -23,7 +23,7 @@ public partial class MainWindow : Window
 
     async Task RunNativeCastClientProbeAsync()
     {
-        Directory.CreateDirectory(Path.Combine(data, "TestArtifacts"));
+        Directory.CreateDirectory(Path.Combine(dataFolder, "TestArtifacts"));
         var phase = "adapter";
         ChromecastClient? client = null;
         try
@@ -95,13 +95,13 @@ public partial class MainWindow : Window
             var result = new { completed = true, authenticatedChromecastSender = true, receiver = receiver.Name,
                 media = state, player = playerState, title, current, idle = idleReason,
                 accepted = playerState == "PLAYING" && current > .5, phase };
-            File.WriteAllText(Path.Combine(data, "TestArtifacts", "native-cast-probe.json"), JsonSerializer.Serialize(result));
+            File.WriteAllText(Path.Combine(dataFolder, "TestArtifacts", "native-cast-probe.json"), JsonSerializer.Serialize(result));
             Status.Text = $"Native Cast probe · {playerState} · {current}";
         }
         catch (Exception error)
         {
-            Directory.CreateDirectory(Path.Combine(data, "TestArtifacts"));
-            File.WriteAllText(Path.Combine(data, "TestArtifacts", "native-cast-probe.json"),
+            Directory.CreateDirectory(Path.Combine(dataFolder, "TestArtifacts"));
+            File.WriteAllText(Path.Combine(dataFolder, "TestArtifacts", "native-cast-probe.json"),
                 JsonSerializer.Serialize(new { completed = true, authenticatedChromecastSender = false, phase, failure = error.GetType().Name }));
             Status.Text = $"Native Cast probe stopped at {phase}.";
         }

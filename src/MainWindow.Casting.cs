@@ -289,7 +289,7 @@ public partial class MainWindow
         return item;
     }
 
-    async Task FetchClassicEqualizerAsync()
+    async Task ApplyClassicEqAsync()
     {
         if (eqBusy) { eqPending = true; return; }
         eqBusy = true; eqPending = false;

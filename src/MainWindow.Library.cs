@@ -243,7 +243,7 @@ public partial class MainWindow : Window
         _ = PollListeningAlertsAsync();
     }
 
-    private string LibraryFile => Path.Combine(data, "listening-library.json");
+    private string LibraryFile => Path.Combine(dataFolder, "listening-library.json");
 
     private static string Clock(double seconds) => TimelineTicks.Label(seconds);
 

@@ -232,7 +232,7 @@ public partial class MainWindow : Window
     }
     private string SkinLayout => currentSkinOptions.Layout.Length == 0
         ? currentSkin.Layout : currentSkinOptions.Layout;
-    private string SkinPath => Path.Combine(data, "appearance.json");
+    private string SkinPath => Path.Combine(dataFolder, "appearance.json");
     private void InitializeAppearance()
     {
         InitializeClassicPlayer();
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
             eqBands.Add(band);
             view.EqBands.Children.Add(band);
         }
-        eqDebounce.Tick += async (_, _) => { eqDebounce.Stop(); await FetchClassicEqualizerAsync(); };
+        eqDebounce.Tick += async (_, _) => { eqDebounce.Stop(); await ApplyClassicEqAsync(); };
         spectrumTimer.Tick += async (_, _) =>
         {
             if (spectrumBusy || DateTimeOffset.UtcNow < spectrumApplyAt || Player.CoreWebView2 is null) return;

@@ -35,30 +35,30 @@ public partial class MainWindow : Window
         // headers, artwork, copy and controls yield space progressively.
         var width = PresentationGrid.ActualWidth;
         if (width <= 0) width = Width - SidebarColumn.Width.Value - ClassicDockColumn.Width.Value - 40;
-        var compact = width < 650;
+        var narrow = width < 650;
         var shortWindow = Height < 700;
         var tiles = libraryView is "categories" or "allchannels";
         var tilePanel = libraryView == "categories" && activeCategoryId.Length == 0 && width >= 560 ? "CategoryTiles" : "LibraryRows";
         if (!ReferenceEquals(EpisodeList.ItemsPanel, Resources[tilePanel])) EpisodeList.ItemsPanel = (ItemsPanelTemplate)Resources[tilePanel];
         PresentationGrid.Margin = Width < 760 ? new Thickness(10) : new Thickness(20, 16, 20, 12);
-        HeaderContent.Margin = compact ? new Thickness(12, 8, 12, 6) : new Thickness(16, 10, 16, 6);
-        SkinHeadline.FontSize = compact || shortWindow ? 20 : currentSkin.Id is "sports" or "alternative" ? 30 : 26;
-        HeaderCopy.MaxWidth = Math.Max(150, width * (compact ? .64 : .56));
+        HeaderContent.Margin = narrow ? new Thickness(12, 8, 12, 6) : new Thickness(16, 10, 16, 6);
+        SkinHeadline.FontSize = narrow || shortWindow ? 20 : currentSkin.Id is "sports" or "alternative" ? 30 : 26;
+        HeaderCopy.MaxWidth = Math.Max(150, width * (narrow ? .64 : .56));
         SkinEyebrow.TextTrimming = TextTrimming.CharacterEllipsis;
         HeaderCopy.Visibility = Height < 980 ? Visibility.Collapsed : Visibility.Visible;
-        SearchBubble.Width = Math.Min(640, Math.Max(260, width - (compact ? 24 : 32)));
-        HeaderSubtitle.Visibility = this.compact || shortWindow ? Visibility.Collapsed : Visibility.Visible;
+        SearchBubble.Width = Math.Min(640, Math.Max(260, width - (narrow ? 24 : 32)));
+        HeaderSubtitle.Visibility = compact || shortWindow ? Visibility.Collapsed : Visibility.Visible;
         HeaderSubtitle.TextWrapping = TextWrapping.Wrap;
-        CompactButton.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-        TopButton.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-        QuickTuneButton.Content = compact ? "Tune" : "Quick tune";
-        BrowserButton.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-        SkinButton.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+        CompactButton.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
+        TopButton.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
+        QuickTuneButton.Content = narrow ? "Tune" : "Quick tune";
+        BrowserButton.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
+        SkinButton.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
         ClassicConsoleMenu.Visibility = currentSkin.Id == "retro" ? Visibility.Visible : Visibility.Collapsed;
-        if (currentSkin.Id == "retro") ReturnClassic.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-        HeaderMore.Visibility = compact ? Visibility.Visible : Visibility.Collapsed;
+        if (currentSkin.Id == "retro") ReturnClassic.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
+        HeaderMore.Visibility = narrow ? Visibility.Visible : Visibility.Collapsed;
         NowDetails.Visibility = shortWindow || castBridge?.Connected == true ? Visibility.Collapsed : Visibility.Visible;
-        if (currentSkin.Id == "retro") ReturnClassic.Content = ClassicView.Visibility == Visibility.Visible ? compact ? "Hide console" : "Hide classic console" : compact ? "Console" : "Classic console";
+        if (currentSkin.Id == "retro") ReturnClassic.Content = ClassicView.Visibility == Visibility.Visible ? narrow ? "Hide console" : "Hide classic console" : narrow ? "Console" : "Classic console";
         var artwork = SkinArtwork.Photo(currentSkin.Id); var photoRatio = artwork == null ? .40 : (double)artwork.PixelHeight / artwork.PixelWidth;
         var maxHeaderHeight = Height <= 600 ? 82 : shortWindow ? Height * .18 : Height * .18;
         SkinHeader.MinHeight = Math.Max(shortWindow ? 98 : 156, Math.Clamp(width * photoRatio * .62, 82, Math.Max(82, maxHeaderHeight)));
@@ -67,10 +67,10 @@ public partial class MainWindow : Window
             var origin = PresentationGrid.TranslatePoint(new Point(), SceneRoot);
             SceneArtwork.Viewport = new Rect(origin.X, origin.Y, PresentationGrid.ActualWidth, SceneRoot.ActualHeight - origin.Y);
         }
-        SavedPlaceToolbar.Visibility = (this.compact || Height < 1050 || compact || currentSkin.Id == "retro") ? Visibility.Collapsed : Visibility.Visible;
+        SavedPlaceToolbar.Visibility = (compact || Height < 1050 || narrow || currentSkin.Id == "retro") ? Visibility.Collapsed : Visibility.Visible;
         // PNG-scaled typography can exceed its alpha bubble on compact skins.
         // Preserve the hierarchy but keep all tiers vertically contained.
-        Resources["SkinCatalogDetailsVisibility"] = this.compact || shortWindow ? Visibility.Collapsed : Visibility.Visible;
+        Resources["SkinCatalogDetailsVisibility"] = compact || shortWindow ? Visibility.Collapsed : Visibility.Visible;
         CatalogTitle.FontSize = shortWindow ? 18 : 22;
         CatalogTitle.Visibility = shortWindow || libraryView == "search" ? Visibility.Collapsed : Visibility.Visible;
         CategoryToolbar.Visibility = libraryView == "categories" || activeCategoryId.Length > 0 ? Visibility.Visible : Height < 980 ? Visibility.Collapsed : Visibility.Visible;
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         PlaylistActions.Visibility = tiles || Height < 700 ? Visibility.Collapsed : Visibility.Visible;
         SearchFilters.Visibility = Height < 660 ? Visibility.Collapsed : Visibility.Visible;
         CatalogHeading.Margin = new Thickness(0, 0, 0, shortWindow ? 6 : 12);
-        EpisodeColumnHead.Visibility = Height < 980 || compact ? Visibility.Collapsed : Visibility.Visible;
+        EpisodeColumnHead.Visibility = Height < 980 || narrow ? Visibility.Collapsed : Visibility.Visible;
         var bottomMiddleWidth = ReferenceEquals(NowPlayingSurface.Parent, PlayerMiddleHost) && PlayerMiddleHost.ActualWidth > 0 ? PlayerMiddleHost.ActualWidth : width;
         var narrowBottom = bottomMiddleWidth < 650;
         TransportButtons.MaxWidth = Math.Max(135, bottomMiddleWidth - (narrowBottom ? 140 : 220));
@@ -90,21 +90,21 @@ public partial class MainWindow : Window
         CurrentPlaylistButton.MinHeight = shortWindow ? 26 : 34;
         CurrentPlaylistButton.Padding = shortWindow ? new Thickness(9, 4, 9, 4) : new Thickness(10, 8, 10, 8);
         SeekSlider.Height = 36;
-        Resources["SkinDateColumn"] = new GridLength(compact ? 0 : 92);
-        Resources["SkinDurationColumn"] = new GridLength(compact ? 0 : 70);
-        Resources["SkinWideMetadataVisibility"] = compact ? Visibility.Collapsed : Visibility.Visible;
-        Resources["SkinCompactMetadataVisibility"] = compact ? Visibility.Visible : Visibility.Collapsed;
-        Resources["SkinThumbSize"] = compact ? 34.0 : 48.0;
-        Resources["SkinThumbnailColumn"] = new GridLength(currentSkin.Id == "retro" ? 0 : compact ? 44 : 60);
-        Grid.SetColumnSpan(EpisodeSearch, compact || tiles ? 3 : 1);
+        Resources["SkinDateColumn"] = new GridLength(narrow ? 0 : 92);
+        Resources["SkinDurationColumn"] = new GridLength(narrow ? 0 : 70);
+        Resources["SkinWideMetadataVisibility"] = narrow ? Visibility.Collapsed : Visibility.Visible;
+        Resources["SkinCompactMetadataVisibility"] = narrow ? Visibility.Visible : Visibility.Collapsed;
+        Resources["SkinThumbSize"] = narrow ? 34.0 : 48.0;
+        Resources["SkinThumbnailColumn"] = new GridLength(currentSkin.Id == "retro" ? 0 : narrow ? 44 : 60);
+        Grid.SetColumnSpan(EpisodeSearch, narrow || tiles ? 3 : 1);
         ListeningFilter.Visibility = PlaylistFilter.Visibility = tiles ? Visibility.Collapsed : Visibility.Visible;
-        Grid.SetColumnSpan(SearchPlaceholder, compact || tiles ? 3 : 1);
-        StateFilterColumn.Width = tiles ? new GridLength(0) : compact ? new GridLength(1, GridUnitType.Star) : new GridLength(150);
-        PlaylistFilterColumn.Width = tiles ? new GridLength(0) : compact ? new GridLength(1, GridUnitType.Star) : new GridLength(150);
-        SearchFilters.ColumnDefinitions[0].Width = compact && !tiles ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
-        Grid.SetRow(ListeningFilter, compact ? 1 : 0); Grid.SetRow(PlaylistFilter, compact ? 1 : 0);
-        EpisodeSearch.Margin = compact ? new Thickness(0, 0, 0, 6) : new Thickness(0, 0, 10, 0);
-        var compactActions = compact || Height < 980; if (lastCompactActions != compactActions) { PlaylistActions.IsExpanded = !compactActions; lastCompactActions = compactActions; }
+        Grid.SetColumnSpan(SearchPlaceholder, narrow || tiles ? 3 : 1);
+        StateFilterColumn.Width = tiles ? new GridLength(0) : narrow ? new GridLength(1, GridUnitType.Star) : new GridLength(150);
+        PlaylistFilterColumn.Width = tiles ? new GridLength(0) : narrow ? new GridLength(1, GridUnitType.Star) : new GridLength(150);
+        SearchFilters.ColumnDefinitions[0].Width = narrow && !tiles ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
+        Grid.SetRow(ListeningFilter, narrow ? 1 : 0); Grid.SetRow(PlaylistFilter, narrow ? 1 : 0);
+        EpisodeSearch.Margin = narrow ? new Thickness(0, 0, 0, 6) : new Thickness(0, 0, 10, 0);
+        var compactActions = narrow || Height < 980; if (lastCompactActions != compactActions) { PlaylistActions.IsExpanded = !compactActions; lastCompactActions = compactActions; }
         Grid.SetRow(NowMetadata, narrowBottom ? 1 : 0); Grid.SetColumn(NowMetadata, narrowBottom ? 0 : 1); Grid.SetColumnSpan(NowMetadata, narrowBottom ? 4 : 1);
         NowMetadata.Margin = narrowBottom ? new Thickness(0, 7, 0, 0) : new Thickness(0, 0, 12, 0);
         NowDevicePanel.Width = double.NaN; NowDeviceImage.Width = 46; NowDeviceImage.Height = 32; NowDeviceModel.Width = double.NaN; NowDeviceModel.MaxWidth = narrowBottom ? 110 : 150;

@@ -327,14 +327,14 @@ public partial class MainWindow : Window
         {
             if (eqWanted != (Arg("value") == "true"))
                 ClassicView.EqOn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            FetchClassicEqualizerAsync();
+            ApplyClassicEqAsync();
         }
         if (command == "eqBand" && int.TryParse(Arg("index"), out int band) && band >= 0 &&
             band < eqBands.Count && double.TryParse(Arg("db"), NumberStyles.Float,
             CultureInfo.InvariantCulture, out double gain))
         {
             eqBands[band].Value = Math.Clamp(gain, -12, 12);
-            FetchClassicEqualizerAsync();
+            ApplyClassicEqAsync();
         }
         if (command == "playPause")
             PlayPauseClick(this, new RoutedEventArgs());
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
             image.Render(this);
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(image));
-            string directory = Path.Combine(data, "TestArtifacts");
+            string directory = Path.Combine(dataFolder, "TestArtifacts");
             Directory.CreateDirectory(directory);
             string path = Path.Combine(directory, $"library-{DateTime.UtcNow:yyyyMMdd-HHmmss}.png");
             using var stream = File.Create(path);

@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     IReadOnlyList<LiveBufferShow> liveShows = [];
     string liveShowsChannel = "", liveShowsFingerprint = "";
     string liveShowsMetadataStatus = "waiting";
-    readonly string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FendeVio", App.IsTestProfile ? App.TestTag.Length > 0 ? Path.Combine("TestProfiles", App.TestTag) : "TestProfile" : "");
+    readonly string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FendeVio", App.IsTestProfile ? App.TestTag.Length > 0 ? Path.Combine("TestProfiles", App.TestTag) : "TestProfile" : "");
     List<Place> saved = [];
     string nativeCastSdkUrl = "", liveShowsSdkUrl = "";
     string nativeAdapterStatus = "waiting";
@@ -95,12 +95,12 @@ public partial class MainWindow : Window
     {
         try
         {
-            Directory.CreateDirectory(data);
-            try { saved = (JsonSerializer.Deserialize<List<Place>>(File.ReadAllText(Path.Combine(data, "places.json"))) ?? []).Where(p => IsSirius(p.Url)).ToList(); }
+            Directory.CreateDirectory(dataFolder);
+            try { saved = (JsonSerializer.Deserialize<List<Place>>(File.ReadAllText(Path.Combine(dataFolder, "places.json"))) ?? []).Where(p => IsSirius(p.Url)).ToList(); }
             catch (Exception exception) when (exception is IOException or JsonException) { saved = [new Place("My linked show", StartUrl)]; }
             RenderPlaces();
             // Public SiriusXM runs in an app-specific Edge profile, never your browser.
-            var environment = await CoreWebView2Environment.CreateAsync(browserExecutableFolder: null, userDataFolder: Path.Combine(data, "WebProfile"));
+            var environment = await CoreWebView2Environment.CreateAsync(browserExecutableFolder: null, userDataFolder: Path.Combine(dataFolder, "WebProfile"));
             await Player.EnsureCoreWebView2Async(environment);
             InitializeNativeCastAdapter();
             await Player.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(PlaybackDocumentHooks);
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            string file = Path.Combine(data, "places.json");
+            string file = Path.Combine(dataFolder, "places.json");
             File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(saved)); File.Move(file + ".tmp", file, true);
             Status.Text = "Saved places updated.";
         }

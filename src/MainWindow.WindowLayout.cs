@@ -8,7 +8,7 @@ namespace FendeVio;
 
 public partial class MainWindow
 {
-    private string WindowLayoutPath => Path.Combine(data, "window.json");
+    private string WindowLayoutPath => Path.Combine(dataFolder, "window.json");
 
     private void InitializeWindowPresentation(bool enabled)
     {

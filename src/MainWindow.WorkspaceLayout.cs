@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         GetMonitorInfo(handle, ref info);
         return info;
     }
-    string WorkspaceLayoutPath => Path.Combine(data, "workspace-layout.json");
+    string WorkspaceLayoutPath => Path.Combine(dataFolder, "workspace-layout.json");
     bool QueueOnLeft => workspaceLayout.QueuePosition == "left" || (workspaceLayout.QueuePosition == "skin" && SkinLayout == "Editorial");
     void InitializeWorkspaceLayout()
     {

@@ -13,15 +13,15 @@ public static class SkinResources
 
     public static double Contrast(Color a, Color b)
     {
-        static double F(byte v)
+        static double Linear(byte v)
         {
             var f = v / 255.0;
             return f <= .04045 ? f / 12.92 : Math.Pow((f + .055) / 1.055, 2.4);
         }
 
-        double l(Color e) => .2126 * F(e.R) + .7152 * F(e.G) + .0722 * F(e.B);
-        var x = l(a);
-        var y = l(b);
+        double Luminance(Color e) => .2126 * Linear(e.R) + .7152 * Linear(e.G) + .0722 * Linear(e.B);
+        var x = Luminance(a);
+        var y = Luminance(b);
         return (Math.Max(x, y) + .05) / (Math.Min(x, y) + .05);
     }
 
