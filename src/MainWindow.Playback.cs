@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     async void OpenEpisode(Episode item, string? playlist = null,
         PlaybackReturnPoint? returnPoint = null, double liveStart = 0)
     {
-        if(libraryClosed || Player.CoreWebView2 is not { }) return;
+        if(libraryClosed || Player.CoreWebView2 is null) return;
         if(item.Kind=="category")
         {
             SetCategory(item.Url["category:".Length..]);
